@@ -1,0 +1,4 @@
+namespace TheChallenger.Game.Animation;
+
+/// <summary>Coarse pose buckets.</summary>
+public enum RigPoseKind { Other, Idle, Walk, Run, Hit, BowHold }
