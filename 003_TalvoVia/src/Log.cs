@@ -9,27 +9,6 @@ namespace TalvoVia;
 // log call returns. Whether a particular message is kept is a single comparison
 // against Log.MinimumLevel.
 
-/// <summary>Severity of a log message. A logger passes a message only when its level is at
-/// or above <see cref="Log.MinimumLevel"/>.</summary>
-public enum LogLevel : byte
-{
-    /// <summary>
-    /// Off is never written as a message level: IsEnabled rejects it whatever MinimumLevel holds.
-    /// </summary>
-    Off = 0,
-    Error,
-    Warn,
-    Info,
-    Debug,
-}
-
-/// <summary>Destination for log messages. Implementations are responsible for being safe
-/// to call from any thread.</summary>
-public interface ILogSink
-{
-    void Write(LogLevel level, string message);
-}
-
 /// <summary>Default sink. Console output is perfectly synchronous, so a message is visible
 /// the instant this returns.</summary>
 public sealed class ConsoleLogSink : ILogSink

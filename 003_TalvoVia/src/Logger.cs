@@ -9,7 +9,9 @@ public enum LogLevel
     Info,
     Warn,
     Error,
-    Off
+    Off,
+    Warning = Warn,
+    None = Off
 }
 
 public interface ILogSink
