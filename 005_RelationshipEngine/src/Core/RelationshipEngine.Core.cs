@@ -73,7 +73,9 @@ namespace RelationshipEngine.Core
         Betrayal = 1 << 6,
         AlliedFire = 1 << 7,
         Support = 1 << 8,
-        Crowd = 1 << 9
+        Crowd = 1 << 9,
+        Aggressive = 1 << 10,
+        Theft = 1 << 11
     }
 
     /// <summary>

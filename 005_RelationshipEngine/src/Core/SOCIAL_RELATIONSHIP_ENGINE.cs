@@ -138,6 +138,9 @@ public interface IRelationshipEngineObserver
     void OnSignalProcessed(Signal signal, ISocialRelationshipEngine engine);
 }
 
+/// <summary>Old name of the observer contract; its subscribers must also implement IRelationshipEngineObserver.</summary>
+public interface ISignalEvent { }
+
 /// <summary>
 /// Extensible pipeline for processing signals before and after they reach the engine.
 /// Allows developers to intercept, filter, or transform signals at runtime.

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace RelationshipEngine.Core;
 
+/// <summary>One authored event of a scripted run, recorded Repetitions times with IntervalSeconds of ticks after each.</summary>
+public sealed record DeterministicSimulationStep(SocialEventContext Event, int Repetitions = 1, float IntervalSeconds = 0f);
+
 public sealed record SimulationEventNotification(
     int StepIndex,
     int RepetitionIndex,
@@ -26,7 +29,7 @@ public sealed record DeterministicSimulationResult(
     DateTime EndTime);
 
 public sealed record EngineInvariantViolation(
-    string Code,
+    string RuleKey,
     string Message,
     ulong? SourceId = null,
     ulong? TargetId = null);

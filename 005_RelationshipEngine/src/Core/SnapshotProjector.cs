@@ -41,7 +41,7 @@ namespace RelationshipEngine.Core
                     // History, change log and memory are copied into arrays so the snapshot stays
                     // unchanged when the live relationship keeps mutating after capture.
                     RelationshipStateHistoryEntry[] historyCopy = rel.StateHistory.ToArray();
-                    BoundedLogEntry[] changesCopy = rel.RecentChangeLog.ToArray();
+                    SocialDeltaRecord[] changesCopy = rel.RecentChangeLog.ToArray();
                     // A relationship without memory gets an empty array rather than null; restore
                     // treats an empty array as "no saved memory".
                     MemoryEntry[] memoryCopy = rel.Memory?.ToArray() ?? Array.Empty<MemoryEntry>();
@@ -154,7 +154,7 @@ namespace RelationshipEngine.Core
                 relationship.SetMetrics(
                     relationshipSnapshot.Metrics,
                     relationshipSnapshot.LastStimulusTime,
-                    quantizeDirtyThreshold: false
+                    recordHistory: false
                 );
                 // State, strength, emotions and threat are assigned again after SetMetrics so the
                 // saved values are the ones left in place, even if applying metrics touched them.

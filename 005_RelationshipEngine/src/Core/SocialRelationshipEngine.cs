@@ -1413,6 +1413,14 @@ namespace RelationshipEngine.Core
             return views.Count > 0 ? views : Array.Empty<RelationshipView>();
         }
 
+        internal void EnsureSignalIdentity(Signal signal)
+        {
+            if (signal.Id != Guid.Empty) return;
+            long sequence = Interlocked.Increment(ref _signalIdentitySequence);
+            signal.EnsureIdentityAllocated(!_options.UseDeterministicSignalIds ? null
+                : _options.SignalIdFactory?.Invoke(sequence) ?? new Guid(0, 0, 0, BitConverter.GetBytes(sequence)));
+        }
+
         /// <summary>
         /// Requires the write lock. It resets the store, telemetry, clock, decay checkpoint and
         /// signal sequence together, so none of them outlive the others.

@@ -46,7 +46,7 @@ public static class BalanceAssessmentEvaluator
         // leaves long-standing enemies untouched does not count them.
         int hostileOrFrozenCount = changedRelationships.Count(relationship =>
             relationship.IsFrozen ||
-            relationship.State is RelationshipStateType.Enemies or RelationshipStateType.Hatred);
+            relationship.State is RelationshipStateType.Hostile or RelationshipStateType.Rage);
         // With no changed edges the ratio is 0, and the saturation check below also requires a
         // minimum count, so an empty diff never reports saturation.
         float hostileOrFrozenRatio = changedRelationships.Count > 0 ? (float)hostileOrFrozenCount / changedRelationships.Count : 0f;
@@ -84,7 +84,7 @@ public static class BalanceAssessmentEvaluator
         {
             findings.Add(new BalanceFinding(
                 Id: "update-ratio-low",
-                Severity: BalanceFindingSeverity.Info,
+                Severity: BalanceFindingSeverity.Advisory,
                 Title: "Low Update Ratio",
                 Detail: $"{DescribeProfile(input.Profile)} scenes normally produce at least {thresholds.MinUpdatesPerEvent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} " +
                         $"relationship updates per authored event; this run produced {updatesPerEvent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}.",
@@ -135,13 +135,13 @@ public static class BalanceAssessmentEvaluator
         }
 
         int criticalCount = findings.Count(finding => finding.Severity == BalanceFindingSeverity.Critical);
-        // Any Critical finding makes the status Alert. Only Warning or Info findings make it
-        // Watch, and no findings makes it Stable.
+        // Any Critical finding makes the status Alert. Only Warning or Advisory findings make it
+        // Review, and no findings makes it Stable.
         BalanceAssessmentStatus status = findings.Count == 0
             ? BalanceAssessmentStatus.Stable
             : criticalCount > 0
                 ? BalanceAssessmentStatus.Alert
-                : BalanceAssessmentStatus.Watch;
+                : BalanceAssessmentStatus.Review;
 
         string summary = status switch
         {

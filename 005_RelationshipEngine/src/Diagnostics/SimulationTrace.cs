@@ -7,30 +7,6 @@ using RelationshipEngine.Social;
 namespace RelationshipEngine.Diagnostics;
 
 /// <summary>
-/// Each kind has a fixed number so stored traces keep their meaning. Add new kinds with new numbers
-/// rather than reordering or renumbering existing ones.
-/// </summary>
-public enum SimulationTraceKind
-{
-    ProjectionDivergence = 0,
-    ProjectionSignalRaised = 1,
-    ProjectionSignalIgnored = 2,
-    EpistemicMutation = 3,
-    Communication = 4,
-    CommunicationRejected = 5,
-    RelationshipTransition = 6,
-    PerspectiveShift = 7,
-    ExteriorMeaningUpdated = 8,
-    ExteriorEventRecorded = 9,
-    ExteriorContradiction = 10,
-    BoundaryJudgment = 11,
-    AnalystNote = 12,
-    RepetitionScored = 13,
-    IntegrityFailure = 14,
-    SimulationCompleted = 15
-}
-
-/// <summary>
 /// Typed trace entries keep archive evidence structured. Renderers may turn these into prose later,
 /// but machine invariant checks should never have to scrape a log message.
 /// </summary>

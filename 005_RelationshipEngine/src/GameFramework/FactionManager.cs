@@ -380,13 +380,13 @@ public class FactionManager
             // With the concrete engine, existing relationships are forced to the new default
             // stance. Any other engine implementation only gets a plain redefinition.
             if (_engine is SocialRelationshipEngine concrete)
-                concrete.AlignRelationshipToState(entity.Id, other.Id, entityToOtherStance, "faction change", forceApply: true);
+                concrete.AlignRelationshipToState(entity.Id, other.Id, entityToOtherStance, "faction change", preservePersonalEscalation: false);
             else
                 _engine.DefineRelationship(entity.Id, other.Id, entityToOtherStance);
 
             var otherToEntityStance = otherFaction.GetDefaultStance(entity.FactionId);
             if (_engine is SocialRelationshipEngine concrete2)
-                concrete2.AlignRelationshipToState(other.Id, entity.Id, otherToEntityStance, "faction change", forceApply: true);
+                concrete2.AlignRelationshipToState(other.Id, entity.Id, otherToEntityStance, "faction change", preservePersonalEscalation: false);
             else
                 _engine.DefineRelationship(other.Id, entity.Id, otherToEntityStance);
         }

@@ -28,7 +28,8 @@ namespace RelationshipEngine.GameFramework
         Betrayal = 1,
         Gratitude = 2,
         Intimidation = 3,
-        Opportunistic = 4
+        Opportunistic = 4,
+        Control = 5
     }
 
     /// <summary>

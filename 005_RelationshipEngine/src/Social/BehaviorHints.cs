@@ -38,22 +38,24 @@ public sealed class BehaviorHintConfig
     /// </summary>
     public Dictionary<RelationshipStateType, float> AffinityByState { get; set; } = new()
     {
-        [RelationshipStateType.DeepFriend] = 1f,
-        [RelationshipStateType.Friend] = 0.72f,
-        [RelationshipStateType.Trusted] = 0.35f,
-        [RelationshipStateType.Unfamiliar] = 0.12f,
+        [RelationshipStateType.Ally] = 1f,
+        [RelationshipStateType.Friendly] = 0.72f,
+        [RelationshipStateType.Neutral] = 0.35f,
+        [RelationshipStateType.Unknown] = 0.12f,
         [RelationshipStateType.Suspicious] = 0.04f,
-        [RelationshipStateType.Hostile] = 0f
+        [RelationshipStateType.Hostile] = 0f,
+        [RelationshipStateType.Rage] = 0f
     };
 
     public Dictionary<RelationshipStateType, float> HostilityByState { get; set; } = new()
     {
-        [RelationshipStateType.DeepFriend] = 0f,
-        [RelationshipStateType.Friend] = 0.05f,
-        [RelationshipStateType.Trusted] = 0.18f,
-        [RelationshipStateType.Unfamiliar] = 0.48f,
+        [RelationshipStateType.Ally] = 0f,
+        [RelationshipStateType.Friendly] = 0.05f,
+        [RelationshipStateType.Neutral] = 0.18f,
+        [RelationshipStateType.Unknown] = 0.48f,
         [RelationshipStateType.Suspicious] = 0.82f,
-        [RelationshipStateType.Hostile] = 1f
+        [RelationshipStateType.Hostile] = 1f,
+        [RelationshipStateType.Rage] = 1f
     };
 
     /// <summary>

@@ -4,8 +4,6 @@ using System.ComponentModel;
 
 namespace RelationshipEngine.Social;
 
-public enum DecayCurve { None, Linear, Exponential, Logarithmic }
-
 public class DecayConfig
 {
     public DecayCurve Curve { get; set; } = DecayCurve.Linear;

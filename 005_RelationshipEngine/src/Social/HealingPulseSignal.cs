@@ -36,9 +36,9 @@ public class HealingPulseSignal(
         var events = new SocialEventContext[RecipientIds.Length];
         // Capped at 0.6, so 30 healed gives 0.3 and 100 gives 0.6.
         var magnitude = Math.Clamp(Amount / 100f, 0f, 0.6f);
-        // Continuous pulses are tagged repeated so the engine can tell ongoing healing from a
+        // Continuous pulses are tagged continuous so the engine can tell ongoing healing from a
         // single burst.
-        var tags = SocialEventTag.Support | (IsContinuous ? SocialEventTag.Repeated : SocialEventTag.None);
+        var tags = SocialEventTag.Support | (IsContinuous ? SocialEventTag.Continuous : SocialEventTag.None);
         // Radius 5 gives "healing pulse r5".
         var reason = $"healing pulse r{Radius:0.##}";
 

@@ -49,9 +49,8 @@ public static class RelationshipBehaviorHintCalculator
         float courage = sourcePersonality?.CustomTraits.TryGetValue(config.CourageTraitKey, out var value3) == true
             ? value3 : 1f - neuroticism;
         float betrayal = (emotions & EmotionalAffinity.Betrayed) != 0 ? 1f : 0f;
-        // Both wartime alliance and recent betrayal feed the positive-commitment input of every
-        // score.
-        float warState = state is RelationshipStateType.WartimeAlliance or RelationshipStateType.RecentBetrayal ? 1f : 0f;
+        // An alliance feeds the positive-commitment input of every score.
+        float warState = state is RelationshipStateType.Ally ? 1f : 0f;
         // Cooperation is scored first with a zero cooperation input, because the other four hints
         // take the finished cooperation score as an input and cooperation cannot depend on itself.
         float cooperation = Score(config.CooperationWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,

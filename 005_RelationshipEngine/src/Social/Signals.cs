@@ -39,6 +39,8 @@ namespace RelationshipEngine.Social
         Rescue = 19,
         WitnessedHarm = 20,
         FactionChange = 21,
-        Explosion = 22
+        Explosion = 22,
+        Positive = 23,
+        Negative = 24
     }
 }

@@ -72,7 +72,7 @@ public class AttackSignal : Signal, ISocialEventSignal
         // Damage of 100 or more saturates at a magnitude of 1, and negative damage becomes 0.
         ProfileKey = "Attack", SourceId = AttackerId, TargetId = VictimId,
         Magnitude = Math.Clamp(Damage / 100f, 0f, 1f),
-        Tags = (IsCritical ? SocialEventTag.AbilityUsage : 0) | (WasBlocked ? SocialEventTag.Threat : 0),
+        Tags = (IsCritical ? SocialEventTag.Critical : 0) | (WasBlocked ? SocialEventTag.Blocked : 0),
         Reason = WeaponType + " attack", LegacySignalType = Type
     } };
 }

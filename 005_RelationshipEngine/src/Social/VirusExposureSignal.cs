@@ -37,7 +37,7 @@ public class VirusExposureSignal(
                 SourceId = SourceId,
                 TargetId = TargetId,
                 Magnitude = Intensity,
-                Tags = IsContagious ? SocialEventTag.Repeated : SocialEventTag.None,
+                Tags = IsContagious ? SocialEventTag.Continuous : SocialEventTag.None,
                 Reason = "virus exposure",
                 LegacySignalType = Type
             }
