@@ -51,8 +51,8 @@ public sealed class RelationshipWorker : IDisposable
         foreach (var (otherId, otherTeam) in _teams)
         {
             if (otherId == entityId) continue;
-            var state = otherTeam == teamId ? RelationshipStateType.Alliance
-                                            : RelationshipStateType.Enemy;
+            var state = otherTeam == teamId ? RelationshipStateType.Ally
+                                            : RelationshipStateType.Hostile;
             _engine.DefineRelationship((ulong)entityId, (ulong)otherId, state);
             _engine.DefineRelationship((ulong)otherId, (ulong)entityId, state);
         }
