@@ -347,8 +347,8 @@ public static class MeleeGeometry
     /// <remarks>
     /// This is the correct predicate to use when deciding whether an attacker may attack
     /// the target while facing it directly — it equals
-    /// <c>Sqrt(r² − lateral²) + AiMeleeOffset + Length</c>. With the default,
-    /// lateral-centered tuning (lateral=0), it collapses to
+    /// <c>Sqrt(r² − lateral²) + AiMeleeOffset + Length</c>. With a
+    /// lateral-centered tuning (lateral=0; the default is -0.18), it collapses to
     /// <c>AiMeleeOffset + Length + AiMeleeWidth/2 + r·target-radius-factor + padding</c>,
     /// matching <see cref="ResolveAiMeleeReach"/>.
     /// </remarks>
