@@ -169,7 +169,7 @@ public sealed record LevelDefinition
     /// <summary>The phone look.</summary>
     public LevelPalette Palette { get; init; } = new();
 
-    /// <summary>Creature type keys the level spawns; counts are the per-type caps.</summary>
+    /// <summary>Creature type keys the level spawns, each to its base creature id (GameData/Phase1 creatures.json, 1..99).</summary>
     public IReadOnlyDictionary<string, int> Roster { get; init; } = new Dictionary<string, int>();
 
     /// <summary>The waves in order.</summary>
