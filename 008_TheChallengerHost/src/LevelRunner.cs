@@ -90,7 +90,7 @@ public static class LevelRunner
                 101 + i,
                 $"Bot-{i + 1} ({classId})",
                 classId,
-                IsPlayer: true,
+                IsPilot: true,
                 options.PilotDifficulty));
         }
 
@@ -154,7 +154,7 @@ public static class LevelRunner
             {
                 ArenaOutcome.Victory => 0,
                 ArenaOutcome.Defeat => 3,
-                ArenaOutcome.TimedOut => 4,
+                ArenaOutcome.InProgress => 4,
                 _ => 5,
             };
         }
@@ -173,7 +173,7 @@ public static class LevelRunner
         // seed, tick count and content.
         var level = content.Levels[0];
         var seats = PlayableClasses.All
-            .Select((classId, i) => new ArenaSeatRequest(101 + i, $"Bot-{i + 1}", classId, IsPlayer: true, Difficulty: "normal"))
+            .Select((classId, i) => new ArenaSeatRequest(101 + i, $"Bot-{i + 1}", classId, IsPilot: true, PilotDifficulty: "normal"))
             .ToList();
         // Unlike Run, a creation failure here is not caught and ends the process with the
         // exception.
@@ -237,7 +237,7 @@ public static class LevelRunner
     private static int CountCreatures(ArenaSession session) =>
         session.World.LiveUnits().Count(unit => !unit.IsPlayer);
 
-    private static ContentCatalog? LoadContent()
+    internal static ContentCatalog? LoadContent()
     {
         var result = ContentLoader.Load();
         if (result.Succeeded)
@@ -248,7 +248,7 @@ public static class LevelRunner
         return null;
     }
 
-    private static LevelDefinition? FindLevel(ContentCatalog content, string reference)
+    internal static LevelDefinition? FindLevel(ContentCatalog content, string reference)
     {
         var level = content.FindLevel(reference);
         if (level is not null)

@@ -198,14 +198,14 @@ public sealed class ArenaSession : IDisposable
             ForeignCreaturesRemoved += Simulation.SweepForeignCreatures(World.Arena);
             var tick = Simulation.CurrentTick;
             Director.Update(tick);
-            // Hazards and abilities only act while the phase is Combat or Boss.
-            var live = Director.Phase is ArenaPhase.Combat or ArenaPhase.Boss;
+            // Hazards and abilities only act while the phase is Fighting or Overtime.
+            var live = Director.Phase is ArenaPhase.Fighting or ArenaPhase.Overtime;
             Hazards.Update(tick, Director.WaveIndex, live);
             Abilities.Update(tick, live);
             _attackTiming.Update(tick);
             // Pilots are told whether the match is still before combat, and they get this tick's
             // full telegraph list.
-            _pilots.OnTickCompleted(tick, Director.Phase < ArenaPhase.Combat, Telegraphs());
+            _pilots.OnTickCompleted(tick, Director.Phase < ArenaPhase.Fighting, Telegraphs());
             _social?.OnTickCompleted(tick);
             if (tickCompleted != null)
                 tickCompleted(tick, System.Diagnostics.Stopwatch.GetTimestamp() - tickStarted);

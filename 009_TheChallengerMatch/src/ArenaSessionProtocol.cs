@@ -1,5 +1,4 @@
 using System.Numerics;
-using TalvoVia.Protocol;
 using TheChallenger.Contracts;
 
 namespace TheChallenger.Match;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using AldetoOnline.Shared.Networking;
-using AldetoOnline.Simulation.Snapshot;
+using LufulusOnline.Simulation.Snapshot;
 
 namespace TheChallenger.Match;
 

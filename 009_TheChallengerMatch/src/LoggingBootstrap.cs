@@ -80,7 +80,7 @@ public static class LoggingBootstrap
         ChallengerLogLevel.Trace => LufulusLogLevel.Trace,
         ChallengerLogLevel.Debug => LufulusLogLevel.Debug,
         ChallengerLogLevel.Info => LufulusLogLevel.Info,
-        ChallengerLogLevel.Warning => LufulusLogLevel.Warning,
+        ChallengerLogLevel.Warn => LufulusLogLevel.Warning,
         ChallengerLogLevel.Error => LufulusLogLevel.Error,
         _ => LufulusLogLevel.None,
     };
@@ -89,7 +89,7 @@ public static class LoggingBootstrap
     {
         ChallengerLogLevel.Trace or ChallengerLogLevel.Debug => EngineLogLevel.Debug,
         ChallengerLogLevel.Info => EngineLogLevel.Info,
-        ChallengerLogLevel.Warning => EngineLogLevel.Warning,
+        ChallengerLogLevel.Warn => EngineLogLevel.Warning,
         ChallengerLogLevel.Error => EngineLogLevel.Error,
         _ => EngineLogLevel.None,
     };

@@ -1,8 +1,4 @@
 using System.Numerics;
-using CombatCore.AI;
-using AldetoOnline.Shared.Simulation;
-using AldetoOnline.Shared.Simulation.States;
-using TheChallenger.Contracts.Brain;
 
 namespace TheChallenger.Match;
 

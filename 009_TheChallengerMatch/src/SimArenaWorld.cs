@@ -5,7 +5,6 @@ using LufulusOnline.Simulation.AI;
 using LufulusOnline.Simulation.Combat;
 using LufulusOnline.Simulation.Input;
 using LufulusOnline.Simulation.Snapshot;
-using Stride.Core.Mathematics;
 
 namespace TheChallenger.Match;
 
@@ -247,8 +246,8 @@ public sealed class SimArenaWorld : IArenaWorld
             {
                 _units.Add(new ArenaUnit(
                     player.PlayerId,
-                    Seat: true,
-                    CreatureTemplateId: 0,
+                    IsPlayer: true,
+                    TemplateId: 0,
                     player.X,
                     player.Y,
                     player.Health,
@@ -268,7 +267,7 @@ public sealed class SimArenaWorld : IArenaWorld
             {
                 _units.Add(new ArenaUnit(
                     agent.EntityId,
-                    Seat: false,
+                    IsPlayer: false,
                     agent.CreatureTemplateId,
                     agent.X,
                     agent.Z,

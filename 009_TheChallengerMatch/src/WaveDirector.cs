@@ -45,7 +45,7 @@ public sealed class WaveDirector
     public int StaggerTicks { get; }
 
     public ArenaPhase Phase { get; private set; } = ArenaPhase.Seating;
-    public ArenaOutcome Outcome { get; private set; } = ArenaOutcome.Undecided;
+    public ArenaOutcome Outcome { get; private set; } = ArenaOutcome.InProgress;
     public int WaveCount => _plan.Waves.Count;
     /// <summary>-1 while there is no timer running.</summary>
     public int WaveEndsAtTick { get; private set; } = -1;

@@ -122,7 +122,7 @@ public sealed class ArenaPilotBinding
 
     private void Issue(int seatId, in PilotIntent intent)
     {
-        _world.IssueMove(seatId, intent.MoveX, intent.MoveZ, intent.Run, cameraRelative: false);
+        _world.IssueMove(seatId, intent.MoveX, intent.MoveZ, intent.Run, jump: false);
         CommandsIssued++;
         // A cast takes priority over an attack; at most one of the two is issued, always after a
         // move.
