@@ -112,7 +112,7 @@ public sealed class ArenaConnection : IDisposable
         if (now - _lastReceived > TimeSpan.FromSeconds(15)) { Fail("The host stopped responding."); return; }
         if (!_hello || now - _lastPing <= TimeSpan.FromSeconds(2)) return;
         _lastPing = now;
-        _peer?.Send(WireProtocol.EncodeEnvelope(WireOpcode.Ping));
+        _peer?.Send(WireProtocol.EncodeEnvelope(WireOpcode.Ping, ReadOnlySpan<byte>.Empty));
     }
 
     public void Send<T>(WireOpcode opcode, T message) { if (_hello && Failure == null) _peer?.Send(WireProtocol.EncodeJsonEnvelope(opcode, message)); }
