@@ -154,10 +154,11 @@ public sealed class ArenaServer : IDisposable
         if (_serverTick % SnapshotInterval != 0) return;
 
         var snapshot = _session.Simulation.BuildSnapshot(false, false);
-        var bytes = WireProtocol.EncodeEnvelope(WireOpcode.Snapshot, WorldStateSnapshotSerializer.ToBytes(snapshot));
+        // A snapshot over the 64 KiB envelope cap is skipped rather than ending the server.
+        var fits = WireProtocol.TryEncodeEnvelope(WireOpcode.Snapshot, WorldStateSnapshotSerializer.ToBytes(snapshot), out var bytes);
         foreach (var peer in _peers.Where(p => p.Seat is not null))
         {
-            peer.Connection.Send(bytes);
+            if (fits) peer.Connection.Send(bytes);
             SendState(peer);
         }
     }
@@ -169,7 +170,7 @@ public sealed class ArenaServer : IDisposable
         // frame is answered with a refusal and the connection closes after the reply is flushed.
         if (!peer.Hello)
         {
-            var hello = frame.Code == 'H' ? WireProtocol.ReadObjectFrame<ClientHello>(ref frame) : null;
+            var hello = frame.Code == 'H' ? WireProtocol.ReadObjectFrame<ClientHello>(in frame) : null;
             var ok = hello?.WireVersion == WireVersion;
             peer.Connection.Send(WireProtocol.EncodeServerHello(new ServerHello(
                 ok, ok ? null : "A matching hello must precede game frames.", WireVersion,
@@ -180,7 +181,7 @@ public sealed class ArenaServer : IDisposable
         }
         var opcode = default(WireOpcode);
         ReadOnlyMemory<byte> bytes = default;
-        if (!WireProtocol.TryReadEnvelope(ref frame, ref opcode, ref bytes))
+        if (!WireProtocol.TryReadEnvelope(in frame, out opcode, out bytes))
         {
             peer.Connection.Disconnect();
             return;
@@ -196,7 +197,7 @@ public sealed class ArenaServer : IDisposable
 
         if (peer.Seat is null)
         {
-            var join = opcode == WireOpcode.Join ? WireProtocol.ReadJson<JoinRequest>(bytes) : null;
+            var join = opcode == WireOpcode.JoinRequest ? WireProtocol.ReadJson<JoinRequest>(bytes) : null;
             var refusal = join is null ? "Join first." : JoinGate.Refusal(join, ArenaSimulation.SimCoreToken);
             // Join validity is checked first, then whether the match has started, then whether the
             // room is full. Only the first refusal found is sent.
@@ -206,7 +207,7 @@ public sealed class ArenaServer : IDisposable
             // id is free.
             int id = Enumerable.Range(1, MaximumHumans).First(id => _peers.All(p => p.Seat?.Id != id));
             peer.Seat = new RoomSeat(id, join!.DisplayName.Trim(), PlayableClasses.Canonical(join.ClassId), Ready: false);
-            peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.Accepted, new JoinAccepted(id, _level.Number)));
+            peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.JoinAccepted, new JoinAccepted(id, _level.Number)));
             BroadcastRoom();
             return;
         }
@@ -227,7 +228,7 @@ public sealed class ArenaServer : IDisposable
         // Before the match and after it ends, any other opcode is ignored rather than treated as a
         // reason to disconnect.
         if (_session is null || _session.IsFinished) return;
-        if (opcode == WireOpcode.Challenger)
+        if (opcode == WireOpcode.ChallengerInput)
         {
             var input = WireProtocol.ReadJson<ChallengerInput>(bytes);
             if (input is { IsValid: true })
@@ -285,8 +286,8 @@ public sealed class ArenaServer : IDisposable
     public void BroadcastKeyframe()
     {
         if (_session is null) return;
-        var bytes = WireProtocol.EncodeEnvelope(WireOpcode.Keyframe,
-            WorldStateSnapshotSerializer.ToBytes(_session.Simulation.BuildSnapshot(true, false)));
+        if (!WireProtocol.TryEncodeEnvelope(WireOpcode.SnapshotKeyframe,
+            WorldStateSnapshotSerializer.ToBytes(_session.Simulation.BuildSnapshot(true, false)), out var bytes)) return;
         foreach (var peer in _peers.Where(p => p.Seat is not null))
             peer.Connection.Send(bytes);
     }
@@ -307,7 +308,7 @@ public sealed class ArenaServer : IDisposable
             session.IsFinished ? session.BuildResults().ToArray() : [],
             session.Simulation.DescribeHotbar(peer.Seat!.ClassId).ToArray(),
             ArenaSkillVisual.From(session.Simulation.LastSnapshot));
-        peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.State, state));
+        peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.HudState, state));
     }
 
     private void BroadcastRoom()
@@ -324,7 +325,7 @@ public sealed class ArenaServer : IDisposable
 
     private static void Reject(Peer peer, string reason)
     {
-        peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.Rejected, new Rejection(reason)));
+        peer.Connection.Send(WireProtocol.EncodeJsonEnvelope(WireOpcode.JoinRejected, new Rejection(reason)));
         peer.Connection.CloseAfterFlush();
     }
 

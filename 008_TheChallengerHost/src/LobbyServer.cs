@@ -83,7 +83,7 @@ public sealed class LobbyServer : IDisposable
         {
             // The first frame must be an 'H' hello carrying wire version 1; anything else gets a
             // negative server hello and the connection closes once that reply is flushed.
-            var supported = frame.Code == 'H' && WireProtocol.ReadObjectFrame<ClientHello>(ref frame) is { WireVersion: 1 };
+            var supported = frame.Code == 'H' && WireProtocol.ReadObjectFrame<ClientHello>(in frame) is { WireVersion: 1 };
             client.Connection.Send(WireProtocol.EncodeServerHello(new ServerHello(supported, supported ? null : "Hello required.", 1, ArenaSimulation.SimCoreToken)));
             client.Hello = supported;
             if (!supported)
@@ -96,14 +96,14 @@ public sealed class LobbyServer : IDisposable
 
         // Each client gets exactly one request after the hello; a second frame or a malformed
         // envelope drops the connection without a reply.
-        if (client.Requested || !WireProtocol.TryReadEnvelope(ref frame, out var opcode, out var body))
+        if (client.Requested || !WireProtocol.TryReadEnvelope(in frame, out var opcode, out var body))
         {
             client.Connection.Disconnect();
             return;
         }
 
         client.Requested = true;
-        if (opcode == WireOpcode.List)
+        if (opcode == WireOpcode.RoomList)
         {
             // Only rooms that have announced LISTEN and whose process is still alive are listed,
             // so clients never see a room they cannot yet join.
@@ -111,7 +111,7 @@ public sealed class LobbyServer : IDisposable
             return;
         }
 
-        if (opcode != WireOpcode.Create || WireProtocol.ReadJson<CreateRoomRequest>(body) is not { } request || request.SimCoreToken != ArenaSimulation.SimCoreToken || _content.Levels.All(l => l.Number != request.LevelNumber))
+        if (opcode != WireOpcode.CreateRoom || WireProtocol.ReadJson<CreateRoomRequest>(body) is not { } request || request.SimCoreToken != ArenaSimulation.SimCoreToken || _content.Levels.All(l => l.Number != request.LevelNumber))
         {
             Refuse(client, "A valid level and matching SDK are required.");
             return;
@@ -214,7 +214,7 @@ public sealed class LobbyServer : IDisposable
                         room.Listening = true;
                         if (room.Requester is not null)
                         {
-                            Reply(room.Requester, WireOpcode.Create, new RoomCreated(room.Info.Port));
+                            Reply(room.Requester, WireOpcode.CreateRoom, new RoomCreated(room.Info.Port));
                         }
 
                         room.Requester = null;
@@ -300,7 +300,7 @@ public sealed class LobbyServer : IDisposable
         client.Connection.CloseAfterFlush();
     }
 
-    private static void Refuse(Client client, string reason) => Reply(client, WireOpcode.Rejected, new Rejection(reason));
+    private static void Refuse(Client client, string reason) => Reply(client, WireOpcode.JoinRejected, new Rejection(reason));
 
     public async Task RunAsync(CancellationToken cancellation)
     {
