@@ -7,6 +7,7 @@ public enum StudioLogLevel
 {
     Trace,
     Information,
+    Info = Information,
     Warning,
     Error
 }

@@ -30,7 +30,15 @@ public enum StudioCapability
     Scenario = 1 << 5,
     Metrics = 1 << 6,
     SpriteReview = 1 << 7,
-    Instances = 1 << 8
+    Instances = 1 << 8,
+    // The engine's names for the same capabilities.
+    PlayOwned = Health | Reload | ActiveRoom,
+    RuntimeLogs = Logs,
+    RuntimeInspect = Capture | Instances | SpriteReview,
+    ReadSnapshot = ActiveRoom | Metrics,
+    ReadLogs = Logs,
+    GetDiagnostics = Health,
+    RenderScenario = Scenario
 }
 
 public enum StudioInstanceLifecycleState

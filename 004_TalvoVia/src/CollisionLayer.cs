@@ -3,8 +3,8 @@ using System;
 namespace TalvoVia;
 
 /// <summary>
-/// Bitmask names for engine collision layers. Store the resulting value in
-/// <c>GameObject.CollisionMask</c>.
+/// Bitmask names for engine collision layers, as the <see cref="NavigationGrid"/> stores them per
+/// blocked cell.
 /// </summary>
 [Flags]
 public enum CollisionLayer : uint

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using TalvoVia.Components;
-using TalvoVia.Internal;
 using SFML.System;
 namespace TalvoVia
 {

@@ -10,7 +10,7 @@ public readonly record struct GridPoint(int X, int Y);
 /// </summary>
 public sealed record PathRequest(
     GridPoint Start, GridPoint Goal,
-    CollisionLayer BlockingLayers = CollisionLayer.Wall,
+    CollisionLayer BlockingLayers = CollisionLayer.World,
     int MaximumVisited = 4_096, bool Smooth = false);
 
 /// <summary>
