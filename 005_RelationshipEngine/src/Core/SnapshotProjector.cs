@@ -149,8 +149,8 @@ namespace RelationshipEngine.Core
                         : null;
                 }
 
-                // Metrics are applied with quantizeDirtyThreshold false so the saved values are
-                // taken as they are.
+                // Metrics are applied with recordHistory false so the restored history gets no
+                // extra entry.
                 relationship.SetMetrics(
                     relationshipSnapshot.Metrics,
                     relationshipSnapshot.LastStimulusTime,
