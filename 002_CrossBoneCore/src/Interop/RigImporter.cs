@@ -308,7 +308,7 @@ public static class RigImporter
                 report.Warnings.Add($"synthesize: '{name}' wants parent '{parent}', which was not mapped; skipped.");
                 continue;
             }
-            (float x, float y, float z) = synth.Resolve();
+            (float x, float y, float z) = synth?.Resolve() ?? (0f, 0f, 0f);
             var bone = new TargetBone
             {
                 Name = name,
