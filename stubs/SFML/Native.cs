@@ -1,4 +1,5 @@
 // The project's own thin binding over CSFML 2.5: loads Debian's versioned CSFML libraries and looks up exports by name.
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -11,7 +12,7 @@ internal static class Native
     internal const string SystemLib = "csfml-system", WindowLib = "csfml-window", GraphicsLib = "csfml-graphics", AudioLib = "csfml-audio";
 
     private static readonly Dictionary<string, IntPtr> handles = new();
-    private static readonly Dictionary<string, IntPtr> exports = new();
+    private static readonly ConcurrentDictionary<(string Prefix, string Name), IntPtr> exports = new();
 
     // Debian ships only lib<name>.so.2.5 in the runtime packages (the bare .so comes with -dev), on every architecture.
     [ModuleInitializer]
@@ -29,16 +30,18 @@ internal static class Native
         return IntPtr.Zero;
     }
 
-    /// <summary>Address of a CSFML function, for the calls that differ only by the object type in their name.</summary>
-    internal static IntPtr Export(string library, string symbol)
+    /// <summary>
+    /// Address of the CSFML function <paramref name="prefix"/> + <paramref name="name"/>, for the calls that differ
+    /// only by the object type in their name (sfRenderWindow_clear / sfRenderTexture_clear, ...). Looked up once.
+    /// </summary>
+    internal static IntPtr Export(string library, string prefix, string name) =>
+        exports.TryGetValue((prefix, name), out var address) ? address : exports[(prefix, name)] = Lookup(library, prefix + name);
+
+    private static IntPtr Lookup(string library, string symbol)
     {
-        lock (exports)
-        {
-            if (exports.TryGetValue(symbol, out var address)) return address;
-            var handle = Resolve(library, typeof(Native).Assembly, null);
-            if (handle == IntPtr.Zero) throw new DllNotFoundException($"lib{library}.so.2.5 could not be loaded.");
-            return exports[symbol] = NativeLibrary.GetExport(handle, symbol);
-        }
+        var handle = Resolve(library, typeof(Native).Assembly, null);
+        if (handle == IntPtr.Zero) throw new DllNotFoundException($"lib{library}.so.2.5 could not be loaded.");
+        return NativeLibrary.GetExport(handle, symbol);
     }
 
     /// <summary>Zero-terminated UTF-32 code points, as CSFML's sfUint32* strings take them.</summary>

@@ -3,12 +3,41 @@ using System.Runtime.InteropServices;
 
 namespace SFML.Audio;
 
-/// <summary>Decoded samples of a sound file (WAV, OGG, FLAC).</summary>
+/// <summary>
+/// Whether an audio output opens. CSFML has no such query and, without a device, reports every sound call
+/// on stderr, so OpenAL (what CSFML plays through) is asked once; without a device sounds stay silent no-ops.
+/// </summary>
+internal static unsafe class AudioDevice
+{
+    private static readonly Lazy<bool> available = new(() =>
+    {
+        try
+        {
+            Native.Export(Native.AudioLib, "sfSound_", "create");
+            if (!NativeLibrary.TryLoad("libopenal.so.1", out var openal)) return false;
+            var device = ((delegate* unmanaged<IntPtr, IntPtr>)NativeLibrary.GetExport(openal, "alcOpenDevice"))(IntPtr.Zero);
+            if (device == IntPtr.Zero) return false;
+            ((delegate* unmanaged<IntPtr, byte>)NativeLibrary.GetExport(openal, "alcCloseDevice"))(device);
+            return true;
+        }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return false;
+        }
+    });
+
+    internal static bool Available => available.Value;
+}
+
+/// <summary>Decoded samples of a sound file (WAV, OGG, FLAC); nothing is loaded where no audio device exists.</summary>
 public sealed class SoundBuffer : IDisposable
 {
     internal IntPtr CPointer { get; private set; }
 
-    public SoundBuffer(string filename) => CPointer = Native.Check(sfSoundBuffer_createFromFile(filename), $"a sound buffer from {filename}");
+    public SoundBuffer(string filename)
+    {
+        if (AudioDevice.Available) CPointer = Native.Check(sfSoundBuffer_createFromFile(filename), $"a sound buffer from {filename}");
+    }
 
     public void Dispose()
     {
@@ -20,14 +49,18 @@ public sealed class SoundBuffer : IDisposable
     [DllImport(Native.AudioLib)] private static extern void sfSoundBuffer_destroy(IntPtr soundBuffer);
 }
 
-/// <summary>Plays a sound buffer. Without an audio device CSFML plays into nothing (it reports once on stderr).</summary>
+/// <summary>Plays a sound buffer; where no audio device exists every call does nothing.</summary>
 public sealed class Sound : IDisposable
 {
     private SoundBuffer? buffer;
+    private float volume = 100f;
 
     internal IntPtr CPointer { get; private set; }
 
-    public Sound() => CPointer = Native.Check(sfSound_create(), "a sound");
+    public Sound()
+    {
+        if (AudioDevice.Available) CPointer = Native.Check(sfSound_create(), "a sound");
+    }
 
     public Sound(SoundBuffer buffer) : this() => SoundBuffer = buffer;
 
@@ -38,16 +71,30 @@ public sealed class Sound : IDisposable
         set
         {
             buffer = value;
-            sfSound_setBuffer(CPointer, value?.CPointer ?? IntPtr.Zero);
+            if (CPointer != IntPtr.Zero) sfSound_setBuffer(CPointer, value?.CPointer ?? IntPtr.Zero);
         }
     }
 
     /// <summary>0 (silent) .. 100 (full).</summary>
-    public float Volume { get => sfSound_getVolume(CPointer); set => sfSound_setVolume(CPointer, value); }
+    public float Volume
+    {
+        get => volume;
+        set
+        {
+            volume = value;
+            if (CPointer != IntPtr.Zero) sfSound_setVolume(CPointer, value);
+        }
+    }
 
-    public void Play() => sfSound_play(CPointer);
+    public void Play()
+    {
+        if (CPointer != IntPtr.Zero) sfSound_play(CPointer);
+    }
 
-    public void Stop() => sfSound_stop(CPointer);
+    public void Stop()
+    {
+        if (CPointer != IntPtr.Zero) sfSound_stop(CPointer);
+    }
 
     public void Dispose()
     {
@@ -61,5 +108,4 @@ public sealed class Sound : IDisposable
     [DllImport(Native.AudioLib)] private static extern void sfSound_play(IntPtr sound);
     [DllImport(Native.AudioLib)] private static extern void sfSound_stop(IntPtr sound);
     [DllImport(Native.AudioLib)] private static extern void sfSound_setVolume(IntPtr sound, float volume);
-    [DllImport(Native.AudioLib)] private static extern float sfSound_getVolume(IntPtr sound);
 }

@@ -26,18 +26,19 @@ public interface RenderTarget
 /// </summary>
 public abstract unsafe class RenderTargetBase : RenderTarget, IDisposable
 {
-    private readonly string prefix;
+    private readonly string prefix, drawPrefix;
     private View? defaultView;
 
     internal IntPtr CPointer { get; private set; }
 
     private protected RenderTargetBase(string prefix, IntPtr pointer)
     {
-        this.prefix = prefix;
+        this.prefix = prefix + "_";
+        drawPrefix = prefix + "_draw";
         CPointer = pointer;
     }
 
-    private IntPtr Fn(string name) => Native.Export(Native.GraphicsLib, $"{prefix}_{name}");
+    private IntPtr Fn(string name) => Native.Export(Native.GraphicsLib, prefix, name);
 
     public Vector2u Size => ((delegate* unmanaged<IntPtr, Vector2u>)Fn("getSize"))(CPointer);
 
@@ -73,7 +74,7 @@ public abstract unsafe class RenderTargetBase : RenderTarget, IDisposable
     internal void DrawObject(string kind, IntPtr drawable, RenderStates states)
     {
         var native = states.ToNative();
-        ((delegate* unmanaged<IntPtr, IntPtr, RenderStates.Marshalled*, void>)Fn("draw" + kind))(CPointer, drawable, &native);
+        ((delegate* unmanaged<IntPtr, IntPtr, RenderStates.Marshalled*, void>)Native.Export(Native.GraphicsLib, drawPrefix, kind))(CPointer, drawable, &native);
     }
 
     public void Dispose()

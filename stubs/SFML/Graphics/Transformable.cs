@@ -54,7 +54,7 @@ public class Transformable : IDisposable
 /// </summary>
 public abstract unsafe class Shape : Transformable, Drawable
 {
-    private readonly string kind;
+    private readonly string kind, prefix;
     private Texture? texture;
 
     internal IntPtr CPointer { get; private set; }
@@ -62,10 +62,11 @@ public abstract unsafe class Shape : Transformable, Drawable
     private protected Shape(string kind)
     {
         this.kind = kind;
+        prefix = $"sf{kind}_";
         CPointer = Native.Check(((delegate* unmanaged<IntPtr>)Fn("create"))(), "a " + kind);
     }
 
-    private protected IntPtr Fn(string name) => Native.Export(Native.GraphicsLib, $"sf{kind}_{name}");
+    private protected IntPtr Fn(string name) => Native.Export(Native.GraphicsLib, prefix, name);
 
     public Color FillColor
     {
