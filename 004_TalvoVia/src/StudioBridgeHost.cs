@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace TalvoVia;
 
@@ -17,7 +18,7 @@ namespace TalvoVia;
 /// </summary>
 public sealed class StudioBridgeHost : IDisposable
 {
-    private static readonly JsonSerializerOptions json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions json = new(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
 
     /// <summary>Method name → the capability it needs.</summary>
     private static readonly Dictionary<string, StudioCapability> methods = new(StringComparer.Ordinal)
@@ -223,7 +224,8 @@ public sealed class StudioBridgeHost : IDisposable
                 "health" => Ok(request.Id, new
                 {
                     protocolVersion = StudioBridgeOptions.ProtocolVersion,
-                    capabilities = options.Capabilities.ToString(),
+                    capabilities = (int)options.Capabilities,
+                    methods = methods.Where(method => (options.Capabilities & method.Value) == method.Value).Select(method => method.Key).ToArray(),
                     processId = Environment.ProcessId,
                     projectRoot = options.ProjectRoot,
                     room = game?.ActiveRoom?.RoomName,
@@ -287,6 +289,8 @@ public sealed class StudioBridgeHost : IDisposable
             x = instance.Position.X,
             y = instance.Position.Y,
             depth = instance.Depth,
+            spriteWidth = instance.Sprite?.Texture.Size.X,
+            spriteHeight = instance.Sprite?.Texture.Size.Y,
             state = (instance.IsMarkedToBeDeleted ? StudioInstanceLifecycleState.PendingDestroy : StudioInstanceLifecycleState.Active).ToString(),
         }).ToArray() ?? [];
 
