@@ -25,5 +25,7 @@ public readonly struct Vec3
     public static Vec3 operator -(Vec3 a, Vec3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vec3 operator *(Vec3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
 
-    public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
+    /// <summary>Millimetre precision; adding 0 turns a rounded -0 into 0.</summary>
+    public override string ToString() =>
+        $"({MathF.Round(X, 3) + 0f}, {MathF.Round(Y, 3) + 0f}, {MathF.Round(Z, 3) + 0f})";
 }
