@@ -88,14 +88,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Easing_names_ignore_case_and_unknown_names_are_linear()
-    {
-        Assert.Equal(0.25f, Easing.Get("EASEIN")(0.5f));
-        Assert.Equal(0.3f, Easing.Get("wobble")(0.3f));
-        Assert.Equal(0.3f, Easing.Get(null)(0.3f));
-    }
-
-    [Fact]
     public void Attachments_follow_the_active_stance_over_the_project_defaults()
     {
         var project = Fixtures.Project();

@@ -5,7 +5,7 @@ namespace CrossBone.Core.Models;
 /// <summary>
 /// A CrossBone rig project: the bone table, named stances (poses) and clips that step through
 /// stances. This is also the project file's JSON shape (camelCase names, see CrossBoneJson).
-/// Rig space: metres, x forward, y up.
+/// Lengths are metres. Playback needs no particular axes; RigImporter writes x forward, y up.
 /// </summary>
 public sealed class CrossBoneProject
 {
