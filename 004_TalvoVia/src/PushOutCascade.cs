@@ -14,7 +14,7 @@ public sealed class PushOutScratch<T> where T : class
 /// Mass-weighted separation: a pusher overlapping another weighted body is pushed apart from it
 /// along the axis of least overlap, each side moving by the other's share of the summed weight
 /// (the lighter one moves more). A body that was moved pushes its own neighbours in turn.
-/// Bodies without a weight only get the collision call.
+/// Both bodies of a separated pair get the collision call; bodies without a weight only the pusher's.
 /// </summary>
 public static class PushOutCascade
 {
@@ -64,6 +64,12 @@ public static class PushOutCascade
                 var currentShare = total == 0 ? 0.5f : (float)(otherWeight / total);
                 driver.Displace(current, separation * currentShare);
                 driver.Displace(other, -separation * (1f - currentShare));
+                if (head == 0)
+                {
+                    // The pair no longer overlaps when the other body's turn comes, so it hears of it now.
+                    driver.OnCollision(other, self);
+                }
+
                 if (currentShare < 1f && visited.Add(other))
                 {
                     queue.Add(other);

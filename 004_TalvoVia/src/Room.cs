@@ -86,7 +86,6 @@ public abstract class RoomData
         sprites = null;
         objects = null;
         rooms = null;
-        Assets.UnloadAll();
         return true;
     }
 
