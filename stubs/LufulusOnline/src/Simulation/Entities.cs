@@ -98,6 +98,7 @@ public sealed class PlayerEntity : CombatEntity
     public float Energy { get; set; } = 100f;
     public float MaxEnergy { get; set; } = 100f;
     public float EnergyRegen { get; set; } = 5f;
+    public float HealthRegen { get; set; }
     public float AttackPower { get; set; } = 10f;
     public float MoveSpeed { get; set; } = 4f;
     public int[] Skills { get; set; } = [];

@@ -196,6 +196,12 @@ public sealed class HeadlessSimulationCore : IDisposable
         player.AttackPower = definition.BaseStats.GetValueOrDefault("Attack", 10f);
         player.MoveSpeed = definition.BaseStats.GetValueOrDefault("MoveSpeed", 4f);
         player.EnergyRegen = definition.ResourceRegen.GetValueOrDefault("EnergyRegen", 5f);
+        player.HealthRegen = definition.ResourceRegen.GetValueOrDefault("HealthRegen", 0f);
+        // AttackSpeed above 1 shortens the windup and recovery of the class's weapon swing.
+        var attackSpeed = Math.Clamp(definition.BaseStats.GetValueOrDefault("AttackSpeed", 1f), 0.25f, 4f);
+        var timing = AttackStateComponent.Default;
+        player.Attack.WindupTicks = Math.Max(1, (int)MathF.Round(timing.WindupTicks / attackSpeed));
+        player.Attack.RecoveryTicks = Math.Max(1, (int)MathF.Round(timing.RecoveryTicks / attackSpeed));
         player.Skills = (loadout ?? definition.StartingSkills).Take(5).ToArray();
         player.SkillReadyTick = new int[5];
         player.Weapon = definition.Weapon;
@@ -250,6 +256,7 @@ public sealed class HeadlessSimulationCore : IDisposable
 
         var energy = running ? player.Energy - RunDrainPerSecond / TickRate : player.Energy + player.EnergyRegen / TickRate;
         player.Energy = Math.Clamp(energy, 0f, player.MaxEnergy);
+        player.Health = MathF.Min(player.MaxHealth, player.Health + player.HealthRegen / TickRate);
 
         if (player.IsAirborne)
         {
@@ -679,7 +686,7 @@ public sealed class HeadlessSimulationCore : IDisposable
                 agent.SlamPending = agent.SpecialAbility == "GroundSlam" && tick >= brain.NextAbilityTick;
                 if (agent.SlamPending)
                     brain.NextAbilityTick = tick + agent.AbilityCooldownTicks;
-                agent.Preset = agent.SlamPending ? CombatAnimationPreset.GroundPlunge : PresetFor(agent.WeaponType);
+                agent.Preset = agent.SlamPending ? CombatAnimationPreset.GroundPlunge : PresetFor(agent.WeaponType, IsRanged(agent, brain));
                 agent.Attack.Begin(tick, agent.FacingX, agent.FacingZ);
                 brain.State = AIState.Attacking;
                 var swing = agent.Attack.WindupTicks + agent.Attack.StrikeTicks + agent.Attack.RecoveryTicks;
@@ -690,15 +697,19 @@ public sealed class HeadlessSimulationCore : IDisposable
         {
             brain.State = focused ? AIState.Possessed : distance > brain.AggroRange ? AIState.Wander : AIState.Chase;
             var pace = brain.State == AIState.Wander ? 0.5f : aggression;
-            MoveToward(agent, target.GroundX, target.GroundZ, brain.MoveSpeed * pace, stopAt: Reach(agent, brain, target) * 0.8f);
+            // Melee creatures close in to arm's length, well inside their reach; shooters hold at range.
+            var stopAt = IsRanged(agent, brain)
+                ? brain.AttackRange * 0.8f
+                : MathF.Min(Reach(agent, brain, target) * 0.7f, agent.Radius + target.Radius + 0.6f);
+            MoveToward(agent, target.GroundX, target.GroundZ, brain.MoveSpeed * pace, stopAt);
         }
         agent.Agent = brain;
     }
 
     private void AgentStrike(AgentEntity agent, CombatEntity? target)
     {
-        var origin = new NVector2(agent.X, agent.Z);
         var direction = new NVector2(agent.Attack.DirX, agent.Attack.DirZ);
+        var origin = new NVector2(agent.X, agent.Z) + direction * BodyOffset(agent);
         if (agent.SlamPending)
         {
             agent.SlamPending = false;
@@ -706,7 +717,7 @@ public sealed class HeadlessSimulationCore : IDisposable
             return;
         }
         var range = agent.Agent.AttackRange;
-        if (agent.WeaponType == WeaponType.Bow)
+        if (IsRanged(agent, agent.Agent))
         {
             Launch(agent, agent.X, agent.Z, agent.Attack.DirX, agent.Attack.DirZ, ArrowSpeed * 0.7f, range + 2f,
                 agent.AttackDamage, agent.DamageType, 0f, 0);
@@ -719,17 +730,25 @@ public sealed class HeadlessSimulationCore : IDisposable
         }
     }
 
-    private static float Reach(AgentEntity agent, AIAgentComponent brain, CombatEntity target)
-        => agent.WeaponType == WeaponType.Bow
-            ? brain.AttackRange
-            : MeleeGeometry.ResolveAiMeleeReach(brain.AttackRange, target.Radius) + agent.Radius * 0.5f;
+    /// <summary>Bows, and anything that attacks from 4 m or more, shoot instead of swinging.</summary>
+    private static bool IsRanged(AgentEntity agent, AIAgentComponent brain)
+        => agent.WeaponType == WeaponType.Bow || brain.AttackRange >= 4f;
 
-    private static CombatAnimationPreset PresetFor(WeaponType weapon) => weapon switch
+    /// <summary>How much a body is wider than the 0.5 m the AI melee capsule is tuned for.</summary>
+    private static float BodyOffset(AgentEntity agent) => MathF.Max(0f, agent.Radius - 0.5f);
+
+    private static float Reach(AgentEntity agent, AIAgentComponent brain, CombatEntity target)
+        => IsRanged(agent, brain)
+            ? brain.AttackRange
+            : MeleeGeometry.ResolveAiMeleeForwardReach(brain.AttackRange, target.Radius) + BodyOffset(agent);
+
+    private static CombatAnimationPreset PresetFor(WeaponType weapon, bool ranged) => weapon switch
     {
-        WeaponType.Unarmed => CombatAnimationPreset.Punch,
+        WeaponType.Unarmed when !ranged => CombatAnimationPreset.Punch,
         WeaponType.Spear => CombatAnimationPreset.Thrust,
         WeaponType.Axe => CombatAnimationPreset.Cleave,
         WeaponType.Bow => CombatAnimationPreset.BowDraw,
+        _ when ranged => CombatAnimationPreset.MagicBurst,
         _ => CombatAnimationPreset.Slash,
     };
 
