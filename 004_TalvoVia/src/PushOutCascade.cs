@@ -62,7 +62,12 @@ public static class PushOutCascade
                 var separation = Separation(a, b);
                 var total = (double)currentWeight + otherWeight;
                 var currentShare = total == 0 ? 0.5f : (float)(otherWeight / total);
-                driver.Displace(current, separation * currentShare);
+                // A body reached by the cascade keeps the place its pusher gave it and only passes its share on.
+                if (head == 0)
+                {
+                    driver.Displace(current, separation * currentShare);
+                }
+
                 driver.Displace(other, -separation * (1f - currentShare));
                 if (head == 0)
                 {

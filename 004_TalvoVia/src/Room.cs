@@ -24,11 +24,15 @@ public sealed class Room
     /// <summary>Places the room's instances: the game's design first, then the scene placements of rooms.json.</summary>
     public void Load()
     {
+        IsLoaded = true;
         roomData.Build(RoomName);
         InstanceBookkeeping.ResortByDepthDescending(Instances_SortedByDepth);
         roomData.DepthOrderDirty = false;
         AutoTileSystem.Apply(Instances_SortedByCreation.Values);
     }
+
+    /// <summary>False between a room change and the step that loads the new room.</summary>
+    internal bool IsLoaded { get; private set; }
 
     internal void Add(GameObject instance)
     {

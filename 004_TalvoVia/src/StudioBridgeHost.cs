@@ -76,7 +76,8 @@ public sealed class StudioBridgeHost : IDisposable
     public void Pump(int milliseconds)
     {
         var started = Stopwatch.GetTimestamp();
-        while (commands.TryDequeue(out var command))
+        // After a room change (such as a reload) requests wait until the step that loads the new room.
+        while (game?.ActiveRoom is not { IsLoaded: false } && commands.TryDequeue(out var command))
         {
             command.Reply.TrySetResult(Execute(command.Request));
             if (Stopwatch.GetElapsedTime(started).TotalMilliseconds >= milliseconds)
