@@ -20,7 +20,7 @@ internal sealed class FakeWorld : IArenaWorld
     public List<(int Id, int Windup, int Recovery, float Factor)> Timings { get; } = [];
     private int _nextCreature = 1000;
 
-    public IReadOnlyList<ArenaUnit> LiveUnits() => Units;
+    public IReadOnlyList<ArenaUnit> LiveUnits() => Units.ToList();
     public IReadOnlyList<SeatStatus> Seats() => SeatTable.Values.OrderBy(seat => seat.Id).ToList();
 
     public ArenaUnit Seat(int id, float x = 0f, float z = 0f, float health = 100f)
