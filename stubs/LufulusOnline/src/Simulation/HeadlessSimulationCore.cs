@@ -36,6 +36,8 @@ public sealed class HeadlessSimulationCore : IDisposable
     public const float ArrowRange = 18f;
     /// <summary>Dead creatures stay in snapshots this long (for the client's corpse) before they are cleared away.</summary>
     public const int CorpseTicks = 50;
+    /// <summary>How many creatures may be mid-swing at one target at once.</summary>
+    public const int MaxAttackersPerTarget = 3;
 
     private readonly object _gate = new();
     private readonly List<(ICommand Command, long Order)> _inputs = [];
@@ -681,7 +683,8 @@ public sealed class HeadlessSimulationCore : IDisposable
         {
             (agent.FacingX, agent.FacingZ) = Direction(target.GroundX - agent.X, target.GroundZ - agent.Z, agent.FacingX, agent.FacingZ);
             brain.State = AIState.Combat;
-            if (_armyCombat && tick >= brain.NextAttackTick)
+            // Only a few swing at one body at a time; the rest of the pack waits its turn.
+            if (_armyCombat && tick >= brain.NextAttackTick && AttackersOn(target.Id) < MaxAttackersPerTarget)
             {
                 agent.SlamPending = agent.SpecialAbility == "GroundSlam" && tick >= brain.NextAbilityTick;
                 if (agent.SlamPending)
@@ -728,6 +731,17 @@ public sealed class HeadlessSimulationCore : IDisposable
             if (MeleeGeometry.IsTargetInAiMeleeCapsule(origin, direction, new NVector2(victim.GroundX, victim.GroundZ), range, victim.Radius))
                 Systems.Damage.QueueStrike(agent, victim.Id, agent.AttackDamage, agent.DamageType, canCrit: false);
         }
+    }
+
+    private int AttackersOn(int targetId)
+    {
+        var count = 0;
+        foreach (var other in Context.GetAllAgents())
+        {
+            if (other.IsAlive && other.Attack.InProgress && other.Agent.TargetEntityId == targetId)
+                count++;
+        }
+        return count;
     }
 
     /// <summary>Bows, and anything that attacks from 4 m or more, shoot instead of swinging.</summary>
