@@ -38,7 +38,7 @@ public sealed class StudioBridgeHost : IDisposable
         ["spriteReview.clear"] = StudioCapability.SpriteReview,
     };
 
-    private readonly Game? game;
+    private readonly Game game;
     private readonly StudioBridgeOptions options;
     private readonly Func<string> contentRevisionProvider;
     private readonly Action reloadContent;
@@ -46,9 +46,9 @@ public sealed class StudioBridgeHost : IDisposable
     private readonly CancellationTokenSource stopping = new();
     private Task? acceptLoop;
 
-    private StudioBridgeHost(Game? game, StudioBridgeOptions options, Func<string> contentRevisionProvider, Action reloadContent)
+    private StudioBridgeHost(Game game, StudioBridgeOptions options, Func<string> contentRevisionProvider, Action reloadContent)
     {
-        this.game = game;
+        this.game = game ?? throw new ArgumentNullException(nameof(game));
         this.options = options ?? throw new ArgumentNullException(nameof(options));
         this.contentRevisionProvider = contentRevisionProvider ?? throw new ArgumentNullException(nameof(contentRevisionProvider));
         this.reloadContent = reloadContent ?? throw new ArgumentNullException(nameof(reloadContent));
@@ -56,7 +56,7 @@ public sealed class StudioBridgeHost : IDisposable
 
     /// <summary>A bridge serving <paramref name="game"/>; call <see cref="Start"/>, then <see cref="Pump"/> every frame.</summary>
     public static StudioBridgeHost ForGame(Game game, StudioBridgeOptions options, Func<string> contentRevisionProvider, Action reloadContent) =>
-        new(game ?? throw new ArgumentNullException(nameof(game)), options, contentRevisionProvider, reloadContent);
+        new(game, options, contentRevisionProvider, reloadContent);
 
     public StudioBridgeOptions Options => options;
 
@@ -77,7 +77,7 @@ public sealed class StudioBridgeHost : IDisposable
     {
         var started = Stopwatch.GetTimestamp();
         // After a room change (such as a reload) requests wait until the step that loads the new room.
-        while (game?.ActiveRoom is not { IsLoaded: false } && commands.TryDequeue(out var command))
+        while (game.ActiveRoom is not { IsLoaded: false } && commands.TryDequeue(out var command))
         {
             command.Reply.TrySetResult(Execute(command.Request));
             if (Stopwatch.GetElapsedTime(started).TotalMilliseconds >= milliseconds)
@@ -229,7 +229,7 @@ public sealed class StudioBridgeHost : IDisposable
                     methods = methods.Where(method => (options.Capabilities & method.Value) == method.Value).Select(method => method.Key).ToArray(),
                     processId = Environment.ProcessId,
                     projectRoot = options.ProjectRoot,
-                    room = game?.ActiveRoom?.RoomName,
+                    room = game.ActiveRoom?.RoomName,
                 }),
                 "content.revision" => Ok(request.Id, new { revision = contentRevisionProvider() }),
                 "content.reload" => Reload(request.Id),
@@ -238,11 +238,11 @@ public sealed class StudioBridgeHost : IDisposable
                 "instances" => Ok(request.Id, Instances()),
                 "scenario" => Scenario(request),
                 "capture" => Capture(request),
-                "spriteReview.present" => Ok(request.Id, Engine.PresentSpriteReview(Required<StudioSpriteReviewPresentRequest>(request))),
-                "spriteReview.select" => Ok(request.Id, Engine.SelectSpriteReview(Required<StudioSpriteReviewSelectRequest>(request))),
-                "spriteReview.decide" => Ok(request.Id, Engine.DecideSpriteReview(Required<StudioSpriteReviewDecisionRequest>(request))),
-                "spriteReview.status" => Ok(request.Id, Engine.SpriteReviewStatus),
-                "spriteReview.clear" => Ok(request.Id, Engine.ClearSpriteReview()),
+                "spriteReview.present" => Ok(request.Id, game.PresentSpriteReview(Required<StudioSpriteReviewPresentRequest>(request))),
+                "spriteReview.select" => Ok(request.Id, game.SelectSpriteReview(Required<StudioSpriteReviewSelectRequest>(request))),
+                "spriteReview.decide" => Ok(request.Id, game.DecideSpriteReview(Required<StudioSpriteReviewDecisionRequest>(request))),
+                "spriteReview.status" => Ok(request.Id, game.SpriteReviewStatus),
+                "spriteReview.clear" => Ok(request.Id, game.ClearSpriteReview()),
                 _ => Fail(request.Id, "UNKNOWN_METHOD", $"Unknown method '{request.Method}'."),
             };
         }
@@ -255,8 +255,6 @@ public sealed class StudioBridgeHost : IDisposable
             return Fail(request.Id, code, colon > 0 && code != "COMMAND_FAILED" ? message[(colon + 1)..].Trim() : message);
         }
     }
-
-    private Game Engine => game ?? throw new InvalidOperationException("NO_GAME: The bridge serves no game.");
 
     private StudioBridgeResponse Reload(string id)
     {
@@ -272,17 +270,17 @@ public sealed class StudioBridgeHost : IDisposable
 
     private StudioRuntimeSnapshot Snapshot() => new(
         "",
-        game?.ActiveRoom?.RoomName ?? "",
+        game.ActiveRoom?.RoomName ?? "",
         new Dictionary<string, double>
         {
-            ["instances"] = game?.ActiveRoom?.Instances_SortedByCreation.Count ?? 0,
-            ["particles"] = game?.Particles.AliveCount ?? 0,
-            ["elapsedSeconds"] = game?.ElapsedSeconds ?? 0,
+            ["instances"] = game.ActiveRoom?.Instances_SortedByCreation.Count ?? 0,
+            ["particles"] = game.Particles.AliveCount,
+            ["elapsedSeconds"] = game.ElapsedSeconds,
         },
         DateTimeOffset.UtcNow);
 
     private object[] Instances() =>
-        Engine.ActiveRoom?.Instances_SortedByCreation.Values.Select(instance => (object)new
+        game.ActiveRoom?.Instances_SortedByCreation.Values.Select(instance => (object)new
         {
             instanceId = instance.InstanceId,
             sceneInstanceId = instance.SceneInstanceId,
@@ -311,7 +309,7 @@ public sealed class StudioBridgeHost : IDisposable
         var capture = Required<StudioCaptureRequest>(request);
         // A relative output path lands under the project root.
         var path = Path.IsPathRooted(capture.OutputPath) ? capture.OutputPath : Path.Combine(options.ProjectRoot, capture.OutputPath);
-        return Ok(request.Id, Engine.CaptureInstances(capture.InstanceIds, path, capture.Padding, capture.Scale));
+        return Ok(request.Id, game.CaptureInstances(capture.InstanceIds, path, capture.Padding, capture.Scale));
     }
 
     private static T? Bind<T>(StudioBridgeRequest request) where T : class =>
