@@ -638,6 +638,9 @@ public sealed class Game : IDisposable
             {
                 ActivateChangedRoom();
                 RebuildCollisionSnapshot();
+                // The press that changed the room is spent: the new room's instances must not see it again.
+                keyboard.EndFrame();
+                mouseButtons.EndFrame();
                 // Setting -1 makes the loop increment bring the walk back to index 0 in the new
                 // room.
                 index = -1;

@@ -113,7 +113,7 @@ public sealed class ArenaInputReader : GameObject
         {
             if (Engine.IsKeyPressed(cast[slot]))
             {
-                _verbs.CastSkill(slot, _view.Cursor.X, _view.Cursor.Y);
+                _verbs.CastSkill(slot, _view.Cursor.X, _view.Cursor.Z);
             }
         }
 
@@ -149,7 +149,7 @@ public sealed class ArenaInputReader : GameObject
                 continue;
             }
             float dx = _view.Cursor.X - player.X;
-            float dz = _view.Cursor.Y - player.Y;
+            float dz = _view.Cursor.Z - player.Y;
             float length = MathF.Sqrt(dx * dx + dz * dz);
             if (length <= 0.001f)
             {

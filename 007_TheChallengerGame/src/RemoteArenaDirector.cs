@@ -35,12 +35,12 @@ public sealed partial class RemoteArenaDirector : GameObject, IArenaController, 
     /// </summary>
     public string? SeatClassId => _classId;
     /// <summary>
-    /// With no state received yet, defaults show survival, no outcome and empty lists, so views can
+    /// With no state received yet, defaults show seating, no outcome and empty lists, so views can
     /// draw before the first message.
     /// </summary>
-    public ArenaPhase Phase => _state?.Phase ?? ArenaPhase.Survival;
-    public ArenaOutcome Outcome => _state?.Outcome ?? ArenaOutcome.None;
-    public bool IsFinished => Outcome != ArenaOutcome.None;
+    public ArenaPhase Phase => _state?.Phase ?? ArenaPhase.Seating;
+    public ArenaOutcome Outcome => _state?.Outcome ?? ArenaOutcome.InProgress;
+    public bool IsFinished => Outcome != ArenaOutcome.InProgress;
     public string? Failure => Connection.Failure;
     public int WaveIndex => _state?.WaveIndex ?? -1;
     /// <summary>
