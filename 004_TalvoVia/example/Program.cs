@@ -38,13 +38,13 @@ sealed class Crate(SceneObjectContext scene) : GameObject(scene.Definition.Sprit
     public uint Weight => 3;
 }
 
-// A warm light following the player; walls and crates cast shadows.
+// A warm light above the player; walls and crates cast shadows.
 sealed class Lamp : LightingLayer
 {
     public Lamp() : base(800, 600) => OccluderFilter = solid => solid is not Player;
 
     protected override void GatherLights(List<Light> lights) =>
-        lights.Add(new Light(Engine.Find<Player>()!.Position, 300f, new Color(255, 220, 160), GlowRadius: 48f));
+        lights.Add(new Light(Engine.Find<Player>()!.Position + new Vector2f(0f, -60f), 300f, new Color(255, 220, 160), GlowRadius: 48f));
 }
 
 sealed class Caption() : GameObject("", false)
