@@ -1,5 +1,4 @@
 using CombatCore.Animation;
-using CombatCore.Equipment;
 using LufulusOnline.Shared.AI;
 using LufulusOnline.Simulation.Combat;
 using LufulusOnline.Simulation.Equipment;
