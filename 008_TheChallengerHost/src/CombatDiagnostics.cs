@@ -37,7 +37,7 @@ public sealed class CombatDiagnostics : IDisposable
         var agent = _session.Simulation.LastSnapshot?.Agents.FirstOrDefault(candidate => candidate.EntityId == source);
         // A source missing from the last snapshot is attributed to the environment or a status
         // effect, not to a creature type.
-        var type = agent is { } found && found.EntityId == source
+        var type = agent is { } found && found.EntityId == source && source != 0
             ? _session.Plan.TypeOf(found.CreatureTemplateId) ?? "unknown"
             : "environment-or-status";
         // Totals are keyed by source type and target seat, so several creatures of one type add

@@ -123,7 +123,9 @@ public sealed class AbilityRunner
             case AbilityKinds.PackCall:
                 var summon = CreatureVariantId.TryDecode(self.TemplateId, out var variant) && variant.Rank != CreatureRank.Summoned
                     ? _plan.SummonVariant(type, variant.Wave) : 0;
-                var room = _plan.Content.Rules.LiveCreatureCap - units.Count(unit => !unit.IsPlayer);
+                // A pack is Count strong per caller: summons still standing count against it.
+                var room = Math.Min(_plan.Content.Rules.LiveCreatureCap - units.Count(unit => !unit.IsPlayer),
+                    ability.Count * units.Count(unit => unit.TemplateId == self.TemplateId) - units.Count(unit => unit.TemplateId == summon));
                 if (summon == 0 || room <= 0) return false;
                 for (var n = 0; n < Math.Min(ability.Count, room); n++)
                 {
