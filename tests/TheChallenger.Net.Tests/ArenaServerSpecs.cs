@@ -8,7 +8,7 @@ namespace TheChallenger.NetSpecs;
 public class ArenaServerSpecs
 {
     [Fact]
-    public void SeatedReadyClientGetsKeyframeSnapshotsAndHudAndItsInputMovesItsSeat()
+    public void SeatedReadyClientGetsKeyframeSnapshotsAndHudAndItsInputAndCastActForItsSeat()
     {
         using var room = new LiveRoom();
         using var client = room.Join("Ada");
@@ -27,8 +27,8 @@ public class ArenaServerSpecs
         using (var hud = JsonDocument.Parse(messages.First(m => m.Opcode == WireOpcode.HudState).Body))
             Assert.True(hud.RootElement.TryGetProperty("phase", out _));
 
-        float SeatX() => WorldStateSnapshotSerializer.FromBytes(messages.Last(m => m.Opcode == WireOpcode.Snapshot).Body)
-            .Players.Single(p => p.PlayerId == 1).X;
+        WorldStateSnapshot Last() => WorldStateSnapshotSerializer.FromBytes(messages.Last(m => m.Opcode == WireOpcode.Snapshot).Body);
+        float SeatX() => Last().Players.Single(p => p.PlayerId == 1).X;
         var start = SeatX();
         var until = DateTime.UtcNow.AddSeconds(1.5);
         LiveRoom.Until(() =>
@@ -39,6 +39,12 @@ public class ArenaServerSpecs
         messages.Clear();
         LiveRoom.Until(() => messages.Any(m => m.Opcode == WireOpcode.Snapshot), client);
         Assert.True(SeatX() > start + 1f, $"seat stayed near x={start}");
+
+        // Slot 0 of the Warrior is Wide Cleave (2011): the cast shows in the next snapshots.
+        var seat = Last().Players.Single(p => p.PlayerId == 1);
+        client.Send(WireOpcode.CastSkill, new CastSkill(0, seat.X + 1f, seat.Y));
+        LiveRoom.Until(() => messages.Any(m => m.Opcode == WireOpcode.Snapshot && WorldStateSnapshotSerializer.FromBytes(m.Body)
+            .SkillCastState.Casts.Any(c => c.CasterEntityId == 1 && c.SkillId == 2011)), client);
         Assert.Null(client.Failure);
     }
 
