@@ -12,7 +12,7 @@ public static class CreatureVariantId
     public const int Base = 10000;
     public const int MaxBaseId = 99;
     public const int WaveCount = 5;   // waves 0..4
-    public const int RankCount = 4;   // normal, champion, boss, titan
+    public const int RankCount = 4;   // normal, elite, boss, summoned (CreatureRank)
     public const int SizeBucketCount = 3;
     /// <summary>
     /// Highest code is Base + 59 * 100 + 99 = 15999, from 5 waves × 4 ranks × 3 sizes = 60 codes.
