@@ -66,6 +66,7 @@ public sealed class AbilityRunner
             var abilities = AbilitiesOf(last.TemplateId, out _);
             for (var i = 0; i < abilities.Count; i++)
             {
+                _readyAt.Remove((id, i));
                 if (abilities[i].Kind != AbilityKinds.DeathBurst) continue;
                 Warn(abilities[i], last, tick, last.X, last.Z, last.X, last.Z);
                 AbilitiesUsed++;
