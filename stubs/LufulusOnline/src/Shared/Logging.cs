@@ -116,6 +116,4 @@ public static class GameLogger
     public static ILogger? Logger { get; private set; }
 
     public static void Initialize(ILogger logger) => Logger = logger ?? throw new ArgumentNullException(nameof(logger));
-
-    public static void Log(LogLevel level, string message) => Logger?.Log(level, LogCategory.Game, message);
 }

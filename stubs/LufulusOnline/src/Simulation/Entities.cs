@@ -35,24 +35,6 @@ public sealed class MultiArenaLayout
     public Vector3 GetArenaCenter(int index) => Arenas[Math.Clamp(index, 0, Arenas.Length - 1)]!.Center;
 
     public IReadOnlyList<Vector3> GetSpawnPointsForArena(int index) => _spawns[Math.Clamp(index, 0, Arenas.Length - 1)];
-
-    /// <summary>The arena whose centre is nearest to a point.</summary>
-    public int ArenaAt(float x, float z)
-    {
-        var best = 0;
-        var bestDistance = float.MaxValue;
-        for (var i = 0; i < Arenas.Length; i++)
-        {
-            var center = GetArenaCenter(i);
-            var distance = (center.X - x) * (center.X - x) + (center.Z - z) * (center.Z - z);
-            if (distance < bestDistance)
-            {
-                best = i;
-                bestDistance = distance;
-            }
-        }
-        return best;
-    }
 }
 
 /// <summary>What players and agents share: position, health, statuses and the swing.</summary>

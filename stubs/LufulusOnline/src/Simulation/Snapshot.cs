@@ -74,7 +74,6 @@ public struct ProjectileSnapshot
 {
     public int ProjectileId { get; init; }
     public int TeamId { get; init; }
-    public int OwnerEntityId { get; init; }
     public Vector3 Position { get; init; }
     public Vector3 Velocity { get; init; }
 }

@@ -234,7 +234,6 @@ public sealed class SnapshotSystem
         {
             ProjectileId = p.ProjectileId,
             TeamId = p.TeamId,
-            OwnerEntityId = p.OwnerId,
             Position = new Vector3(p.X, 0.9f, p.Z),
             Velocity = new Vector3(p.VelocityX, 0f, p.VelocityZ),
         }).ToArray();

@@ -77,7 +77,6 @@ public sealed class ArenaLayout
 public struct ArenaGateState
 {
     public float Openness;
-    public bool Opening;
 }
 
 /// <summary>Swings gates open while anyone stands near them and shut again when they leave.</summary>
@@ -108,7 +107,6 @@ public static class ArenaGateRuntime
             }
         }
         var seconds = Math.Max(0, backlogTicks) / (float)Math.Max(1, tickRate);
-        state.Opening = near;
         state.Openness = near
             ? MathF.Min(1f, state.Openness + seconds / OpenSeconds)
             : MathF.Max(0f, state.Openness - seconds / CloseSeconds);
