@@ -46,6 +46,8 @@ public sealed class LobbyScreen : ScreenBase
         // Pumping here delivers join, room and snapshot messages; the director is not yet in the
         // arena to pump itself.
         _remote?.Connection.Pump();
+        // A refused join, a wrong address or a lost connection keeps its reason and frees the form.
+        if (_remote?.Failure is { } failure) { _error = failure; _remote.Shutdown(); _remote = null; _ready = false; }
         PollDirectory();
         // The handoff waits for a snapshot as well as the start flag, so the arena never opens
         // with no state to draw.
@@ -135,7 +137,9 @@ public sealed class LobbyScreen : ScreenBase
             _createTask = null;
             // A created room is joined straight away on the port the directory returned.
             if (created.IsCompletedSuccessfully) JoinListed(created.Result.Port);
-            else _error = "The room could not be created. Check the directory or try again.";
+            // The directory's own refusal (e.g. traits below the level's minimum) is shown when it gave one.
+            else _error = created.Exception?.InnerException is InvalidDataException refused ? refused.Message
+                : "The room could not be created. Check the directory or try again.";
         }
     }
 
@@ -221,8 +225,8 @@ public sealed class LobbyScreen : ScreenBase
             y += 80f;
             foreach (var info in _listed.Skip(_page * 4).Take(4))
             {
-                // First throws if a listed room names a level not in the local content.
-                string track = Rooms.Content.Levels.First(l => l.Number == info.LevelNumber).Name;
+                // A listed room may name a level the local content lacks.
+                string track = Rooms.Content.Levels.FirstOrDefault(l => l.Number == info.LevelNumber)?.Name ?? "Unknown level";
                 Widgets.Button(new UiButton
                 {
                     Id = $"room-{info.Port}",
