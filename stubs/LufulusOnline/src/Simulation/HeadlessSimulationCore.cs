@@ -241,6 +241,9 @@ public sealed class HeadlessSimulationCore : IDisposable
     {
         if (!player.IsAlive)
             return;
+        // A stun loses the windup, as it does for creatures.
+        if (player.Status.IsAttackBlocked() && player.Attack.Phase == AttackPhase.AttackWindup)
+            player.Attack.Cancel(tick);
         if (player.Attack.InProgress && player.Attack.Advance(tick))
             PlayerStrike(player);
 
