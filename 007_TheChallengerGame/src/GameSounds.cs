@@ -12,11 +12,15 @@ public static class GameSounds
     public const string FolderName = ".Sounds";
 
     private static readonly Dictionary<string, Sound?> Voices = new(StringComparer.Ordinal);
+    // The engine releases the sounds when its game ends, so a later game loads them again.
+    private static TalvoVia.Game? _owner;
 
     /// <summary>Plays the cue at a volume of 0..100; an unknown or unreadable cue stays silent.</summary>
     public static void Play(string name, float volume)
     {
-        if (TalvoVia.Game.ActiveGame?.RoomData is ChallengerRooms { Settings.SoundEnabled: false }) return;
+        var game = TalvoVia.Game.ActiveGame;
+        if (game?.RoomData is ChallengerRooms { Settings.SoundEnabled: false }) return;
+        if (_owner != game) { Voices.Clear(); _owner = game; }
         if (!Voices.TryGetValue(name, out var sound))
         {
             Voices[name] = sound = Load(name);
