@@ -797,9 +797,19 @@ public sealed class HeadlessSimulationCore : IDisposable
         var step = MathF.Min(distance - stopAt, speed * agent.Status.GetSpeedMultiplier() / TickRate);
         agent.FacingX = dx / distance;
         agent.FacingZ = dz / distance;
+        var fromX = agent.X;
+        var fromZ = agent.Z;
         agent.X += agent.FacingX * step;
         agent.Z += agent.FacingZ * step;
         KeepInside(agent);
+        // Pressed flat against a pillar or cover: step sideways (the side fixed by the id) to get round it.
+        if (Distance(agent.X, agent.Z, fromX, fromZ) < step * 0.3f)
+        {
+            var side = agent.EntityId % 2 == 0 ? 1f : -1f;
+            agent.X += -agent.FacingZ * side * step;
+            agent.Z += agent.FacingX * side * step;
+            KeepInside(agent);
+        }
     }
 
     /// <summary>Pushes overlapping creatures apart, and creatures off players.</summary>
