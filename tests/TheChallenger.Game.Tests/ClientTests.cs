@@ -147,6 +147,31 @@ public sealed class ClientTests : IDisposable
     }
 
     [Fact]
+    public void A_refused_config_stops_the_match_with_its_reason()
+    {
+        var content = Content();
+        _ = new TalvoVia.Game(Program.WindowSettings(new ClientSettings()), new ChallengerRooms(content, new ClientSettings(), _settingsPath));
+        var level = content.Levels[0];
+        var director = new LocalArenaDirector(content, level, ArenaConfig.ForLevel(level.Id), PlayableClasses.Warrior);
+        Assert.Contains("could not start", director.Failure);
+        Assert.Equal(-1, director.SeatId);
+        director.SendInput(1f, 0f, ArenaInputFlags.Attack, 1f, 0f);
+        director.Advance(1f);
+        Assert.Null(director.Snapshot);
+    }
+
+    [Fact]
+    public void Settings_that_cannot_be_saved_stay_as_they_were_and_a_broken_file_reads_as_defaults()
+    {
+        File.WriteAllText(_settingsPath, "{ not json");
+        Assert.Equal(new ClientSettings(), ClientSettings.Load(_settingsPath));
+        // The settings path lies under a file, so no folder can be made for it.
+        var rooms = new ChallengerRooms(Content(), new ClientSettings(), Path.Combine(_settingsPath, "settings.json"));
+        Assert.False(rooms.RememberDisplay(1600, 900, true, false));
+        Assert.Equal(new ClientSettings(), rooms.Settings);
+    }
+
+    [Fact]
     public void Options_parse_modes_and_refuse_unknown_arguments()
     {
         Assert.True(GameOptions.TryParse(["--connect", "127.0.0.1:47877", "--ready"], out var remote, out _));
