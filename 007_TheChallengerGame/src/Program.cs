@@ -59,7 +59,8 @@ public static class Program
     public static GameSettings WindowSettings(ClientSettings settings) => new()
     {
         Title = "The Challenger",
-        AssetsRoot = ".Resources",
+        // Beside the program, where the build links the Inter faces: a studio launch would otherwise read the source folder, which lacks them.
+        AssetsRoot = Path.Combine(AppContext.BaseDirectory, ".Resources"),
         Width = settings.WindowWidth > 0 ? (uint)settings.WindowWidth : null,
         Height = settings.WindowHeight > 0 ? (uint)settings.WindowHeight : null,
         Fullscreen = settings.Fullscreen,

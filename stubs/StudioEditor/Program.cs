@@ -83,6 +83,7 @@ try
         var ids = scene.Select(i => i!["sceneInstanceId"]!.GetValue<string>()).ToArray();
         Expect(Send("capture", new { instanceIds = ids, outputPath = capturePath, padding = 8, scale = 1 }), true);
         Console.WriteLine($"editor: capture exists: {File.Exists(capturePath)} ({capturePath})");
+        if (!File.Exists(capturePath)) failures++;
         var target = scene[0]!;
         var (width, height) = (target["spriteWidth"]!.GetValue<uint>(), target["spriteHeight"]!.GetValue<uint>());
         var candidates = new[] { (0, 200, 120), (200, 60, 60) }.Select((c, n) => new
