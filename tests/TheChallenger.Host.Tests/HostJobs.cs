@@ -8,7 +8,7 @@ namespace TheChallenger.HostSpecs;
 /// <summary>Each job as a user starts it: through Main, reading what it prints.</summary>
 public class HostJobs
 {
-    private static (int Code, string Out, string Error) Main(params string[] args)
+    private static (int Code, string Out, string Error) RunHost(params string[] args)
     {
         var (output, error) = (Console.Out, Console.Error);
         var (capturedOut, capturedError) = (new StringWriter(), new StringWriter());
@@ -30,7 +30,7 @@ public class HostJobs
     {
         foreach (var args in new[] { ["--help"], Array.Empty<string>() })
         {
-            var (code, output, _) = Main(args);
+            var (code, output, _) = RunHost(args);
             Assert.Equal(0, code);
             Assert.Contains(HostOptions.Usage, output);
         }
@@ -39,7 +39,7 @@ public class HostJobs
     [Fact]
     public void VersionNamesTheHostWireAndSimulation()
     {
-        var (code, output, _) = Main("--version");
+        var (code, output, _) = RunHost("--version");
         Assert.Equal(0, code);
         Assert.Matches(@"^TheChallenger\.Host \S+ wire 1 sim [0-9a-f]{32}", output);
     }
@@ -47,7 +47,7 @@ public class HostJobs
     [Fact]
     public void ABadArgumentPrintsTheErrorAndUsageToStderrWithExit2()
     {
-        var (code, output, error) = Main("--players", "9");
+        var (code, output, error) = RunHost("--players", "9");
         Assert.Equal(ExitCodes.Usage, code);
         Assert.Equal("", output);
         Assert.StartsWith("--players must be 1..4.", error);
@@ -57,7 +57,7 @@ public class HostJobs
     [Fact]
     public void ListLevelsPrintsOneLinePerLevel()
     {
-        var (code, output, _) = Main("--list-levels");
+        var (code, output, _) = RunHost("--list-levels");
         Assert.Equal(0, code);
         var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(3, lines.Length);
@@ -69,13 +69,13 @@ public class HostJobs
     {
         foreach (var reference in new[] { "3", "ember-quarry", "level-03" })
         {
-            var (code, output, _) = Main("--validate", reference);
+            var (code, output, _) = RunHost("--validate", reference);
             Assert.Equal(0, code);
             Assert.StartsWith("VALID level 3 'ember-quarry': min ", output);
             Assert.Contains("shares: ", output);
         }
 
-        var (failed, _, error) = Main("--validate", "nowhere");
+        var (failed, _, error) = RunHost("--validate", "nowhere");
         Assert.Equal(ExitCodes.Failed, failed);
         Assert.StartsWith("FAILED no level 'nowhere'. Levels: 1 ", error);
     }
@@ -83,7 +83,7 @@ public class HostJobs
     [Fact]
     public void RunPlaysAMatchToItsOutcomeAndPrintsTheTimeline()
     {
-        var (code, output, _) = Main("--run", "1", "--players", "2", "--max-minutes", "1", "--seed", "3");
+        var (code, output, _) = RunHost("--run", "1", "--players", "2", "--max-minutes", "1", "--seed", "3");
         Assert.Contains(code, new[] { 0, 3, 4 });
         Assert.StartsWith("LEVEL 1 training-grounds \"Training Grounds\" min=10% ", output);
         Assert.Contains("WAVE 1/4 tick=", output);
@@ -92,6 +92,8 @@ public class HostJobs
         Assert.Equal(code switch { 0 => "Victory", 3 => "Defeat", _ => "InProgress" }, outcome.Groups[1].Value);
         Assert.Contains("SEAT 101 \"Bot-1 (Warrior)\" alive=", output);
         Assert.Contains("SEAT 102 \"Bot-2 (Assassin)\" alive=", output);
+        // The seats are piloted: every bot fights, so none ends the match without damage dealt.
+        Assert.DoesNotContain(" damage=0.0 ", output);
     }
 
     [Fact]
@@ -103,7 +105,7 @@ public class HostJobs
         {
             foreach (var file in new[] { path, path + ".missing" })
             {
-                var (code, _, error) = Main("--run", "1", "--config", file);
+                var (code, _, error) = RunHost("--run", "1", "--config", file);
                 Assert.Equal(ExitCodes.Failed, code);
                 Assert.Equal($"--config: cannot read '{file}'.", error.Trim());
             }
@@ -117,9 +119,9 @@ public class HostJobs
     [Fact]
     public void SmokeHashDependsOnlyOnSeedAndTicks()
     {
-        var first = Main("--smoke", "200", "--seed", "1");
-        var second = Main("--smoke", "200", "--seed", "1");
-        var other = Main("--smoke", "200", "--seed", "2");
+        var first = RunHost("--smoke", "200", "--seed", "1");
+        var second = RunHost("--smoke", "200", "--seed", "1");
+        var other = RunHost("--smoke", "200", "--seed", "2");
         Assert.Equal(0, first.Code);
         Assert.Matches(@"^SMOKE ticks=200 seed=1 hash=[0-9a-f]{16}\s*$", first.Out);
         Assert.Equal(first.Out, second.Out);
