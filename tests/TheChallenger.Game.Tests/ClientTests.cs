@@ -18,20 +18,31 @@ namespace TheChallenger.Game.Specs;
 public sealed class ClientTests : IDisposable
 {
     private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), $"tc-settings-{Guid.NewGuid():N}.json");
+    // A fresh user configuration folder, where the program's start looks for the settings.
+    private readonly string _configHome = Path.Combine(Path.GetTempPath(), $"tc-config-{Guid.NewGuid():N}");
+    private readonly string? _userConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private bool _quitting;
 
     private static ContentCatalog Content() => ContentLoader.Load().Catalog!;
 
-    public void Dispose() => File.Delete(_settingsPath);
+    public void Dispose()
+    {
+        File.Delete(_settingsPath);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _userConfigHome);
+        if (Directory.Exists(_configHome)) Directory.Delete(_configHome, true);
+    }
 
     [Fact]
     public void Menus_reach_every_screen_and_a_config_starts_a_match_that_offers_retry()
     {
-        var rooms = new ChallengerRooms(Content(), new ClientSettings(), _settingsPath);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+        var rooms = new ChallengerRooms(Content(), new ClientSettings(), ClientSettings.DefaultPath);
         Client.Run(rooms, "menu", Script(rooms));
         // Quit closed the window at the end of the script, and leaving the arena shut its match down.
         Assert.True(_quitting, "the window closed before the script ended");
         Assert.Null(rooms.Controller);
+        // The next start of the program reads the saved settings back.
+        Assert.Equal(rooms.Settings, Client.Start().Settings);
     }
 
     private IEnumerable<bool> Script(ChallengerRooms rooms)
@@ -43,18 +54,20 @@ public sealed class ClientTests : IDisposable
             Assert.Equal(room, Client.Room);
             foreach (var step in Client.Wait(2)) yield return step;
             if (room == "settings") break;
+            // The lobby listens for typed text while open; leaving it shuts that down.
+            Assert.Equal(room == "lobby", Client.TextListened);
             foreach (var step in Client.Key(Keyboard.Key.Escape)) yield return step;
             Assert.Equal("menu", Client.Room);
+            Assert.False(Client.TextListened);
         }
 
-        // Settings: a toggle is only a working copy until Enter saves it; the saved file reads back.
+        // Settings: a toggle is only a working copy until Enter saves it.
         foreach (var step in Client.Click<SettingsScreen>("sound")) yield return step;
         Assert.True(rooms.Settings.SoundEnabled);
         foreach (var step in Client.Click<SettingsScreen>("size")) yield return step;
         foreach (var step in Client.Key(Keyboard.Key.Enter)) yield return step;
         Assert.False(rooms.Settings.SoundEnabled);
-        Assert.Equal(rooms.Settings, ClientSettings.Load(_settingsPath));
-        Assert.Equal(1280, ClientSettings.Load(_settingsPath).WindowWidth);
+        Assert.Equal(1280, rooms.Settings.WindowWidth);
         foreach (var step in Client.Key(Keyboard.Key.Escape)) yield return step;
 
         // Enter, Right, Enter: the second level's config screen (the pointer parked off the cards, which follow hover).
@@ -105,6 +118,10 @@ public sealed class ClientTests : IDisposable
         foreach (var step in Client.Key(Keyboard.Key.Escape)) yield return step;
         Assert.Equal("levels", Client.Room);
         Assert.Null(rooms.Controller);
+        // Leaving shut the match down: it no longer steps.
+        var tick = second.Session!.CurrentTick;
+        second.Advance(1f);
+        Assert.Equal(tick, second.Session.CurrentTick);
         foreach (var step in Client.Key(Keyboard.Key.Escape)) yield return step;
         _quitting = true;
         foreach (var step in Client.Click<MenuScreen>("quit")) yield return step;
@@ -196,6 +213,24 @@ internal static class Client
     private static readonly MethodInfo ButtonDown = Internal("HandleMouseButtonPressed"), ButtonUp = Internal("HandleMouseButtonReleased");
 
     public static string Room => _game.ActiveRoom.RoomName;
+
+    /// <summary>Whether anything listens for text typed into the window.</summary>
+    public static bool TextListened =>
+        typeof(RenderWindow).GetField("TextEntered", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_game.Window) is not null;
+
+    /// <summary>Starts the client as a user does, through Program.Main, and closes it on its first frame; its rooms.</summary>
+    public static ChallengerRooms Start()
+    {
+        var before = TalvoVia.Game.ActiveGame;
+        var closer = Task.Run(() =>
+        {
+            SpinWait.SpinUntil(() => TalvoVia.Game.ActiveGame != before, 30_000);
+            TalvoVia.Game.ActiveGame!.ExitAfter(0f);
+        });
+        Assert.Equal(0, Program.Main([]));
+        closer.Wait();
+        return (ChallengerRooms)TalvoVia.Game.ActiveGame!.RoomData;
+    }
 
     public static void Run(ChallengerRooms rooms, string room, IEnumerable<bool> script)
     {
