@@ -109,11 +109,7 @@ public class JobTests
 
         var s = new AuthoritativeRngService(7).CreateScopedStream(1, 0);
         for (int i = 0; i < 200; i++)
-        {
-            float f = s.NextFloat();
-            Assert.InRange(f, 0f, 0.99999994f);
-            Assert.InRange(s.NextInt(-3, 4), -3, 3);
-        }
+            Assert.InRange(s.NextFloat(), 0f, 0.99999994f);
 
         Assert.Equal(1235, AuthoritativeScalar.FromFloat(1.2345f).Units);
         Assert.Equal(AuthoritativeScalar.FromFloat(0.1f), AuthoritativeScalar.FromFloat(0.1004f));

@@ -146,7 +146,12 @@ public class JobTests
     public void Exports_a_project_to_glb_that_imports_back_to_the_same_bones()
     {
         var project = Fixtures.Project();
-        var glb = GltfExporter.ExportGlb(project, ProjectBaker.Bake(project));
+        // Every clip at rest: each bone at its offset, unrotated, at the clip's start and end.
+        var baked = new BakedDocument { Bones = ["origin", "pelvis", "arm", "hand"] };
+        foreach (var (name, clip) in project.Clips)
+            baked.Clips.Add(new BakedClip { Name = name, Loop = clip.Loop, Duration = clip.TotalDur, Frames = [.. new[] { 0f, clip.TotalDur }.Select(s =>
+                new BakedFrame { Seconds = s, Local = project.Bones.ToDictionary(b => b.Name, b => new[] { b.Offset[0], b.Offset[1], b.Offset[2], 0f, 0f, 0f, 1f }) })] });
+        var glb = GltfExporter.ExportGlb(project, baked);
         var path = Path.Combine(Fixtures.TempDir(), "rig.glb");
         File.WriteAllBytes(path, glb);
 

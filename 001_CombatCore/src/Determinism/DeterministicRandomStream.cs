@@ -32,13 +32,4 @@ public sealed class DeterministicRandomStream
 
     /// <summary>Uniform in [0, 1): the top 24 bits over 2^24.</summary>
     public float NextFloat() => (NextUInt() >> 8) / 16_777_216f;
-
-    /// <summary>Uniform in [minInclusive, maxExclusive); returns minInclusive when the range is empty.</summary>
-    public int NextInt(int minInclusive, int maxExclusive)
-    {
-        if (maxExclusive <= minInclusive)
-            return minInclusive;
-        ulong span = (ulong)((long)maxExclusive - minInclusive);
-        return (int)(minInclusive + (long)((NextUInt() * span) >> 32));
-    }
 }

@@ -9,11 +9,6 @@ public static class Easing
         ["easeIn"] = t => t * t,
         ["easeOut"] = t => t * (2f - t),
         ["easeInOut"] = t => t < 0.5f ? 2f * t * t : 1f - 2f * (1f - t) * (1f - t),
-        ["easeInCubic"] = t => t * t * t,
-        ["easeOutCubic"] = t => 1f - (1f - t) * (1f - t) * (1f - t),
-        ["easeInOutCubic"] = t => t < 0.5f ? 4f * t * t * t : 1f - 4f * (1f - t) * (1f - t) * (1f - t),
-        ["easeInOutSine"] = t => 0.5f - 0.5f * MathF.Cos(MathF.PI * t),
-        ["step"] = t => t < 1f ? 0f : 1f,
     };
 
     public static Func<float, float> Get(string? name) =>

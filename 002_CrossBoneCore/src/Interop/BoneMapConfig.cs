@@ -94,14 +94,7 @@ public sealed class ClipMapEntry
     /// <summary>Another clip of the map this one copies.</summary>
     public string? Alias { get; set; }
 
-    public string PresetId
-    {
-        get
-        {
-            string from = (From ?? string.Empty).Trim();
-            return from.StartsWith("preset:", StringComparison.OrdinalIgnoreCase) ? from[7..].Trim() : from;
-        }
-    }
+    public string PresetId => RigImporter.StripPresetPrefix(From);
 
     public bool Optional { get; set; }
     public bool Loop { get; set; }

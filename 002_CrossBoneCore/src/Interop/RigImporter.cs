@@ -681,7 +681,7 @@ public static class RigImporter
     /// <summary>
     /// Drops an optional "preset:" prefix and surrounding whitespace.
     /// </summary>
-    private static string StripPresetPrefix(string value)
+    internal static string StripPresetPrefix(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

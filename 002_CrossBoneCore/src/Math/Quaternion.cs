@@ -115,6 +115,4 @@ public readonly struct Quaternion
     }
 
     private static float Deg(float radians) => radians * 180f / MathF.PI;
-
-    public override string ToString() => $"({X:0.####}, {Y:0.####}, {Z:0.####}, {W:0.####})";
 }
