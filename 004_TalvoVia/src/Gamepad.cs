@@ -32,11 +32,4 @@ public sealed class Gamepad
 
     /// <summary>Clears this frame's edges; held buttons stay down.</summary>
     public void EndFrame() => buttons.EndFrame();
-
-    public bool IsButtonDown(uint pad, uint button) => buttons.IsDown((pad, button));
-
-    public bool IsButtonPressed(uint pad, uint button) => buttons.IsPressed((pad, button));
-
-    /// <summary>An axis position from -100 to 100 (0 when the pad is not connected).</summary>
-    public float Axis(uint pad, Joystick.Axis axis) => Joystick.IsConnected(pad) ? Joystick.GetAxisPosition(pad, axis) : 0f;
 }

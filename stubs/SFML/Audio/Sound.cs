@@ -52,27 +52,17 @@ public sealed class SoundBuffer : IDisposable
 /// <summary>Plays a sound buffer; where no audio device exists every call does nothing.</summary>
 public sealed class Sound : IDisposable
 {
-    private SoundBuffer? buffer;
+    // The samples played: kept here so the buffer outlives the sound.
+    private readonly SoundBuffer buffer;
     private float volume = 100f;
 
     internal IntPtr CPointer { get; private set; }
 
-    public Sound()
+    public Sound(SoundBuffer buffer)
     {
+        this.buffer = buffer;
         if (AudioDevice.Available) CPointer = Native.Check(sfSound_create(), "a sound");
-    }
-
-    public Sound(SoundBuffer buffer) : this() => SoundBuffer = buffer;
-
-    /// <summary>The samples played; the buffer must outlive the sound.</summary>
-    public SoundBuffer? SoundBuffer
-    {
-        get => buffer;
-        set
-        {
-            buffer = value;
-            if (CPointer != IntPtr.Zero) sfSound_setBuffer(CPointer, value?.CPointer ?? IntPtr.Zero);
-        }
+        if (CPointer != IntPtr.Zero) sfSound_setBuffer(CPointer, buffer.CPointer);
     }
 
     /// <summary>0 (silent) .. 100 (full).</summary>
@@ -91,11 +81,6 @@ public sealed class Sound : IDisposable
         if (CPointer != IntPtr.Zero) sfSound_play(CPointer);
     }
 
-    public void Stop()
-    {
-        if (CPointer != IntPtr.Zero) sfSound_stop(CPointer);
-    }
-
     public void Dispose()
     {
         if (CPointer != IntPtr.Zero) sfSound_destroy(CPointer);
@@ -106,6 +91,5 @@ public sealed class Sound : IDisposable
     [DllImport(Native.AudioLib)] private static extern void sfSound_destroy(IntPtr sound);
     [DllImport(Native.AudioLib)] private static extern void sfSound_setBuffer(IntPtr sound, IntPtr buffer);
     [DllImport(Native.AudioLib)] private static extern void sfSound_play(IntPtr sound);
-    [DllImport(Native.AudioLib)] private static extern void sfSound_stop(IntPtr sound);
     [DllImport(Native.AudioLib)] private static extern void sfSound_setVolume(IntPtr sound, float volume);
 }

@@ -5,7 +5,7 @@ using SFML.System;
 namespace SFML.Graphics;
 
 [StructLayout(LayoutKind.Sequential)]
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public byte R;
     public byte G;
@@ -23,18 +23,10 @@ public struct Color : IEquatable<Color>
     public static readonly Color Black = new(0, 0, 0);
     public static readonly Color White = new(255, 255, 255);
     public static readonly Color Transparent = new(0, 0, 0, 0);
-
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
-
-    public bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
-    public override bool Equals(object? obj) => obj is Color other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(R, G, B, A);
-    public override string ToString() => $"[Color] R({R}) G({G}) B({B}) A({A})";
 }
 
 [StructLayout(LayoutKind.Sequential)]
-public struct FloatRect : IEquatable<FloatRect>
+public struct FloatRect
 {
     public float Left;
     public float Top;
@@ -66,18 +58,10 @@ public struct FloatRect : IEquatable<FloatRect>
         float bottom = Math.Min(Math.Max(Top, Top + Height), Math.Max(other.Top, other.Top + other.Height));
         return left < right && top < bottom;
     }
-
-    public static bool operator ==(FloatRect a, FloatRect b) => a.Equals(b);
-    public static bool operator !=(FloatRect a, FloatRect b) => !a.Equals(b);
-
-    public bool Equals(FloatRect other) => Left == other.Left && Top == other.Top && Width == other.Width && Height == other.Height;
-    public override bool Equals(object? obj) => obj is FloatRect other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(Left, Top, Width, Height);
-    public override string ToString() => $"[FloatRect] Left({Left}) Top({Top}) Width({Width}) Height({Height})";
 }
 
 [StructLayout(LayoutKind.Sequential)]
-public struct IntRect : IEquatable<IntRect>
+public struct IntRect
 {
     public int Left;
     public int Top;
@@ -91,14 +75,6 @@ public struct IntRect : IEquatable<IntRect>
         Width = width;
         Height = height;
     }
-
-    public static bool operator ==(IntRect a, IntRect b) => a.Equals(b);
-    public static bool operator !=(IntRect a, IntRect b) => !a.Equals(b);
-
-    public bool Equals(IntRect other) => Left == other.Left && Top == other.Top && Width == other.Width && Height == other.Height;
-    public override bool Equals(object? obj) => obj is IntRect other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(Left, Top, Width, Height);
-    public override string ToString() => $"[IntRect] Left({Left}) Top({Top}) Width({Width}) Height({Height})";
 }
 
 /// <summary>A point with colour and texture coordinates (texture pixels), 20 bytes as in sfVertex.</summary>
@@ -109,11 +85,7 @@ public struct Vertex
     public Color Color;
     public Vector2f TexCoords;
 
-    public Vertex(Vector2f position) : this(position, Color.White, default) { }
-
     public Vertex(Vector2f position, Color color) : this(position, color, default) { }
-
-    public Vertex(Vector2f position, Vector2f texCoords) : this(position, Color.White, texCoords) { }
 
     public Vertex(Vector2f position, Color color, Vector2f texCoords)
     {

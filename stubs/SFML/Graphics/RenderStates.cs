@@ -19,7 +19,7 @@ public struct BlendMode
     public Factor AlphaDstFactor;
     public Equation AlphaEquation;
 
-    public BlendMode(Factor colorSource, Factor colorDestination, Equation colorEquation, Factor alphaSource, Factor alphaDestination, Equation alphaEquation)
+    private BlendMode(Factor colorSource, Factor colorDestination, Equation colorEquation, Factor alphaSource, Factor alphaDestination, Equation alphaEquation)
     {
         ColorSrcFactor = colorSource;
         ColorDstFactor = colorDestination;
@@ -53,17 +53,14 @@ public struct Transform
         return left;
     }
 
-    public Vector2f TransformPoint(Vector2f point) => sfTransform_transformPoint(ref this, point);
-
     /// <summary>The axis-aligned box around the transformed rectangle.</summary>
-    public FloatRect TransformRect(FloatRect rectangle) => sfTransform_transformRect(ref this, rectangle);
+    internal FloatRect TransformRect(FloatRect rectangle) => sfTransform_transformRect(ref this, rectangle);
 
     internal void Translate(float x, float y) => sfTransform_translate(ref this, x, y);
     internal void Rotate(float degrees) => sfTransform_rotate(ref this, degrees);
     internal void Scale(float x, float y) => sfTransform_scale(ref this, x, y);
 
     [DllImport(Native.GraphicsLib)] private static extern void sfTransform_combine(ref Transform transform, ref Transform other);
-    [DllImport(Native.GraphicsLib)] private static extern Vector2f sfTransform_transformPoint(ref Transform transform, Vector2f point);
     [DllImport(Native.GraphicsLib)] private static extern FloatRect sfTransform_transformRect(ref Transform transform, FloatRect rectangle);
     [DllImport(Native.GraphicsLib)] private static extern void sfTransform_translate(ref Transform transform, float x, float y);
     [DllImport(Native.GraphicsLib)] private static extern void sfTransform_rotate(ref Transform transform, float angle);
@@ -79,8 +76,6 @@ public struct RenderStates
     public Shader? Shader;
 
     public RenderStates(BlendMode blendMode) : this(blendMode, Transform.Identity, null, null) { }
-
-    public RenderStates(Transform transform) : this(BlendMode.Alpha, transform, null, null) { }
 
     public RenderStates(Texture texture) : this(BlendMode.Alpha, Transform.Identity, texture, null) { }
 

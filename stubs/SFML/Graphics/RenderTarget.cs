@@ -113,10 +113,6 @@ public sealed class RenderTexture : RenderTargetBase
 /// <summary>An OS window with a GL context to draw on; <see cref="DispatchEvents"/> turns its queued events into the C# events below.</summary>
 public sealed class RenderWindow : RenderTargetBase
 {
-    public RenderWindow(VideoMode mode, string title) : this(mode, title, Styles.Default, new ContextSettings()) { }
-
-    public RenderWindow(VideoMode mode, string title, Styles style) : this(mode, title, style, new ContextSettings()) { }
-
     public RenderWindow(VideoMode mode, string title, Styles style, ContextSettings settings)
         : base("sfRenderWindow", Native.Check(sfRenderWindow_createUnicode(mode, Native.Utf32(title), style, ref settings), "a window (is a display available?)")) { }
 
@@ -159,16 +155,14 @@ public sealed class RenderWindow : RenderTargetBase
                 case 2: LostFocus?.Invoke(this, EventArgs.Empty); break;
                 case 3: GainedFocus?.Invoke(this, EventArgs.Empty); break;
                 case 4 when Rune.IsValid(e.Int4): TextEntered?.Invoke(this, new TextEventArgs(char.ConvertFromUtf32(e.Int4))); break;
-                case 5: KeyPressed?.Invoke(this, KeyArgs(e)); break;
-                case 6: KeyReleased?.Invoke(this, KeyArgs(e)); break;
-                case 8: MouseWheelScrolled?.Invoke(this, new MouseWheelScrollEventArgs((Mouse.Wheel)e.Int4, e.Float8, e.Int12, e.Int16)); break;
-                case 9: MouseButtonPressed?.Invoke(this, new MouseButtonEventArgs((Mouse.Button)e.Int4, e.Int8, e.Int12)); break;
-                case 10: MouseButtonReleased?.Invoke(this, new MouseButtonEventArgs((Mouse.Button)e.Int4, e.Int8, e.Int12)); break;
+                case 5: KeyPressed?.Invoke(this, new KeyEventArgs((Keyboard.Key)e.Int4)); break;
+                case 6: KeyReleased?.Invoke(this, new KeyEventArgs((Keyboard.Key)e.Int4)); break;
+                case 8: MouseWheelScrolled?.Invoke(this, new MouseWheelScrollEventArgs(e.Float8)); break;
+                case 9: MouseButtonPressed?.Invoke(this, new MouseButtonEventArgs((Mouse.Button)e.Int4)); break;
+                case 10: MouseButtonReleased?.Invoke(this, new MouseButtonEventArgs((Mouse.Button)e.Int4)); break;
             }
         }
     }
-
-    private static KeyEventArgs KeyArgs(NativeEvent e) => new((Keyboard.Key)e.Int4, e.Int8 != 0, e.Int12 != 0, e.Int16 != 0, e.Int20 != 0);
 
     [DllImport(Native.GraphicsLib)] private static extern IntPtr sfRenderWindow_createUnicode(VideoMode mode, uint[] title, Styles style, ref ContextSettings settings);
     [DllImport(Native.GraphicsLib)] private static extern void sfRenderWindow_close(IntPtr renderWindow);

@@ -30,13 +30,6 @@ public sealed class Text : Transformable, Drawable
 
     public Text() => CPointer = Native.Check(sfText_create(), "a text");
 
-    public Text(string str, Font font, uint characterSize = 30) : this()
-    {
-        Font = font;
-        CharacterSize = characterSize;
-        DisplayedString = str;
-    }
-
     public string DisplayedString
     {
         get => displayedString;
@@ -66,10 +59,8 @@ public sealed class Text : Transformable, Drawable
 
     public float OutlineThickness { get => sfText_getOutlineThickness(CPointer); set => sfText_setOutlineThickness(CPointer, value); }
 
-    /// <summary>Bounds before the transform; Left/Top hold the glyphs' offset from the origin.</summary>
-    public FloatRect GetLocalBounds() => sfText_getLocalBounds(CPointer);
-
-    public FloatRect GetGlobalBounds() => Transform.TransformRect(GetLocalBounds());
+    /// <summary>The transformed bounds; before the transform, Left/Top hold the glyphs' offset from the origin.</summary>
+    public FloatRect GetGlobalBounds() => Transform.TransformRect(sfText_getLocalBounds(CPointer));
 
     public void Draw(RenderTarget target, RenderStates states) => DrawNative(target, "Text", CPointer, states);
 

@@ -104,10 +104,6 @@ public abstract unsafe class Shape : Transformable, Drawable
         set => ((delegate* unmanaged<IntPtr, IntRect, void>)Fn("setTextureRect"))(CPointer, value);
     }
 
-    public FloatRect GetLocalBounds() => ((delegate* unmanaged<IntPtr, FloatRect>)Fn("getLocalBounds"))(CPointer);
-
-    public FloatRect GetGlobalBounds() => Transform.TransformRect(GetLocalBounds());
-
     public void Draw(RenderTarget target, RenderStates states) => DrawNative(target, kind, CPointer, states);
 
     private protected override void Destroy()
@@ -155,15 +151,12 @@ public sealed class Sprite : Transformable, Drawable
 
     internal IntPtr CPointer { get; private set; }
 
-    public Sprite() => CPointer = Native.Check(sfSprite_create(), "a sprite");
-
-    public Sprite(Texture texture) : this()
+    public Sprite(Texture texture)
     {
+        CPointer = Native.Check(sfSprite_create(), "a sprite");
         this.texture = texture;
         sfSprite_setTexture(CPointer, texture.CPointer, true);
     }
-
-    public Sprite(Texture texture, IntRect rectangle) : this(texture) => TextureRect = rectangle;
 
     /// <summary>The texture; replacing it keeps the texture rectangle (a first one on an empty rectangle takes it whole).</summary>
     public Texture? Texture
@@ -181,9 +174,7 @@ public sealed class Sprite : Transformable, Drawable
     /// <summary>Tint multiplied with the texture.</summary>
     public Color Color { get => sfSprite_getColor(CPointer); set => sfSprite_setColor(CPointer, value); }
 
-    public FloatRect GetLocalBounds() => sfSprite_getLocalBounds(CPointer);
-
-    public FloatRect GetGlobalBounds() => Transform.TransformRect(GetLocalBounds());
+    public FloatRect GetGlobalBounds() => Transform.TransformRect(sfSprite_getLocalBounds(CPointer));
 
     public void Draw(RenderTarget target, RenderStates states) => DrawNative(target, "Sprite", CPointer, states);
 

@@ -10,8 +10,6 @@ public struct Time
     private long microseconds;
 
     public long AsMicroseconds() => microseconds;
-    public int AsMilliseconds() => (int)(microseconds / 1000);
-    public float AsSeconds() => microseconds / 1_000_000f;
 }
 
 public sealed class Clock : IDisposable

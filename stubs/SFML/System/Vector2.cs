@@ -19,7 +19,6 @@ public struct Vector2f : IEquatable<Vector2f>
     public static Vector2f operator -(Vector2f a, Vector2f b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2f operator -(Vector2f v) => new(-v.X, -v.Y);
     public static Vector2f operator *(Vector2f v, float factor) => new(v.X * factor, v.Y * factor);
-    public static Vector2f operator *(float factor, Vector2f v) => new(v.X * factor, v.Y * factor);
     public static Vector2f operator /(Vector2f v, float divisor) => new(v.X / divisor, v.Y / divisor);
     public static bool operator ==(Vector2f a, Vector2f b) => a.Equals(b);
     public static bool operator !=(Vector2f a, Vector2f b) => !a.Equals(b);
@@ -33,7 +32,7 @@ public struct Vector2f : IEquatable<Vector2f>
 }
 
 [StructLayout(LayoutKind.Sequential)]
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int X;
     public int Y;
@@ -43,14 +42,6 @@ public struct Vector2i : IEquatable<Vector2i>
         X = x;
         Y = y;
     }
-
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-
-    public bool Equals(Vector2i other) => X == other.X && Y == other.Y;
-    public override bool Equals(object? obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y);
-    public override string ToString() => $"[Vector2i] X({X}) Y({Y})";
 }
 
 [StructLayout(LayoutKind.Sequential)]

@@ -11,18 +11,11 @@ internal struct NativeEvent
     [FieldOffset(4)] public int Int4;
     [FieldOffset(8)] public int Int8;
     [FieldOffset(8)] public float Float8;
-    [FieldOffset(12)] public int Int12;
-    [FieldOffset(16)] public int Int16;
-    [FieldOffset(20)] public int Int20;
 }
 
-public sealed class KeyEventArgs(Keyboard.Key code, bool alt, bool control, bool shift, bool system) : EventArgs
+public sealed class KeyEventArgs(Keyboard.Key code) : EventArgs
 {
     public Keyboard.Key Code { get; } = code;
-    public bool Alt { get; } = alt;
-    public bool Control { get; } = control;
-    public bool Shift { get; } = shift;
-    public bool System { get; } = system;
 }
 
 /// <summary>A typed character; <see cref="Unicode"/> is the character as a string (two UTF-16 units above U+FFFF).</summary>
@@ -31,19 +24,14 @@ public sealed class TextEventArgs(string unicode) : EventArgs
     public string Unicode { get; } = unicode;
 }
 
-public sealed class MouseButtonEventArgs(Mouse.Button button, int x, int y) : EventArgs
+public sealed class MouseButtonEventArgs(Mouse.Button button) : EventArgs
 {
     public Mouse.Button Button { get; } = button;
-    public int X { get; } = x;
-    public int Y { get; } = y;
 }
 
-public sealed class MouseWheelScrollEventArgs(Mouse.Wheel wheel, float delta, int x, int y) : EventArgs
+public sealed class MouseWheelScrollEventArgs(float delta) : EventArgs
 {
-    public Mouse.Wheel Wheel { get; } = wheel;
     public float Delta { get; } = delta;
-    public int X { get; } = x;
-    public int Y { get; } = y;
 }
 
 public sealed class SizeEventArgs(uint width, uint height) : EventArgs

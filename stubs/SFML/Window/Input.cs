@@ -7,7 +7,7 @@ namespace SFML.Window;
 
 public static class Keyboard
 {
-    /// <summary>sfKeyCode, in the header's order; the deprecated aliases keep their old names.</summary>
+    /// <summary>sfKeyCode, in the header's order; two deprecated aliases keep their old names.</summary>
     public enum Key
     {
         Unknown = -1,
@@ -19,16 +19,13 @@ public static class Keyboard
         Add, Subtract, Multiply, Divide, Left, Right, Up, Down,
         Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15, Pause,
-        KeyCount,
-        Dash = Hyphen, BackSpace = Backspace, BackSlash = Backslash, SemiColon = Semicolon, Return = Enter,
+        BackSpace = Backspace, Return = Enter,
     }
 }
 
 public static class Mouse
 {
-    public enum Button { Left, Right, Middle, XButton1, XButton2, ButtonCount }
-
-    public enum Wheel { VerticalWheel, HorizontalWheel }
+    public enum Button { Left, Right, Middle, XButton1, XButton2 }
 
     public static bool IsButtonPressed(Button button) => sfMouse_isButtonPressed(button);
 
@@ -41,23 +38,14 @@ public static class Mouse
 
 public static class Joystick
 {
-    public const uint Count = 8;
-    public const uint ButtonCount = 32;
-
-    public enum Axis { X, Y, Z, R, U, V, PovX, PovY }
-
     /// <summary>Refreshes the joystick states (windows do it while polling events).</summary>
     public static void Update() => sfJoystick_update();
 
     public static bool IsConnected(uint joystick) => sfJoystick_isConnected(joystick);
 
-    /// <summary>Axis position in -100 .. 100.</summary>
-    public static float GetAxisPosition(uint joystick, Axis axis) => sfJoystick_getAxisPosition(joystick, axis);
-
     public static bool IsButtonPressed(uint joystick, uint button) => sfJoystick_isButtonPressed(joystick, button);
 
     [DllImport(Native.WindowLib)] private static extern void sfJoystick_update();
     [DllImport(Native.WindowLib)] private static extern bool sfJoystick_isConnected(uint joystick);
-    [DllImport(Native.WindowLib)] private static extern float sfJoystick_getAxisPosition(uint joystick, Axis axis);
     [DllImport(Native.WindowLib)] private static extern bool sfJoystick_isButtonPressed(uint joystick, uint button);
 }

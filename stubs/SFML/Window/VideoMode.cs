@@ -26,12 +26,9 @@ public struct VideoMode
 [Flags]
 public enum Styles : uint
 {
-    None = 0,
-    Titlebar = 1 << 0,
     Resize = 1 << 1,
     Close = 1 << 2,
     Fullscreen = 1 << 3,
-    Default = Titlebar | Resize | Close,
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -51,6 +48,4 @@ public struct ContextSettings
         MajorVersion = 1;
         MinorVersion = 1;
     }
-
-    public bool SRgbCapable { get => sRgbCapable != 0; set => sRgbCapable = value ? 1 : 0; }
 }
