@@ -2,6 +2,7 @@ using SFML.Graphics;
 using SFML.System;
 using TalvoVia;
 using TheChallenger.Match;
+using static TheChallenger.Game.ScreenBase;
 
 namespace TheChallenger.Game;
 
@@ -209,23 +210,6 @@ public sealed class ArenaHud : GameObject
         _widgets.Panel(x, y, w, h, UiTheme.SurfaceRaised, UiTheme.Outline);
         var fraction = max > 0f ? Math.Clamp(value / max, 0f, 1f) : 0f;
         if (fraction > 0f) _widgets.Panel(x, y, w * fraction, h, fill);
-    }
-
-    private void Text(TextLabel label, uint size, string text, float x, float y, Color color)
-    {
-        UiText.Crisp(label, size, Engine.UiScale);
-        label.Value = text;
-        label.Color = color;
-        label.Position = new Vector2f(x, y);
-        label.Draw();
-    }
-
-    private float Measure(TextLabel label, uint size, string text)
-    {
-        UiText.Crisp(label, size, Engine.UiScale);
-        label.Value = text;
-        label.Position = new Vector2f(0f, 0f);
-        return label.GlobalBounds.Width;
     }
 
     private void Centered(TextLabel label, uint size, string text, float centerX, float y, Color color) =>

@@ -28,7 +28,6 @@ public interface IArenaView
     int WaveIndex { get; }
     int WaveCount { get; }
     int PhaseRemainingTicks { get; }
-    int WaveTimerTicks { get; }
     int RunElapsedTicks { get; }
     int CreaturesAlive { get; }
     int PendingSpawns { get; }

@@ -63,11 +63,10 @@ public sealed class LocalArenaDirector : GameObject, IArenaController
     public int WaveIndex => _session?.Director.WaveIndex ?? -1;
     public int WaveCount => _session?.Director.WaveCount ?? Level.Waves.Count;
     public int PhaseRemainingTicks => _session?.Director.PhaseRemainingTicks(_session.CurrentTick) ?? 0;
-    public int WaveTimerTicks => _session?.Director.TimerTicks ?? 0;
     public int RunElapsedTicks => _session?.Director.RunElapsedTicks(_session.CurrentTick) ?? 0;
     public int CreaturesAlive => _session?.World.LiveUnits().Count(unit => !unit.IsPlayer) ?? 0;
     public int PendingSpawns => _session?.Director.PendingSpawnCount ?? 0;
-    public IReadOnlyList<ArenaTelegraph> Telegraphs => _session?.Telegraphs() ?? [];
+    public IReadOnlyList<ArenaTelegraph> Telegraphs => _session is { IsFinished: false } ? _session.Telegraphs() : [];
     public IReadOnlyList<SeatResult> Results => _session is { IsFinished: true } ? _session.BuildResults() : [];
     public IReadOnlyList<HotbarSlot> Hotbar => _hotbar;
     public IReadOnlyList<ArenaSkillVisual> SkillVisuals => _visuals;

@@ -23,7 +23,6 @@ public sealed class RigUnitPainter
         new("Humanoid", ".Resources/.Rigs/humanoid.xbone.json", ".Resources/.Rigs/humanoid.contract.json", "humanoid"),
     ];
 
-    public const string PlayerKit = "challenger";
     public const string CreatureKit = "creature";
     private static readonly Color WeaponTint = new(214, 218, 226);
 

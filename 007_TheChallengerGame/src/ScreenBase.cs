@@ -37,18 +37,19 @@ public abstract class ScreenBase : GameObject
         return null;
     }
 
-    protected void Text(TextLabel label, uint size, string text, float x, float y, Color color)
+    /// <summary>Draws a label at a GUI point, crisp at the window's scale (the arena HUD draws with it too).</summary>
+    internal static void Text(TextLabel label, uint size, string text, float x, float y, Color color)
     {
-        UiText.Crisp(label, size, Engine.UiScale);
+        UiText.Crisp(label, size, TalvoVia.Game.ActiveGame!.UiScale);
         label.Value = text;
         label.Color = color;
         label.Position = new Vector2f(x, y);
         label.Draw();
     }
 
-    protected float Measure(TextLabel label, uint size, string text)
+    internal static float Measure(TextLabel label, uint size, string text)
     {
-        UiText.Crisp(label, size, Engine.UiScale);
+        UiText.Crisp(label, size, TalvoVia.Game.ActiveGame!.UiScale);
         label.Value = text;
         label.Position = new Vector2f(0f, 0f);
         return label.GlobalBounds.Width;

@@ -15,7 +15,7 @@ public sealed class RigTests
 {
     private static readonly ContentCatalog Content = ContentLoader.Load().Catalog!;
     private static readonly RigUnitPainter Painter = new(Content, AppContext.BaseDirectory);
-    private static readonly CrossBoneRigAdapter Rig = Painter.Select(null, RigUnitPainter.PlayerKit).Rig!;
+    private static readonly CrossBoneRigAdapter Rig = Painter.Select(null, "challenger").Rig!;
 
     [Fact]
     public void A_units_snapshot_state_picks_its_clip()
@@ -70,7 +70,7 @@ public sealed class RigTests
     public void The_painter_poses_and_paints_a_rig_as_the_unit_moves()
     {
         var painter = new RigUnitPainter(Content, AppContext.BaseDirectory);
-        var selection = painter.Select(null, RigUnitPainter.PlayerKit);
+        var selection = painter.Select(null, "challenger");
         var loadout = UnitRigLoadout.Player(EquipmentTemplates.WeaponTemplateFor(WeaponType.Sword), 0, 0, 0);
         string family = painter.AnimationFamily(selection, loadout);
         Assert.Equal("sword", family);
@@ -114,12 +114,12 @@ public sealed class RigTests
     [Fact]
     public void A_swing_pins_the_attack_clip_to_its_strike()
     {
-        Assert.True(Rig.TryGetAttackSplit("attack_sword_1", out var split));
-        var struck = Rig.TryPose(42, new RigPlaybackRequest("attack_sword_1", new SwingSample(1, SwingStage.Strike, 1f)), 0.016f)!;
-        var expected = Rig.Sample("attack_sword_1", split.WindupFraction + split.StrikeFraction);
+        Assert.True(Rig.TryGetAttackSplit("attack_weapon_slash", out var split));
+        var struck = Rig.TryPose(42, new RigPlaybackRequest("attack_weapon_slash", new SwingSample(1, SwingStage.Strike, 1f)), 0.016f)!;
+        var expected = Rig.Sample("attack_weapon_slash", split.WindupFraction + split.StrikeFraction);
         Assert.Equal(Hand(expected), Hand(struck), 2);
         // Recovery of the same swing moves on; it never rewinds to the windup.
-        var recovering = Rig.TryPose(42, new RigPlaybackRequest("attack_sword_1", new SwingSample(1, SwingStage.Recovery, 0.5f)), 0.016f)!;
+        var recovering = Rig.TryPose(42, new RigPlaybackRequest("attack_weapon_slash", new SwingSample(1, SwingStage.Recovery, 0.5f)), 0.016f)!;
         Assert.NotEqual(Hand(struck), Hand(recovering), 2);
 
         static float Hand(RigPoseFrame pose) => pose.Bones.Single(b => b.Name == "r_hand").WorldY;
@@ -164,7 +164,7 @@ public sealed class RigTests
         Assert.Null(RigPoseInvariants.Check(RigPoseKind.Idle, "bow", rest, rest));
         var strayed = guard.Select(b => b.Name == "r_hand" ? b with { WorldY = -3f } : b).ToArray();
         Assert.Equal("r hand strays from the body", RigPoseInvariants.Check(RigPoseKind.Walk, "sword", strayed, rest));
-        var pulled = Rig.Sample("attack_sword_1", 0.52f).Bones.Select(b => b.Name.EndsWith("_hand") ? b with { WorldX = 0f } : b).ToArray();
+        var pulled = Rig.Sample("attack_weapon_slash", 0.52f).Bones.Select(b => b.Name.EndsWith("_hand") ? b with { WorldX = 0f } : b).ToArray();
         Assert.Equal("the strike does not reach forward", RigPoseInvariants.Check(RigPoseKind.Hit, "sword", pulled, rest));
         // A rest pose without arms checks nothing.
         Assert.Null(RigPoseInvariants.Check(RigPoseKind.Hit, "sword", strayed, []));

@@ -30,7 +30,6 @@ public sealed class ModularRigKit
     public float ArtPixelsPerMetre { get; }
     /// <summary>The kit's size relative to the unit's footprint.</summary>
     public float Scale { get; }
-    public int PartCount => _parts.Count;
 
     public bool TryGetPart(string assetId, out Part part) => _parts.TryGetValue(assetId, out part!);
 
