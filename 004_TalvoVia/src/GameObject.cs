@@ -132,7 +132,6 @@ public class GameObject : IInstance
     {
         if (sprite is not null)
         {
-            sprite.Position = position;
             Engine.Target.Draw(sprite);
         }
     }
@@ -154,7 +153,6 @@ public class GameObject : IInstance
             return false;
         }
 
-        sprite.Position = position;
         bounds = sprite.GetGlobalBounds();
         return true;
     }

@@ -36,7 +36,7 @@ public sealed class RtsCameraController
     public bool EnableEdgeScroll { get; set; } = true;
     public bool EnableDragPan { get; set; } = true;
     /// <summary>Pan speed in view widths per second.</summary>
-    public float ScrollSpeed { get; set; } = 0.8f;
+    private const float ScrollSpeed = 0.8f;
 
     public void Update(float deltaSeconds)
     {

@@ -58,8 +58,6 @@ public sealed class StudioBridgeHost : IDisposable
     public static StudioBridgeHost ForGame(Game game, StudioBridgeOptions options, Func<string> contentRevisionProvider, Action reloadContent) =>
         new(game, options, contentRevisionProvider, reloadContent);
 
-    public StudioBridgeOptions Options => options;
-
     /// <summary>Starts listening on the pipe, on a background task.</summary>
     public void Start()
     {
@@ -166,7 +164,7 @@ public sealed class StudioBridgeHost : IDisposable
     }
 
     /// <summary>Checks a request and, when it passes, hands it to the game thread and waits for the result.</summary>
-    internal async Task<StudioBridgeResponse> Answer(byte[] body)
+    private async Task<StudioBridgeResponse> Answer(byte[] body)
     {
         StudioBridgeRequest? request;
         try
