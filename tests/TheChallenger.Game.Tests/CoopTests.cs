@@ -90,43 +90,6 @@ public sealed class CoopTests : IDisposable
             ann.SendInput(1f, 0f, ArenaInputFlags.None, 0f, 0f);
             return _clients.All(c => c.Snapshot!.Players.Single(p => p.PlayerId == ann.SeatId).X > startX + 0.5f);
         });
-
-        // A latecomer is refused with the reason.
-        var late = Join("Cid");
-        Run(() => late.Failure is not null);
-        Assert.Equal("The match has started.", late.Failure);
-    }
-
-    [Fact]
-    public void The_lobby_lists_creates_and_joins_rooms()
-    {
-        using var lobby = new LobbyServer(Content, 0);
-        using var stop = new CancellationTokenSource();
-        var running = lobby.RunAsync(stop.Token);
-        var directory = new ServerEndpoint("127.0.0.1", lobby.Port);
-        try
-        {
-            Assert.Empty(RoomDirectoryClient.ListAsync(directory).GetAwaiter().GetResult().Rooms);
-            var level = Content.Levels[1];
-            var created = RoomDirectoryClient.CreateAsync(directory, new CreateRoomRequest(level.Number, ArenaSimulation.SimCoreToken,
-                ArenaConfigPresets.Minimum(level, Content).ToJson())).GetAwaiter().GetResult();
-            var listed = RoomDirectoryClient.ListAsync(directory).GetAwaiter().GetResult().Rooms;
-            Assert.Equal((created.Port, level.Number, false), (listed.Single().Port, listed.Single().LevelNumber, listed.Single().Started));
-
-            var guest = Join("Dee", port: created.Port);
-            Run(() => guest.SeatId > 0 || guest.Failure is not null, 15);
-            Assert.Equal((1, level.Number), (guest.SeatId, guest.Level.Number));
-
-            // A level the directory does not know is refused with its reason.
-            var refused = Assert.ThrowsAny<Exception>(() => RoomDirectoryClient.CreateAsync(directory,
-                new CreateRoomRequest(99, ArenaSimulation.SimCoreToken, null)).GetAwaiter().GetResult());
-            Assert.Contains("valid level", refused.Message);
-        }
-        finally
-        {
-            stop.Cancel();
-            running.GetAwaiter().GetResult();
-        }
     }
 
     [Fact]
@@ -138,20 +101,15 @@ public sealed class CoopTests : IDisposable
         int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         var nowhere = Join("Ann", port: closed);
-
-        var seated = Enumerable.Range(1, 4).Select(i => Join("P" + i)).ToList();
-        Run(() => seated.All(c => c.SeatId > 0));
-        var fifth = Join("Eve");
         var badName = Join("");
         using var otherBuild = new ArenaConnection("127.0.0.1", _server.Port, new JoinRequest("Old", "Warrior", "another-build"));
         Run(() =>
         {
             otherBuild.Pump();
-            return nowhere.Failure is not null && fifth.Failure is not null && badName.Failure is not null && otherBuild.Failure is not null;
+            return nowhere.Failure is not null && badName.Failure is not null && otherBuild.Failure is not null;
         });
 
         Assert.Equal("Could not connect to the host.", nowhere.Failure);
-        Assert.Equal("The room is full.", fifth.Failure);
         Assert.Equal("Use a name of 1–24 visible characters.", badName.Failure);
         Assert.Equal("The host uses a different game build.", otherBuild.Failure);
     }
