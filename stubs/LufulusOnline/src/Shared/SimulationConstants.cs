@@ -7,9 +7,6 @@ public static class SimulationConstants
     /// <summary>Ticks per second of the fixed step.</summary>
     public const int DefaultTickRate = 50;
 
-    /// <summary>Team of the players and their allies.</summary>
-    public const int PlayerTeam = 0;
-
     /// <summary>Team of the creatures a match spawns.</summary>
     public const int CreatureTeam = 1;
 }

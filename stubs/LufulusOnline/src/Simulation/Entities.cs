@@ -60,15 +60,13 @@ public abstract class CombatEntity
 /// <summary>A seat's champion. Y is the ground Z coordinate.</summary>
 public sealed class PlayerEntity : CombatEntity
 {
-    public PlayerEntity(int playerId, string name)
+    public PlayerEntity(int playerId)
     {
         PlayerId = playerId;
-        Name = name;
         MaxHealth = Health = 100f;
     }
 
     public int PlayerId { get; }
-    public string Name { get; }
     public float X { get; set; }
     public float Y { get; set; }
     public override int Id => PlayerId;
@@ -76,7 +74,6 @@ public sealed class PlayerEntity : CombatEntity
     public override float GroundX { get => X; set => X = value; }
     public override float GroundZ { get => Y; set => Y = value; }
 
-    public string ClassId { get; set; } = "";
     public float Energy { get; set; } = 100f;
     public float MaxEnergy { get; set; } = 100f;
     public float EnergyRegen { get; set; } = 5f;
@@ -134,8 +131,6 @@ public sealed class AgentEntity : CombatEntity
     public float AttackDamage { get; set; }
     public DamageType DamageType { get; set; }
     public WeaponType WeaponType { get; set; }
-    public int Level { get; set; } = 1;
-    public int HomeMapId { get; set; }
     public float HomeX { get; set; }
     public float HomeZ { get; set; }
     public float LeashRange { get; set; }

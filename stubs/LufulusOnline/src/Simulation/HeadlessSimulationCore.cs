@@ -86,7 +86,7 @@ public sealed class HeadlessSimulationCore : IDisposable
         var player = Context.GetPlayerIfExists(playerId);
         if (player != null)
             return player;
-        player = new PlayerEntity(playerId, name ?? "");
+        player = new PlayerEntity(playerId);
         var center = Context.MultiArena?.GetArenaCenter(0) ?? default;
         player.X = center.X;
         player.Y = center.Z;
@@ -129,8 +129,6 @@ public sealed class HeadlessSimulationCore : IDisposable
         UpdateProjectiles(tick);
         UpdateCasts(tick);
         Systems.Damage.Flush(tick);
-        foreach (var (template, arena, x, z) in Systems.Wave.Update(tick).ToArray())
-            SpawnAgent(template, arena, x, z, 1, 0, tick);
         foreach (var agent in Context.GetAllAgents().Where(a => !a.IsAlive && tick - a.DiedTick > CorpseTicks).ToArray())
             Context.RemoveAgent(agent.EntityId);
 
@@ -171,7 +169,7 @@ public sealed class HeadlessSimulationCore : IDisposable
                 player.Attack.Cancel(tick);
                 break;
             case SpawnCreatureCommand spawn:
-                SpawnAgent(spawn.TemplateId, spawn.ArenaIndex, spawn.X, spawn.Z, spawn.Level, spawn.HomeMapId, tick);
+                SpawnAgent(spawn.TemplateId, spawn.ArenaIndex, spawn.X, spawn.Z, spawn.Level, tick);
                 break;
             case SetAgentMoraleCommand morale when Context.GetAgentIfExists(morale.EntityId) is { IsAlive: true } agent:
                 var brain = agent.Agent;
@@ -190,7 +188,6 @@ public sealed class HeadlessSimulationCore : IDisposable
             SimLogger.Log(LogLevel.Warning, $"player {player.PlayerId}: unknown class '{classId}'");
             return;
         }
-        player.ClassId = definition.Id;
         player.MaxHealth = definition.BaseStats.GetValueOrDefault("MaxHealth", 100f);
         player.Health = player.IsAlive ? player.MaxHealth : 0f;
         player.MaxEnergy = definition.BaseStats.GetValueOrDefault("MaxEnergy", 100f);
@@ -301,7 +298,7 @@ public sealed class HeadlessSimulationCore : IDisposable
             if (target == player || (target.Team == player.Team && !(player.SwingHitsPlayers && target is PlayerEntity)))
                 continue;
             if (MeleeGeometry.HitsBaseline(origin, direction, new NVector2(target.GroundX, target.GroundZ), target.Radius))
-                Systems.Damage.QueueStrike(player, target.Id, player.AttackPower, DamageType.Physical, canCrit: true);
+                Systems.Damage.QueueStrike(player, target.Id, player.AttackPower, canCrit: true);
         }
     }
 
@@ -467,7 +464,7 @@ public sealed class HeadlessSimulationCore : IDisposable
     }
 
     private void Blast(CombatEntity source, float x, float z, float radius, SkillDefinition? skill, int tick,
-        float damage = 0f, DamageType type = DamageType.Physical)
+        float damage = 0f)
     {
         foreach (var target in Enemies(source).ToArray())
         {
@@ -476,14 +473,14 @@ public sealed class HeadlessSimulationCore : IDisposable
             if (skill != null)
                 HitWithSkill(source, target, skill, tick);
             else
-                Systems.Damage.QueueStrike(source, target.Id, damage, type, canCrit: false);
+                Systems.Damage.QueueStrike(source, target.Id, damage, canCrit: false);
         }
     }
 
     private void HitWithSkill(CombatEntity source, CombatEntity target, SkillDefinition skill, int tick)
     {
         if (skill.Damage > 0f)
-            Systems.Damage.QueueStrike(source, target.Id, skill.Damage, skill.DamageType, canCrit: true);
+            Systems.Damage.QueueStrike(source, target.Id, skill.Damage, canCrit: true);
         ApplySkillStatus(source, target, skill, tick);
     }
 
@@ -579,7 +576,7 @@ public sealed class HeadlessSimulationCore : IDisposable
 
     // ---- creatures -----------------------------------------------------------------------
 
-    private void SpawnAgent(int templateId, int arenaIndex, float x, float z, int level, int homeMapId, int tick)
+    private void SpawnAgent(int templateId, int arenaIndex, float x, float z, int level, int tick)
     {
         if (!Context.GameData.TryGetCreature(templateId, out var definition) || definition == null)
         {
@@ -598,8 +595,6 @@ public sealed class HeadlessSimulationCore : IDisposable
             AttackDamage = definition.AttackDamage * scale,
             DamageType = definition.DamageType,
             WeaponType = definition.WeaponType,
-            Level = level,
-            HomeMapId = homeMapId,
             LeashRange = definition.Ai.LeashRange,
             FleeHealthRatio = definition.Ai.NeverFleeOverride ? 0f : definition.Ai.FleeHealthRatio,
             SpecialAbility = definition.Ai.SpecialAbility ?? "",
@@ -719,7 +714,7 @@ public sealed class HeadlessSimulationCore : IDisposable
         if (agent.SlamPending)
         {
             agent.SlamPending = false;
-            Blast(agent, agent.X, agent.Z, 3f + agent.Radius, null, CurrentTick, agent.AttackDamage * 1.5f, agent.DamageType);
+            Blast(agent, agent.X, agent.Z, 3f + agent.Radius, null, CurrentTick, agent.AttackDamage * 1.5f);
             return;
         }
         var range = agent.Agent.AttackRange;
@@ -732,7 +727,7 @@ public sealed class HeadlessSimulationCore : IDisposable
         foreach (var victim in Enemies(agent).ToArray())
         {
             if (MeleeGeometry.IsTargetInAiMeleeCapsule(origin, direction, new NVector2(victim.GroundX, victim.GroundZ), range, victim.Radius))
-                Systems.Damage.QueueStrike(agent, victim.Id, agent.AttackDamage, agent.DamageType, canCrit: false);
+                Systems.Damage.QueueStrike(agent, victim.Id, agent.AttackDamage, canCrit: false);
         }
     }
 

@@ -42,30 +42,17 @@ public sealed record RespawnCommand(int Tick, int PlayerId, int CommandId) : ICo
 public sealed record SetAgentMoraleCommand(int Tick, int EntityId, ushort FactorQ8, int FocusEntityId, int ExpiresTick,
     int CommandId) : ICommand;
 
-/// <summary>Spawns a creature of a template on team 1 in an arena.</summary>
-public sealed class SpawnCreatureCommand : ICommand
+/// <summary>Spawns a creature of a template on team 1 in an arena; each level above 1 adds 10 % health and
+/// damage, and the creature records the map it calls home.</summary>
+public sealed class SpawnCreatureCommand(int tick, int arenaIndex, int templateId, int level, float x, float z,
+    int homeMapId, int commandId) : ICommand
 {
-    public SpawnCreatureCommand(int tick, int arenaIndex, int templateId, int level, float x, float z, int homeMapId,
-        int commandId)
-    {
-        Tick = tick;
-        ArenaIndex = arenaIndex;
-        TemplateId = templateId;
-        Level = level;
-        X = x;
-        Z = z;
-        HomeMapId = homeMapId;
-        CommandId = commandId;
-    }
-
-    public int Tick { get; }
-    public int ArenaIndex { get; }
-    public int TemplateId { get; }
-    /// <summary>Creature level; each level above 1 adds 10 % health and damage.</summary>
-    public int Level { get; }
-    public float X { get; }
-    public float Z { get; }
-    /// <summary>The map the creature calls home; recorded on the creature.</summary>
-    public int HomeMapId { get; }
-    public int CommandId { get; }
+    public int Tick => tick;
+    public int ArenaIndex => arenaIndex;
+    public int TemplateId => templateId;
+    public int Level => level;
+    public float X => x;
+    public float Z => z;
+    public int HomeMapId => homeMapId;
+    public int CommandId => commandId;
 }

@@ -109,8 +109,4 @@ public sealed class WorldStateSnapshot
     public SkillCastStateSnapshot SkillCastState { get; init; } = new();
     /// <summary>The arena(s) the players stand in; only on keyframes.</summary>
     public ArenaLayout? ArenaLayout { get; init; }
-    /// <summary>Walkable cells of that arena (row-major, <see cref="GridWidth"/> per row); only when asked for.</summary>
-    public bool[]? WalkableGrid { get; init; }
-    public int GridWidth { get; init; }
-    public float GridCellSize { get; init; }
 }

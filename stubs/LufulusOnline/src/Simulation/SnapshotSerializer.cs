@@ -278,18 +278,10 @@ public static class WorldStateSnapshotSerializer
         var index = reader.ReadInt32();
         var center = ReadVector(reader);
         var bounds = new Vector2(reader.ReadSingle(), reader.ReadSingle());
-        var walls = new WallSegment[Count(reader, totalBytes, 24)];
-        for (var i = 0; i < walls.Length; i++)
-            walls[i] = new WallSegment(ReadVector(reader), ReadVector(reader));
-        var decor = new WallSegment[Count(reader, totalBytes, 24)];
-        for (var i = 0; i < decor.Length; i++)
-            decor[i] = new WallSegment(ReadVector(reader), ReadVector(reader));
-        var pillars = new CoverProp[Count(reader, totalBytes, 24)];
-        for (var i = 0; i < pillars.Length; i++)
-            pillars[i] = new CoverProp(ReadVector(reader), ReadVector(reader));
-        var cover = new CoverProp[Count(reader, totalBytes, 24)];
-        for (var i = 0; i < cover.Length; i++)
-            cover[i] = new CoverProp(ReadVector(reader), ReadVector(reader));
+        var walls = ReadBoxes(reader, totalBytes, (center, size) => new WallSegment(center, size));
+        var decor = ReadBoxes(reader, totalBytes, (center, size) => new WallSegment(center, size));
+        var pillars = ReadBoxes(reader, totalBytes, (center, size) => new CoverProp(center, size));
+        var cover = ReadBoxes(reader, totalBytes, (center, size) => new CoverProp(center, size));
         var doors = new DoorDefinition[Count(reader, totalBytes, 25)];
         for (var i = 0; i < doors.Length; i++)
             doors[i] = new DoorDefinition(ReadVector(reader), ReadVector(reader), reader.ReadBoolean());
@@ -298,6 +290,15 @@ public static class WorldStateSnapshotSerializer
             Index = index, Center = center, MovementBounds = bounds,
             Walls = walls, DecorativeWalls = decor, Pillars = pillars, CoverProps = cover, Doors = doors,
         };
+    }
+
+    /// <summary>A counted run of boxes, each a centre then a size.</summary>
+    private static T[] ReadBoxes<T>(BinaryReader reader, int totalBytes, Func<Vector3, Vector3, T> make)
+    {
+        var boxes = new T[Count(reader, totalBytes, 24)];
+        for (var i = 0; i < boxes.Length; i++)
+            boxes[i] = make(ReadVector(reader), ReadVector(reader));
+        return boxes;
     }
 
     private static void WriteVector(BinaryWriter writer, Vector3 value)

@@ -19,7 +19,7 @@ public sealed class SimulationSystems
         Damage = new DamageSystem(context, seed);
         StatusEffect = new StatusEffectSystem(context, Damage, tickRate);
         Snapshot = new SnapshotSystem(context);
-        Wave = new WaveSystem(context, tickRate);
+        Wave = new WaveSystem();
     }
 
     public DamageSystem Damage { get; }
@@ -50,16 +50,16 @@ public sealed class DamageSystem
     public void QueueDamage(int targetEntityId, int sourceEntityId, float amount, DamageType damageType, bool isDamageOverTime)
     {
         if (amount > 0f && float.IsFinite(amount))
-            _queue.Add(new Hit(targetEntityId, sourceEntityId, amount, damageType, isDamageOverTime, false));
+            _queue.Add(new Hit(targetEntityId, sourceEntityId, amount, false));
     }
 
     /// <summary>A weapon or skill hit: the source's damage buffs and a 10 % chance of a double-damage critical.</summary>
-    internal void QueueStrike(CombatEntity source, int targetEntityId, float amount, DamageType damageType, bool canCrit)
+    internal void QueueStrike(CombatEntity source, int targetEntityId, float amount, bool canCrit)
     {
         var critical = canCrit && _random.NextFloat() < 0.1f;
         amount *= source.Status.GetDamageDealtMultiplier() * (critical ? 2f : 1f);
         if (amount > 0f)
-            _queue.Add(new Hit(targetEntityId, source.Id, amount, damageType, false, critical));
+            _queue.Add(new Hit(targetEntityId, source.Id, amount, critical));
     }
 
     internal void Flush(int tick)
@@ -108,7 +108,7 @@ public sealed class DamageSystem
         }
     }
 
-    private readonly record struct Hit(int Target, int Source, float Amount, DamageType Type, bool OverTime, bool Critical);
+    private readonly record struct Hit(int Target, int Source, float Amount, bool Critical);
 }
 
 /// <summary>
@@ -254,17 +254,6 @@ public sealed class SnapshotSystem
         // The layout and grid are those of the arena the first player stands in.
         var arenaIndex = _context.GetAllPlayers().Count > 0 ? _context.GetAllPlayers()[0].ArenaIndex : 0;
         var layout = includeArenaLayout ? _context.ArenaOf(arenaIndex) : null;
-        NavigationGrid? grid = includeGridSnapshot ? _context.GetGridForArena(arenaIndex) : null;
-        bool[]? cells = null;
-        if (grid != null)
-        {
-            cells = new bool[grid.Width * grid.Height];
-            var arena = _context.ArenaOf(arenaIndex)!;
-            var originX = arena.Center.X - grid.Width * grid.CellSize * 0.5f;
-            var originZ = arena.Center.Z - grid.Height * grid.CellSize * 0.5f;
-            for (var i = 0; i < cells.Length; i++)
-                cells[i] = grid.IsWalkable(originX + (i % grid.Width + 0.5f) * grid.CellSize, originZ + (i / grid.Width + 0.5f) * grid.CellSize);
-        }
         return new WorldStateSnapshot
         {
             Tick = _context.CurrentTick,
@@ -273,9 +262,6 @@ public sealed class SnapshotSystem
             Projectiles = projectiles,
             SkillCastState = new SkillCastStateSnapshot { Casts = casts },
             ArenaLayout = layout,
-            WalkableGrid = cells,
-            GridWidth = grid?.Width ?? 0,
-            GridCellSize = grid?.CellSize ?? 0f,
         };
     }
 
@@ -338,48 +324,14 @@ public sealed class SnapshotSystem
 }
 
 /// <summary>
-/// The simulation's own ambient waves: while active, an arena whose players have no creature left
-/// gets the next, larger wave of the catalog's first creature, and its players are told what to kill.
+/// The simulation's own ambient waves. Every caller switches them off before the first step (the
+/// match runs its own waves), so this stand-in keeps only the switch and the message event.
 /// </summary>
 public sealed class WaveSystem
 {
-    private readonly SimulationContext _context;
-    private readonly int _tickRate;
-    private readonly Dictionary<int, int> _waveByArena = [];
-
-    internal WaveSystem(SimulationContext context, int tickRate)
-    {
-        _context = context;
-        _tickRate = tickRate;
-    }
-
     public bool IsActive { get; set; } = true;
 
+#pragma warning disable CS0067 // raised only by the ambient waves no caller runs
     public event Action<GameMessageEvent>? GameMessage;
-
-    /// <summary>Creatures to spawn: template, arena, x, z.</summary>
-    internal IEnumerable<(int TemplateId, int Arena, float X, float Z)> Update(int tick)
-    {
-        if (!IsActive || tick % (_tickRate * 5) != 0 || _context.MultiArena == null)
-            yield break;
-        var template = _context.GameData.Creatures.Keys.Where(id => id < 10000).DefaultIfEmpty(0).Min();
-        if (template == 0)
-            yield break;
-        foreach (var arena in _context.GetAllPlayers().Where(p => p.IsAlive).Select(p => p.ArenaIndex).Distinct().ToArray())
-        {
-            if (_context.GetAllAgents().Any(agent => agent.IsAlive && agent.ArenaIndex == arena && agent.TeamId == 1))
-                continue;
-            var wave = _waveByArena[arena] = _waveByArena.GetValueOrDefault(arena) + 1;
-            var count = 1 + wave;
-            var center = _context.MultiArena.GetArenaCenter(arena);
-            var reach = _context.MultiArena.ArenaSizes[Math.Clamp(arena, 0, _context.MultiArena.ArenaSizes.Length - 1)] * 0.4f;
-            for (var i = 0; i < count; i++)
-            {
-                var angle = MathF.Tau * i / count;
-                yield return (template, arena, center.X + MathF.Cos(angle) * reach, center.Z + MathF.Sin(angle) * reach);
-            }
-            foreach (var player in _context.GetAllPlayers().Where(p => p.ArenaIndex == arena))
-                GameMessage?.Invoke(new GameMessageEvent(player.PlayerId, $"Wave {wave}: defeat {count} creatures."));
-        }
-    }
+#pragma warning restore CS0067
 }

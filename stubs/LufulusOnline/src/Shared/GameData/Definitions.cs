@@ -9,7 +9,6 @@ namespace LufulusOnline.Shared.GameData;
 public sealed class ClassDefinition
 {
     public string Id { get; set; } = "";
-    public string Name { get; set; } = "";
     /// <summary>MaxHealth, MaxEnergy, Attack, MoveSpeed, ...</summary>
     public Dictionary<string, float> BaseStats { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>EnergyRegen (per second), HealthRegen (per second).</summary>
@@ -102,7 +101,6 @@ public sealed class CreatureAiDefinition
 public sealed class CreatureDefinition
 {
     public int Id { get; set; }
-    public string Name { get; set; } = "";
     public float MaxHealth { get; set; } = 50f;
     public float AttackDamage { get; set; } = 5f;
     public float MoveSpeed { get; set; } = 3f;
