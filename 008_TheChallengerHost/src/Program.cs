@@ -116,7 +116,8 @@ public static class Program
         }
         catch (Exception exception) when (exception is SocketException or ArgumentException)
         {
-            Console.Error.WriteLine($"FAILED {exception.Message}");
+            // A refused config names its parameter; the reason alone is printed.
+            Console.Error.WriteLine($"FAILED {(exception is ArgumentException { ParamName: { } name } ? exception.Message.Replace($" (Parameter '{name}')", "") : exception.Message)}");
             return ExitCodes.Failed;
         }
     }
