@@ -9,12 +9,8 @@ namespace SFML.Graphics;
 /// <summary>Something to draw on: a window or a render texture.</summary>
 public interface RenderTarget
 {
-    Vector2u Size { get; }
-    View DefaultView { get; }
-    View GetView();
     void SetView(View view);
     void Clear(Color color);
-    Vector2f MapPixelToCoords(Vector2i point, View view);
     void Draw(Drawable drawable);
     void Draw(Drawable drawable, RenderStates states);
     void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type, RenderStates states);

@@ -147,27 +147,17 @@ public sealed unsafe class CircleShape : Shape
 /// <summary>A textured rectangle showing <see cref="TextureRect"/> of its texture.</summary>
 public sealed class Sprite : Transformable, Drawable
 {
-    private Texture? texture;
-
     internal IntPtr CPointer { get; private set; }
 
+    /// <summary>A sprite showing the whole texture.</summary>
     public Sprite(Texture texture)
     {
         CPointer = Native.Check(sfSprite_create(), "a sprite");
-        this.texture = texture;
+        Texture = texture;
         sfSprite_setTexture(CPointer, texture.CPointer, true);
     }
 
-    /// <summary>The texture; replacing it keeps the texture rectangle (a first one on an empty rectangle takes it whole).</summary>
-    public Texture? Texture
-    {
-        get => texture;
-        set
-        {
-            texture = value;
-            sfSprite_setTexture(CPointer, value?.CPointer ?? IntPtr.Zero, false);
-        }
-    }
+    public Texture Texture { get; }
 
     public IntRect TextureRect { get => sfSprite_getTextureRect(CPointer); set => sfSprite_setTextureRect(CPointer, value); }
 

@@ -11,11 +11,9 @@ public sealed class View : IDisposable
 
     internal IntPtr CPointer { get; private set; }
 
-    public View() : this(Native.Check(sfView_create(), "a view")) { }
-
     public View(FloatRect viewRect) : this(Native.Check(sfView_createFromRect(viewRect), "a view")) { }
 
-    public View(Vector2f center, Vector2f size) : this()
+    public View(Vector2f center, Vector2f size) : this(Native.Check(sfView_create(), "a view"))
     {
         Center = center;
         Size = size;
