@@ -8,41 +8,47 @@ namespace TheChallenger.NetSpecs;
 public class LobbySpecs
 {
     [Fact]
-    public async Task LobbyListsCreatesAChildRoomThatAcceptsAClientAndListsItAgain()
+    public Task LobbyListsCreatesAChildRoomThatAcceptsAClientAndListsItAgain() => WithLobby(async endpoint =>
     {
-        using var lobby = new LobbyServer(LiveRoom.Content, 0, "127.0.0.1");
-        using var stop = new CancellationTokenSource();
-        lobby.Start();
-        var run = lobby.RunAsync(stop.Token);
-        try
-        {
-            var endpoint = new ServerEndpoint("127.0.0.1", lobby.Port);
-            Assert.Empty((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
+        Assert.Empty((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
 
-            var created = await RoomDirectoryClient.CreateAsync(endpoint, new CreateRoomRequest(2, ArenaSimulation.SimCoreToken, null));
-            var listed = Assert.Single((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
-            Assert.Equal(new RoomInfo(created.Port, 2, 0, false), listed);
+        var created = await RoomDirectoryClient.CreateAsync(endpoint, new CreateRoomRequest(2, ArenaSimulation.SimCoreToken, null));
+        var listed = Assert.Single((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
+        Assert.Equal(new RoomInfo(created.Port, 2, 0, false), listed);
 
-            using var client = new ArenaConnection("127.0.0.1", created.Port, new JoinRequest("Ada", "Assassin", ArenaSimulation.SimCoreToken));
-            LiveRoom.Until(() => client.Accepted is not null || client.Failure is not null, client);
-            Assert.Equal(new JoinAccepted(1, 2), client.Accepted);
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while ((await RoomDirectoryClient.ListAsync(endpoint)).Rooms.Single().Humans != 1)
-            {
-                Assert.True(DateTime.UtcNow < end, "the lobby never saw the seated human");
-                client.Pump();
-                await Task.Delay(100);
-            }
-        }
-        finally
+        using var client = new ArenaConnection("127.0.0.1", created.Port, new JoinRequest("Ada", "Assassin", ArenaSimulation.SimCoreToken));
+        LiveRoom.Until(() => client.Accepted is not null || client.Failure is not null, client);
+        Assert.Equal(new JoinAccepted(1, 2), client.Accepted);
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while ((await RoomDirectoryClient.ListAsync(endpoint)).Rooms.Single().Humans != 1)
         {
-            stop.Cancel();
-            await run;
+            Assert.True(DateTime.UtcNow < end, "the lobby never saw the seated human");
+            client.Pump();
+            await Task.Delay(100);
         }
-    }
+    });
 
     [Fact]
-    public async Task LobbyRefusesAWrongTokenAnUnknownLevelAndAConfigBelowTheMinimum()
+    public Task LobbyRefusesAWrongTokenAnUnknownLevelAndAConfigBelowTheMinimum() => WithLobby(async endpoint =>
+    {
+        var token = ArenaSimulation.SimCoreToken;
+        var level = LiveRoom.Content.FindLevel("1")!;
+        foreach (var (request, reason) in new[]
+        {
+            (new CreateRoomRequest(1, "other-build", null), "matching SDK"),
+            (new CreateRoomRequest(99, token, null), "valid level"),
+            (new CreateRoomRequest(1, token, ArenaConfig.ForLevel(level.Id).ToJson()), "do not meet"),
+            (new CreateRoomRequest(1, token, "{ broken"), "do not meet"),
+        })
+        {
+            var refusal = await Assert.ThrowsAsync<InvalidDataException>(() => RoomDirectoryClient.CreateAsync(endpoint, request));
+            Assert.Contains(reason, refusal.Message);
+        }
+
+        Assert.Empty((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
+    });
+
+    private static async Task WithLobby(Func<ServerEndpoint, Task> body)
     {
         using var lobby = new LobbyServer(LiveRoom.Content, 0, "127.0.0.1");
         using var stop = new CancellationTokenSource();
@@ -50,22 +56,7 @@ public class LobbySpecs
         var run = lobby.RunAsync(stop.Token);
         try
         {
-            var endpoint = new ServerEndpoint("127.0.0.1", lobby.Port);
-            var token = ArenaSimulation.SimCoreToken;
-            var level = LiveRoom.Content.FindLevel("1")!;
-            foreach (var (request, reason) in new[]
-            {
-                (new CreateRoomRequest(1, "other-build", null), "matching SDK"),
-                (new CreateRoomRequest(99, token, null), "valid level"),
-                (new CreateRoomRequest(1, token, ArenaConfig.ForLevel(level.Id).ToJson()), "do not meet"),
-                (new CreateRoomRequest(1, token, "{ broken"), "do not meet"),
-            })
-            {
-                var refusal = await Assert.ThrowsAsync<InvalidDataException>(() => RoomDirectoryClient.CreateAsync(endpoint, request));
-                Assert.Contains(reason, refusal.Message);
-            }
-
-            Assert.Empty((await RoomDirectoryClient.ListAsync(endpoint)).Rooms);
+            await body(new ServerEndpoint("127.0.0.1", lobby.Port));
         }
         finally
         {
