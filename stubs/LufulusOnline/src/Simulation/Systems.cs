@@ -2,7 +2,6 @@
 using CombatCore.Damage;
 using CombatCore.Status;
 using LufulusOnline.Shared.Events;
-using LufulusOnline.Shared.Navigation;
 using LufulusOnline.Simulation.Core;
 using LufulusOnline.Simulation.Equipment;
 using LufulusOnline.Simulation.Snapshot;
@@ -251,7 +250,7 @@ public sealed class SnapshotSystem
             HitTick = c.HitTick,
             EndTick = c.EndTick,
         }).ToArray();
-        // The layout and grid are those of the arena the first player stands in.
+        // The layout is that of the arena the first player stands in; no caller asks for the grid.
         var arenaIndex = _context.GetAllPlayers().Count > 0 ? _context.GetAllPlayers()[0].ArenaIndex : 0;
         var layout = includeArenaLayout ? _context.ArenaOf(arenaIndex) : null;
         return new WorldStateSnapshot
