@@ -186,14 +186,14 @@ public sealed class AbilityRunner
     private float StrikeDamage(CreatureAbility ability, int templateId)
     {
         var type = _plan.TypeOf(templateId);
-        var trait = type is null ? 0f : _plan.TraitFraction(type, "damage");
+        var trait = type is null ? 0f : _plan.TraitFraction(type, TraitCatalog.Damage);
         return ability.Damage * _plan.Level.CreatureDamageScale * (1f + trait);
     }
 
     /// <summary>The cadence in ticks, up to 40 % shorter at a full <c>ability</c> trait, never under a second.</summary>
     private int CadenceTicks(CreatureAbility ability, string type)
         => Math.Max(_world.TickRate, (int)MathF.Round(ability.CadenceSeconds * _world.TickRate
-                                                       * (1f - 0.4f * _plan.TraitFraction(type, "ability"))));
+                                                       * (1f - 0.4f * _plan.TraitFraction(type, TraitCatalog.Ability))));
 
     private IReadOnlyList<CreatureAbility> AbilitiesOf(int templateId, out string? type)
     {
