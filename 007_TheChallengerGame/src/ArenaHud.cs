@@ -20,7 +20,6 @@ public sealed class ArenaHud : GameObject
     private readonly TextLabel _big = new(GameAssets.BoldFont, 40);
     private readonly TextLabel _title = new(GameAssets.BoldFont, 22);
     private readonly TextLabel _body = new(GameAssets.MainFont, 15);
-    private readonly TextLabel _small = new(GameAssets.MediumFont, 12);
     private readonly CircleShape _ring = new(1f, 48);
     private TransientMessage _message;
     private int _wave = -1;
@@ -105,7 +104,7 @@ public sealed class ArenaHud : GameObject
     private void DrawTopBand(Vector2f size, Color accent)
     {
         const float pad = 24f;
-        Text(_small, 12, $"LEVEL {_view.Level.Number}", pad, 18f, accent);
+        _widgets.Caption(pad, 18f, $"LEVEL {_view.Level.Number}", accent);
         Text(_title, 22, _view.Level.Name, pad, 36f, UiTheme.Text);
         var wave = _view.WaveIndex < 0 ? "Get ready" : $"Wave {Math.Min(_view.WaveIndex + 1, _view.WaveCount)} / {_view.WaveCount}";
         Centered(_big, 40, wave, size.X * 0.5f, 14f, UiTheme.Text);
@@ -135,7 +134,7 @@ public sealed class ArenaHud : GameObject
             Text(_body, 15, own ? "You" : $"Seat {player.PlayerId}", pad, y, own ? accent : UiTheme.Text);
             Bar(pad + 70f, y + 3f, 260f, 12f, player.Health, player.MaxHealth, player.IsAlive ? UiTheme.Success : UiTheme.Invalid);
             Bar(pad + 340f, y + 3f, 120f, 12f, player.Energy, player.MaxEnergy, new Color(96, 186, 255));
-            if (!player.IsAlive) Text(_small, 12, "down", pad + 470f, y + 2f, UiTheme.Invalid);
+            if (!player.IsAlive) _widgets.Caption(pad + 470f, y + 2f, "down", UiTheme.Invalid);
             y += 44f;
         }
 
@@ -148,10 +147,10 @@ public sealed class ArenaHud : GameObject
             var busy = entry.Name is { } name && _view.SkillVisuals.Any(v => v.CasterId == _view.SeatId && tick <= v.EndTick
                 && string.Equals(SkillVisualStyle.For(v.SkillId).Name, name, StringComparison.OrdinalIgnoreCase));
             _widgets.Panel(x, bottom + 14f, slotWidth, 52f, busy ? UiTheme.ButtonDisabled : UiTheme.SurfaceRaised, busy ? UiTheme.Outline : accent);
-            Text(_small, 12, $"{slot + 1}", x + 8f, bottom + 18f, busy ? UiTheme.TextDisabled : accent);
-            Text(_small, 12, entry.Name ?? "—", x + 8f, bottom + 40f, entry.Name is null || busy ? UiTheme.TextDisabled : UiTheme.Text);
+            _widgets.Caption(x + 8f, bottom + 18f, $"{slot + 1}", busy ? UiTheme.TextDisabled : accent);
+            _widgets.Caption(x + 8f, bottom + 40f, entry.Name ?? "—", entry.Name is null || busy ? UiTheme.TextDisabled : UiTheme.Text);
         }
-        Text(_small, 12, ControlLegend.ArenaHint, pad, size.Y - 24f, UiTheme.TextDisabled);
+        _widgets.Caption(pad, size.Y - 24f, ControlLegend.ArenaHint, UiTheme.TextDisabled);
     }
 
     private void DrawResults(Vector2f size, Color accent)

@@ -23,7 +23,8 @@ public sealed class RigUnitPainter
         new("Humanoid", ".Resources/.Rigs/humanoid.xbone.json", ".Resources/.Rigs/humanoid.contract.json", "humanoid"),
     ];
 
-    public const string CreatureKit = "creature";
+    /// <summary>The kit of a creature type without its own: the challenger's, tinted per unit.</summary>
+    public const string CreatureKit = "challenger";
     private static readonly Color WeaponTint = new(214, 218, 226);
 
     private readonly Dictionary<string, CrossBoneRigAdapter> _rigs = new(StringComparer.OrdinalIgnoreCase);
@@ -113,7 +114,7 @@ public sealed class RigUnitPainter
 
     /// <summary>
     /// The rig and kit for a unit: a player names its kit; a creature's base template finds its creature type,
-    /// whose rig key picks the rig and whose key picks a kit of that name (else the shared creature kit).
+    /// whose rig key picks the rig and whose key picks a kit of that name (else <see cref="CreatureKit"/>).
     /// </summary>
     public RigKitSelection Select(int? baseTemplateId, string? kit)
     {
