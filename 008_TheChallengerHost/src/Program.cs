@@ -35,9 +35,6 @@ public static class ExitCodes
 /// </summary>
 public static class Program
 {
-    /// <summary>The lobby's own port when --port is not given (the option's default is the arena server's).</summary>
-    public const int LobbyDefaultPort = 47_878;
-
     public static async Task<int> Main(string[] args)
     {
         if (!HostOptions.TryParse(args, out var options, out var error))
@@ -92,7 +89,7 @@ public static class Program
         {
             if (options.Mode == HostMode.Lobby)
             {
-                using var lobby = new LobbyServer(content, portGiven ? options.Port : LobbyDefaultPort, options.BindAddress);
+                using var lobby = new LobbyServer(content, portGiven ? options.Port : RoomDirectoryClient.DefaultPort, options.BindAddress);
                 await lobby.RunAsync(stop.Token);
                 return ExitCodes.Victory;
             }
