@@ -98,14 +98,11 @@ public sealed class LobbyScreen : ScreenBase
             // The create case is skipped while busy or when the address does not parse; _directory
             // is then kept for JoinListed to build the room's address.
             case "create" when !DirectoryBusy && ServerEndpoint.TryParse(_address, out _directory):
-                var createLevel = Rooms.Content.Levels.Single(l => l.Number == _createLevel);
-                var config = Rooms.ConfigFor(createLevel);
                 _createTask = RoomDirectoryClient.CreateAsync(
                     _directory,
                     new CreateRoomRequest(_createLevel, ArenaSimulation.SimCoreToken,
-                        // The creator's configuration for the level is forwarded as it stands; one still
-                        // below the level's minimum (never tuned) is left out, so the host uses its minimum.
-                        ArenaConfigValidator.Check(config, createLevel, Rooms.Content).IsAcceptable ? config.ToJson() : null),
+                        // The creator's configuration for the level is forwarded as it stands.
+                        Rooms.ConfigFor(Rooms.Content.Levels.Single(l => l.Number == _createLevel)).ToJson()),
                     _stop.Token);
                 break;
             default:
