@@ -10,8 +10,6 @@ using TheChallenger.Net;
 namespace TheChallenger.Game.Tests;
 
 /// <summary>Co-op: the client's remote seat against the real --serve and --lobby servers on loopback.</summary>
-// Game.ActiveGame is one static: classes that make a game share a collection so they never run at once.
-[Collection("ActiveGame")]
 public sealed class CoopTests : IDisposable
 {
     private static readonly ContentCatalog Content = ContentLoader.Load().Catalog!;
