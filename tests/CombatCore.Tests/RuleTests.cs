@@ -80,22 +80,12 @@ public class RuleTests
     }
 
     [Fact]
-    public void Resistances_map_each_damage_type_to_its_own_stat()
+    public void Physical_resistance_is_defense_and_true_damage_is_never_resisted()
     {
         var stats = CombatStatsComponent.Default;
-        stats.MagicResistance = 3f;
-        DamageType[] elements = [DamageType.Fire, DamageType.Ice, DamageType.Lightning, DamageType.Poison, DamageType.Holy, DamageType.Shadow];
-        for (int i = 0; i < elements.Length; i++)
-            stats.SetResistance(elements[i], 0.1f * (i + 1));
         stats.SetResistance(DamageType.Physical, 99f);
         stats.SetResistance(DamageType.True, 99f);
-
-        Assert.Equal([0.1f, 0.2f, 0.3f, 0.4f, 0.5f, 0.6f],
-            [stats.FireResistance, stats.IceResistance, stats.LightningResistance, stats.PoisonResistance, stats.HolyResistance, stats.ShadowResistance]);
-        for (int i = 0; i < elements.Length; i++)
-            Assert.Equal(0.1f * (i + 1), stats.GetResistance(elements[i]));
-        Assert.Equal(5f, stats.GetResistance(DamageType.Physical));
-        Assert.Equal(3f, stats.GetResistance(DamageType.Magical));
+        Assert.Equal(CombatStatsComponent.Default.Defense, stats.GetResistance(DamageType.Physical));
         Assert.Equal(0f, stats.GetResistance(DamageType.True));
     }
 

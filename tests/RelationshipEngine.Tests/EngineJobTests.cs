@@ -146,8 +146,9 @@ public class EngineJobTests
     {
         using var engine = new SocialRelationshipEngine(SocialRelationshipEnginePresets.CreateActionCombat());
         engine.DefineRelationship(1, 2, RelationshipStateType.Friendly);
+        var start = View(engine, 1, 2).Metrics;
         engine.Advance(TimeSpan.FromSeconds(29));
-        Assert.Equal(RelationshipStateType.Friendly, View(engine, 1, 2).State);
+        Assert.Equal(start, View(engine, 1, 2).Metrics);
         engine.Advance(TimeSpan.FromSeconds(60));
         Assert.Equal(RelationshipStateType.Neutral, View(engine, 1, 2).State);
 

@@ -55,16 +55,6 @@ public class DecayRuleTests
     }
 
     [Fact]
-    public void Decay_WaitsOneIdleIntervalThenPullsMetricsTowardZero()
-    {
-        var friendly = After(RelationshipStateType.Friendly, TimeSpan.Zero).Metrics;
-        Assert.Equal(friendly, After(RelationshipStateType.Friendly, TimeSpan.FromSeconds(29.5)).Metrics);
-        var decayed = After(RelationshipStateType.Friendly, TimeSpan.FromSeconds(31)).Metrics;
-        Assert.True(decayed.Bond < friendly.Bond && decayed.Trust < friendly.Trust);
-        Assert.Equal(RelationshipStateType.Neutral, After(RelationshipStateType.Hostile, TimeSpan.FromMinutes(5)).State);
-    }
-
-    [Fact]
     public void Decay_SparesRageAndFrozenAndSlowsForAllies()
     {
         Assert.Equal(RelationshipStateType.Rage, After(RelationshipStateType.Rage, TimeSpan.FromMinutes(5)).State);

@@ -206,14 +206,15 @@ public sealed class EngineJobsTests
         {
             if (self.Steps == 1)
             {
-                self.Engine.Particles.Burst(new Vector2f(50, 50), 10, Color.White, life: 0.1f);
+                // More than the pool holds: the full pool reuses its slots instead of growing.
+                self.Engine.Particles.Burst(new Vector2f(50, 50), self.Engine.Particles.Capacity + 6, Color.White, life: 0.1f);
                 aliveAfterBurst = self.Engine.Particles.AliveCount;
             }
         } });
 
         game.RunFor(0.4f);
 
-        Assert.Equal(10, aliveAfterBurst);
+        Assert.Equal(game.Particles.Capacity, aliveAfterBurst);
         Assert.Equal(0, game.Particles.AliveCount);
     }
 

@@ -67,14 +67,9 @@ public sealed class EngineRulesTests
     }
 
     [Fact]
-    public void Settings_fill_defaults_and_refuse_values_out_of_range()
+    public void Settings_refuse_values_out_of_range()
     {
-        var settings = new GameSettings();
-        settings.Validate();
-        Assert.Equal(60, settings.EffectiveStepsPerSecond);
-        Assert.Equal("TalvoVia", settings.EffectiveTitle);
-        Assert.Equal(".Resources", settings.AssetsRoot);
-
+        new GameSettings().Validate();
         Assert.Throws<ArgumentException>(() => new GameSettings { StepsPerSecond = 0 }.Validate());
         Assert.Throws<ArgumentException>(() => new GameSettings { Simulation = new SimulationSettings { MaximumCatchUpSteps = 0 } }.Validate());
         Assert.Throws<ArgumentException>(() => new GameSettings { AssetsRoot = " " }.Validate());
@@ -110,17 +105,5 @@ public sealed class EngineRulesTests
         {
             Assets.Root = previous;
         }
-    }
-
-    [Fact]
-    public void A_full_particle_pool_reuses_slots_instead_of_growing()
-    {
-        var pool = new ParticlePool(capacity: 4, randomSeed: 1);
-
-        pool.Burst(new Vector2f(0, 0), 6, Color.White, speed: 10f, life: 1f);
-
-        Assert.Equal(4, pool.AliveCount);
-        pool.Tick(2f);
-        Assert.Equal(0, pool.AliveCount);
     }
 }

@@ -149,8 +149,9 @@ public sealed class ClientTests : IDisposable
             var target = director.Snapshot!.Agents.First(a => a.IsAlive && a.TeamId != 0);
             for (var i = 0; i < 60; i++)
             {
-                var now = director.Snapshot!.Agents.FirstOrDefault(a => a.EntityId == target.EntityId);
-                if (!now.IsAlive || now.Health < target.MaxHealth) return;
+                // A killed creature stays in the snapshot as a corpse, so a missing one fails here.
+                var now = director.Snapshot!.Agents.First(a => a.EntityId == target.EntityId);
+                if (!now.IsAlive || now.Health < target.Health) return;
                 director.Session!.World.RepositionSeat(LocalArenaDirector.LocalSeatId, now.X - 1f, now.Z);
                 director.SendInput(0f, 0f, ArenaInputFlags.Attack, 1f, 0f);
                 director.Advance(0.1f);

@@ -88,6 +88,11 @@ public sealed class CoopTests : IDisposable
             ann.SendInput(1f, 0f, ArenaInputFlags.None, 0f, 0f);
             return _clients.All(c => c.Snapshot!.Players.Single(p => p.PlayerId == ann.SeatId).X > startX + 0.5f);
         });
+
+        // Slot 0 of the Warrior is Wide Cleave (2011): her cast reaches the host and shows in the snapshots.
+        var me = ann.Snapshot!.Players.Single(p => p.PlayerId == ann.SeatId);
+        ann.CastSkill(0, me.X + 1f, me.Y);
+        Run(() => ann.Snapshot!.SkillCastState.Casts.Any(c => c.CasterEntityId == ann.SeatId && c.SkillId == 2011));
     }
 
     [Fact]

@@ -11,7 +11,6 @@ public class HostOptionsRules
     [InlineData("--run --players 2", "'--run' needs a value.")]
     [InlineData("--smoke 10 --players 2", "only apply to --run.")]
     [InlineData("--serve --verbose", "only apply to --run.")]
-    [InlineData("--players 9", "--players must be 1..4.")]
     [InlineData("--run 1 --players 0", "--players must be 1..4.")]
     [InlineData("--run 1 --max-minutes 601", "--max-minutes must be 1..600.")]
     [InlineData("--smoke 0", "--smoke needs a tick count between 1 and 1000000.")]

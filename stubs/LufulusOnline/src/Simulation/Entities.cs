@@ -51,7 +51,7 @@ public abstract class CombatEntity
     public abstract float GroundX { get; set; }
     public abstract float GroundZ { get; set; }
     public StatusEffectComponent Status = StatusEffectComponent.Create();
-    public AttackStateComponent Attack = AttackStateComponent.Default;
+    public AttackStateComponent AttackPhase = AttackStateComponent.Default;
     public CombatAnimationPreset Preset { get; set; }
     public float FacingX { get; set; }
     public float FacingZ { get; set; } = 1f;
@@ -142,9 +142,6 @@ public sealed class AgentEntity : CombatEntity
 
     /// <summary>Brain tuning and state (a copy: write it back after changing it).</summary>
     public AIAgentComponent Agent { get; set; }
-
-    /// <summary>The swing (a copy: write it back after changing it).</summary>
-    public AttackStateComponent AttackPhase { get => Attack; set => Attack = value; }
 }
 
 /// <summary>A shot in flight: a weapon arrow or a skill's missile.</summary>

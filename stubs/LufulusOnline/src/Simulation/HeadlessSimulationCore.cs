@@ -166,7 +166,7 @@ public sealed class HeadlessSimulationCore : IDisposable
                 player.Health = player.MaxHealth;
                 player.Energy = player.MaxEnergy;
                 player.Status = StatusEffectComponent.Create();
-                player.Attack.Cancel(tick);
+                player.AttackPhase.Cancel(tick);
                 break;
             case SpawnCreatureCommand spawn:
                 SpawnAgent(spawn.TemplateId, spawn.ArenaIndex, spawn.X, spawn.Z, spawn.Level, tick);
@@ -199,8 +199,8 @@ public sealed class HeadlessSimulationCore : IDisposable
         // AttackSpeed above 1 shortens the windup and recovery of the class's weapon swing.
         var attackSpeed = Math.Clamp(definition.BaseStats.GetValueOrDefault("AttackSpeed", 1f), 0.25f, 4f);
         var timing = AttackStateComponent.Default;
-        player.Attack.WindupTicks = Math.Max(1, (int)MathF.Round(timing.WindupTicks / attackSpeed));
-        player.Attack.RecoveryTicks = Math.Max(1, (int)MathF.Round(timing.RecoveryTicks / attackSpeed));
+        player.AttackPhase.WindupTicks = Math.Max(1, (int)MathF.Round(timing.WindupTicks / attackSpeed));
+        player.AttackPhase.RecoveryTicks = Math.Max(1, (int)MathF.Round(timing.RecoveryTicks / attackSpeed));
         player.Skills = (loadout ?? definition.StartingSkills).Take(5).ToArray();
         player.SkillReadyTick = new int[5];
         player.Weapon = definition.Weapon;
@@ -213,12 +213,12 @@ public sealed class HeadlessSimulationCore : IDisposable
 
     private void TryAttack(PlayerEntity player, MeleeAttackCommand command, int tick)
     {
-        if (!player.IsAlive || player.Attack.InProgress || player.CastingId != 0 || player.Status.IsAttackBlocked())
+        if (!player.IsAlive || player.AttackPhase.InProgress || player.CastingId != 0 || player.Status.IsAttackBlocked())
             return;
         var (dx, dz) = Direction(command.DirectionX, command.DirectionZ, player.FacingX, player.FacingZ);
         player.AimX = player.FacingX = dx;
         player.AimZ = player.FacingZ = dz;
-        player.Attack.Begin(tick, dx, dz);
+        player.AttackPhase.Begin(tick, dx, dz);
         player.LastAttackCommitTick = tick;
         player.SwingHitsPlayers = command.CrossedLines;
         (player.StrideX, player.StrideZ) = ClampLength(command.StrideX, command.StrideZ, 1.5f);
@@ -239,15 +239,15 @@ public sealed class HeadlessSimulationCore : IDisposable
         if (!player.IsAlive)
             return;
         // A stun loses the windup, as it does for creatures.
-        if (player.Status.IsAttackBlocked() && player.Attack.Phase == AttackPhase.AttackWindup)
-            player.Attack.Cancel(tick);
-        if (player.Attack.InProgress && player.Attack.Advance(tick))
+        if (player.Status.IsAttackBlocked() && player.AttackPhase.Phase == AttackPhase.AttackWindup)
+            player.AttackPhase.Cancel(tick);
+        if (player.AttackPhase.InProgress && player.AttackPhase.Advance(tick))
             PlayerStrike(player);
 
         var moving = !player.Status.IsMovementBlocked() && (player.MoveX != 0f || player.MoveZ != 0f);
         var running = moving && player.Running && player.Energy > 0f;
         var speed = player.MoveSpeed * (running ? RunMultiplier : 1f) * player.Status.GetSpeedMultiplier()
-                    * (player.Attack.InProgress || player.CastingId != 0 ? 0.5f : 1f);
+                    * (player.AttackPhase.InProgress || player.CastingId != 0 ? 0.5f : 1f);
         player.VelocityX = moving ? player.MoveX * speed : 0f;
         player.VelocityZ = moving ? player.MoveZ * speed : 0f;
         player.X += player.VelocityX / TickRate;
@@ -277,8 +277,8 @@ public sealed class HeadlessSimulationCore : IDisposable
 
     private void PlayerStrike(PlayerEntity player)
     {
-        var dirX = player.Attack.DirX;
-        var dirZ = player.Attack.DirZ;
+        var dirX = player.AttackPhase.DirX;
+        var dirZ = player.AttackPhase.DirZ;
         if (player.Stance == WeaponStance.Ranged)
         {
             Launch(player, player.X + dirX * 0.6f, player.Y + dirZ * 0.6f, dirX, dirZ, ArrowSpeed, ArrowRange,
@@ -306,7 +306,7 @@ public sealed class HeadlessSimulationCore : IDisposable
 
     private bool TryCast(PlayerEntity player, int slot, float targetX, float targetZ, int tick)
     {
-        if (!player.IsAlive || player.CastingId != 0 || player.Attack.InProgress || player.Status.IsAttackBlocked())
+        if (!player.IsAlive || player.CastingId != 0 || player.AttackPhase.InProgress || player.Status.IsAttackBlocked())
             return false;
         if (slot < 0 || slot >= player.Skills.Length || slot >= player.SkillReadyTick.Length || tick < player.SkillReadyTick[slot])
             return false;
@@ -630,20 +630,20 @@ public sealed class HeadlessSimulationCore : IDisposable
         if (agent.Status.IsAttackBlocked())
         {
             // Stunned: the windup is lost and the body stands.
-            if (agent.Attack.Phase is AttackPhase.AttackWindup or AttackPhase.StrikeWindup)
+            if (agent.AttackPhase.Phase is AttackPhase.AttackWindup or AttackPhase.StrikeWindup)
             {
-                agent.Attack.Cancel(tick);
+                agent.AttackPhase.Cancel(tick);
                 agent.SlamPending = false;
             }
             brain.State = AIState.Combat;
             agent.Agent = brain;
             return;
         }
-        if (agent.Attack.InProgress)
+        if (agent.AttackPhase.InProgress)
         {
-            if (agent.Attack.Advance(tick))
+            if (agent.AttackPhase.Advance(tick))
                 AgentStrike(agent, Context.Find(brain.TargetEntityId));
-            brain.State = agent.Attack.InProgress ? AIState.Attacking : AIState.Combat;
+            brain.State = agent.AttackPhase.InProgress ? AIState.Attacking : AIState.Combat;
             agent.Agent = brain;
             return;
         }
@@ -688,9 +688,9 @@ public sealed class HeadlessSimulationCore : IDisposable
                 if (agent.SlamPending)
                     brain.NextAbilityTick = tick + agent.AbilityCooldownTicks;
                 agent.Preset = agent.SlamPending ? CombatAnimationPreset.GroundPlunge : PresetFor(agent.WeaponType, IsRanged(agent, brain));
-                agent.Attack.Begin(tick, agent.FacingX, agent.FacingZ);
+                agent.AttackPhase.Begin(tick, agent.FacingX, agent.FacingZ);
                 brain.State = AIState.Attacking;
-                var swing = agent.Attack.WindupTicks + agent.Attack.StrikeTicks + agent.Attack.RecoveryTicks;
+                var swing = agent.AttackPhase.WindupTicks + agent.AttackPhase.StrikeTicks + agent.AttackPhase.RecoveryTicks;
                 brain.NextAttackTick = tick + swing + (int)(brain.AttackCooldownTicks / aggression);
             }
         }
@@ -709,7 +709,7 @@ public sealed class HeadlessSimulationCore : IDisposable
 
     private void AgentStrike(AgentEntity agent, CombatEntity? target)
     {
-        var direction = new NVector2(agent.Attack.DirX, agent.Attack.DirZ);
+        var direction = new NVector2(agent.AttackPhase.DirX, agent.AttackPhase.DirZ);
         var origin = new NVector2(agent.X, agent.Z) + direction * BodyOffset(agent);
         if (agent.SlamPending)
         {
@@ -720,7 +720,7 @@ public sealed class HeadlessSimulationCore : IDisposable
         var range = agent.Agent.AttackRange;
         if (IsRanged(agent, agent.Agent))
         {
-            Launch(agent, agent.X, agent.Z, agent.Attack.DirX, agent.Attack.DirZ, ArrowSpeed * 0.7f, range + 2f,
+            Launch(agent, agent.X, agent.Z, agent.AttackPhase.DirX, agent.AttackPhase.DirZ, ArrowSpeed * 0.7f, range + 2f,
                 agent.AttackDamage, agent.DamageType, 0f, 0);
             return;
         }
@@ -736,7 +736,7 @@ public sealed class HeadlessSimulationCore : IDisposable
         var count = 0;
         foreach (var other in Context.GetAllAgents())
         {
-            if (other.IsAlive && other.Attack.InProgress && other.Agent.TargetEntityId == targetId)
+            if (other.IsAlive && other.AttackPhase.InProgress && other.Agent.TargetEntityId == targetId)
                 count++;
         }
         return count;

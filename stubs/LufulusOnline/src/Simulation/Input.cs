@@ -42,8 +42,9 @@ public sealed record RespawnCommand(int Tick, int PlayerId, int CommandId) : ICo
 public sealed record SetAgentMoraleCommand(int Tick, int EntityId, ushort FactorQ8, int FocusEntityId, int ExpiresTick,
     int CommandId) : ICommand;
 
+#pragma warning disable CS9113 // homeMapId: 009 passes it, and this stand-in keeps no home map.
 /// <summary>Spawns a creature of a template on team 1 in an arena; each level above 1 adds 10 % health and
-/// damage, and the creature records the map it calls home.</summary>
+/// damage.</summary>
 public sealed class SpawnCreatureCommand(int tick, int arenaIndex, int templateId, int level, float x, float z,
     int homeMapId, int commandId) : ICommand
 {
@@ -53,6 +54,5 @@ public sealed class SpawnCreatureCommand(int tick, int arenaIndex, int templateI
     public int Level => level;
     public float X => x;
     public float Z => z;
-    public int HomeMapId => homeMapId;
     public int CommandId => commandId;
 }

@@ -86,7 +86,7 @@ public sealed class DamageSystem
     private static void Kill(CombatEntity target, int tick)
     {
         target.IsAlive = false;
-        target.Attack.Cancel(tick);
+        target.AttackPhase.Cancel(tick);
         target.Status = StatusEffectComponent.Create();
         switch (target)
         {
@@ -276,19 +276,19 @@ public sealed class SnapshotSystem
         MaxHealth = p.MaxHealth,
         Energy = p.Energy,
         MaxEnergy = p.MaxEnergy,
-        IsAttacking = p.Attack.InProgress || p.CastingId != 0,
+        IsAttacking = p.AttackPhase.InProgress || p.CastingId != 0,
         IsAirborne = p.IsAirborne,
         JumpHeight = p.JumpHeight,
         WeaponStance = p.Stance,
-        CurrentAttackPhase = p.Attack.Phase,
-        AttackPhaseStartTick = p.Attack.PhaseStartTick,
-        AttackWindupTicks = p.Attack.WindupTicks,
-        AttackStrikeTicks = p.Attack.StrikeTicks,
-        AttackRecoveryTicks = p.Attack.RecoveryTicks,
+        CurrentAttackPhase = p.AttackPhase.Phase,
+        AttackPhaseStartTick = p.AttackPhase.PhaseStartTick,
+        AttackWindupTicks = p.AttackPhase.WindupTicks,
+        AttackStrikeTicks = p.AttackPhase.StrikeTicks,
+        AttackRecoveryTicks = p.AttackPhase.RecoveryTicks,
         AttackDirX = p.AimX,
         AttackDirY = p.AimZ,
-        AttackPhaseDirX = p.Attack.DirX,
-        AttackPhaseDirZ = p.Attack.DirZ,
+        AttackPhaseDirX = p.AttackPhase.DirX,
+        AttackPhaseDirZ = p.AttackPhase.DirZ,
         LastAttackCommitTick = p.LastAttackCommitTick,
         ActiveAttackPreset = p.Preset,
         EquippedWeaponTemplateId = EquipmentTemplates.WeaponTemplateFor(p.Weapon),
@@ -309,14 +309,14 @@ public sealed class SnapshotSystem
         CreatureTemplateId = a.TemplateId,
         CurrentState = a.Agent.State,
         TargetEntityId = a.Agent.TargetEntityId,
-        CurrentAttackPhase = a.Attack.Phase,
+        CurrentAttackPhase = a.AttackPhase.Phase,
         ActiveAttackPreset = a.Preset,
-        AttackPhaseStartTick = a.Attack.PhaseStartTick,
-        AttackWindupTicks = a.Attack.WindupTicks,
-        AttackStrikeTicks = a.Attack.StrikeTicks,
-        AttackRecoveryTicks = a.Attack.RecoveryTicks,
-        AttackDirX = a.Attack.DirX,
-        AttackDirZ = a.Attack.DirZ,
+        AttackPhaseStartTick = a.AttackPhase.PhaseStartTick,
+        AttackWindupTicks = a.AttackPhase.WindupTicks,
+        AttackStrikeTicks = a.AttackPhase.StrikeTicks,
+        AttackRecoveryTicks = a.AttackPhase.RecoveryTicks,
+        AttackDirX = a.AttackPhase.DirX,
+        AttackDirZ = a.AttackPhase.DirZ,
         FacingDirection = new Vector3(a.FacingX, 0f, a.FacingZ),
         EquippedWeaponType = a.WeaponType,
     };
