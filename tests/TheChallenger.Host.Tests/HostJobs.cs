@@ -60,7 +60,7 @@ public class HostJobs
         var (code, output, _) = RunHost("--list-levels");
         Assert.Equal(0, code);
         var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(3, lines.Length);
+        Assert.Equal(10, lines.Length);
         Assert.Matches(@"^\s+3\s+ember-quarry\s", lines[2]);
     }
 
@@ -86,7 +86,7 @@ public class HostJobs
         var (code, output, _) = RunHost("--run", "1", "--players", "2", "--max-minutes", "1", "--seed", "3");
         Assert.Contains(code, new[] { 0, 3, 4 });
         Assert.StartsWith("LEVEL 1 training-grounds \"Training Grounds\" min=10% ", output);
-        Assert.Contains("WAVE 1/4 tick=", output);
+        Assert.Contains("WAVE 1/5 tick=", output);
         var outcome = Regex.Match(output, @"OUTCOME (\w+) tick=");
         Assert.True(outcome.Success, output);
         Assert.Equal(code switch { 0 => "Victory", 3 => "Defeat", _ => "InProgress" }, outcome.Groups[1].Value);

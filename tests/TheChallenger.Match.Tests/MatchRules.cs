@@ -130,9 +130,9 @@ public class MatchRules
                      * (1f + rules.PartyHealthPerExtraPlayer), clone.MaxHealth, 3);
         Assert.True(clone.Ai.NeverFleeOverride && clone.Ai.LeashRange >= VariantFactory.ArenaLeashMeters);
         Assert.Single(plan.Waves[2], spawn => spawn.Rank == CreatureRank.Elite);
-        Assert.Equal(("boss", CreatureRank.Boss), (plan.Waves[3][^1].TypeKey, plan.Waves[3][^1].Rank));
+        Assert.Equal(("boss", CreatureRank.Boss), (plan.Waves[4][^1].TypeKey, plan.Waves[4][^1].Rank));
         // The boss calls the costliest other type of its level (archers here) as summoned creatures.
-        Assert.True(CreatureVariantId.TryDecode(plan.SummonVariant("boss", 3), out var summon));
+        Assert.True(CreatureVariantId.TryDecode(plan.SummonVariant("boss", 4), out var summon));
         Assert.Equal((4, CreatureRank.Summoned), (summon.BaseId, summon.Rank));
         Assert.Equal(0, plan.SummonVariant("grunt", 0));
 
