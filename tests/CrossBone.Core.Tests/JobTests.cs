@@ -78,6 +78,23 @@ public class JobTests
     }
 
     [Fact]
+    public void A_crossfade_started_past_a_clips_end_leaves_the_final_pose()
+    {
+        var project = Fixtures.Project();
+        var skeleton = SkeletonBuilder.BuildFromProject(project);
+        var controller = new AnimController(skeleton);
+        var attack = AnimClipCompiler.Compile("Attack", project);
+
+        controller.Play(attack, 0.6f);
+        Run(controller, 0.45f);
+        float crouched = World(skeleton, "pelvis").Y;
+        controller.CrossfadeAtTime(attack, 0.6f, 0.2f, 1f);
+        Run(controller, 0.1f);
+        Assert.False(controller.CurrentState.IsCrossfading);
+        Assert.NotEqual(crouched, World(skeleton, "pelvis").Y);
+    }
+
+    [Fact]
     public void Resolves_an_attack_clips_windup_strike_and_recovery()
     {
         var split = AttackPhaseResolver.Resolve(Fixtures.Project(), "Attack");

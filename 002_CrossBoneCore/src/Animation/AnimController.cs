@@ -165,12 +165,12 @@ public sealed class AnimController
 
         // Advance through the clip at unit speed.
         float remaining = startElapsed;
-        // Steps are capped at MaxAccumulator because AdvanceTimeline clamps anything larger and
-        // would lose the excess. For example, 0.25 s runs as 0.1, 0.1, 0.05. The loop stops early
-        // if a non-looping clip finishes.
+        // Steps are capped so the accumulator, leftover included, stays within MaxAccumulator,
+        // because AdvanceTimeline clamps anything larger and would lose the excess. For example,
+        // 0.25 s runs as 0.1, 0.1, 0.05. The loop stops early if a non-looping clip finishes.
         while (remaining > 0f && Playing && _clip != null)
         {
-            float step = MathF.Min(MaxAccumulator, remaining);
+            float step = MathF.Min(MaxAccumulator - _accumulator, remaining);
             AdvanceTimeline(step);
             remaining -= step;
         }
@@ -178,7 +178,7 @@ public sealed class AnimController
         ApplyPreviewPose();
 
         Speed    = savedSpeed;
-        _crossfading        = savedCrossfading;
+        _crossfading        = savedCrossfading && Playing && _clip != null;
         _crossfadeElapsed   = savedCrossfadeElapsed;
         // A blend at t = 0 writes the captured pose back onto the bones. The skeleton therefore
         // still shows the outgoing pose while the timeline sits at the advanced time.
