@@ -662,7 +662,8 @@ public static class RigImporter
         {
             for (int i = 0; i < inRig.Count; i++)
             {
-                if (string.Equals(StripPresetPrefix(inRig[i].Name), presetId, StringComparison.OrdinalIgnoreCase))
+                string rigName = string.IsNullOrWhiteSpace(inRig[i].Name) ? $"clip_{i}" : inRig[i].Name;
+                if (string.Equals(StripPresetPrefix(rigName), presetId, StringComparison.OrdinalIgnoreCase))
                 {
                     return new SourceAnimation
                     {
