@@ -114,6 +114,7 @@ public class GameFrameworkJobTests
         var (engine, entities, factions) = World();
         var blue = entities.Spawn("blue", factionId: FactionManager.PlayerFactionId);
         var red = entities.Spawn("red", factionId: FactionManager.EnemyFactionId);
+        engine.DefineRelationship(blue.Id, red.Id, RelationshipStateType.Ally);
         engine.RecordSignal(new AttackSignal(red.Id, blue.Id, 80f));
         engine.TryGetRelationship(blue.Id, red.Id, out var hurt);
         Assert.True(hurt!.IsFrozen);

@@ -30,13 +30,13 @@ public class StateThresholdTests
     }
 
     [Fact]
-    public void AttackOnAnEnemy_IsABetrayalThatEscalatesAndFreezes()
+    public void AttackOnAnAlly_IsABetrayalThatFreezes()
     {
         using var engine = new SocialRelationshipEngine();
-        engine.DefineRelationship(2, 1, RelationshipStateType.Hostile);
+        engine.DefineRelationship(2, 1, RelationshipStateType.Ally);
         engine.RecordSignal(new AttackSignal(1, 2, 20f));
         engine.TryGetRelationship(2, 1, out var view);
-        Assert.Equal(RelationshipStateType.Rage, view!.State);
+        Assert.True(view!.Emotions.HasFlag(EmotionalAffinity.Betrayed));
         Assert.True(view.IsFrozen);
         Assert.Equal(1, view.Betrayals);
     }
@@ -58,7 +58,7 @@ public class DecayRuleTests
     public void Decay_SparesRageAndFrozenAndSlowsForAllies()
     {
         Assert.Equal(RelationshipStateType.Rage, After(RelationshipStateType.Rage, TimeSpan.FromMinutes(5)).State);
-        var frozen = After(RelationshipStateType.Hostile, TimeSpan.FromMinutes(5), e => e.RecordSignal(new AttackSignal(2, 1, 5f)));
+        var frozen = After(RelationshipStateType.Ally, TimeSpan.FromMinutes(5), e => e.RecordSignal(new AttackSignal(2, 1, 5f)));
         Assert.True(frozen.IsFrozen);
         Assert.NotEqual(RelationshipStateType.Neutral, frozen.State);
 

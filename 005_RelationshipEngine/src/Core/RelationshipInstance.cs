@@ -245,11 +245,11 @@ sealed class RelationshipInstance
 
         LastStimulusTime = now;
 
-        bool wasHostile = oldState is RelationshipStateType.Hostile or RelationshipStateType.Rage;
+        bool wasFriendly = oldState is RelationshipStateType.Ally;
         bool betrayal = (context.Tags & (SocialEventTag.Betrayal | SocialEventTag.AlliedFire)) != 0;
-        // A non-positive hostile act against someone already Hostile or Rage also counts as
+        // A non-positive hostile act against someone regarded as an Ally also counts as
         // betrayal.
-        bool hostileBetrayal = !profile.PositiveEvent && delta.IsHostile() && wasHostile;
+        bool hostileBetrayal = !profile.PositiveEvent && delta.IsHostile() && wasFriendly;
 
         if (betrayal || hostileBetrayal)
         {
