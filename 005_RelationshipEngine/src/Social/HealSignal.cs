@@ -39,7 +39,7 @@ public class HealSignal(
                 SourceId = HealerId,
                 TargetId = RecipientId,
                 Magnitude = Math.Clamp(Amount / 100f, 0f, 1f),
-                Tags = IsOverheal ? SocialEventTag.Support : SocialEventTag.None,
+                Tags = IsOverheal ? SocialEventTag.None : SocialEventTag.Support,
                 Reason = SpellType,
                 LegacySignalType = Type
             }
