@@ -39,8 +39,8 @@ public class ResourceTransferSignal(
                 // Theft switches profile, tag, reason prefix and weight range together; the
                 // voluntary flag does not affect the event.
                 ProfileKey = IsTheft ? "Attack" : "ResourceTransfer",
-                SourceId = GiverId,
-                TargetId = ReceiverId,
+                SourceId = IsTheft ? ReceiverId : GiverId,
+                TargetId = IsTheft ? GiverId : ReceiverId,
                 Magnitude = IsTheft
                     ? Math.Clamp(Amount / 100f, 0.1f, 1f)
                     : Math.Clamp(Amount / 100f, 0.05f, 0.5f),
