@@ -109,7 +109,9 @@ public sealed class ArenaServer : IDisposable
         {
             while (!_stop.IsCancellationRequested)
             {
-                var socket = await _listener.AcceptTcpClientAsync(_stop.Token);
+                TcpClient socket;
+                try { socket = await _listener.AcceptTcpClientAsync(_stop.Token); }
+                catch (SocketException) when (!_stop.IsCancellationRequested) { continue; }
                 _dispatcher.Post(() =>
                 {
                     // This is checked again on the dispatcher, because a stop or the connection
