@@ -182,4 +182,26 @@ public class MatchRules
         Assert.True(PilotDifficulty.Easy.ReactionDelayTicks > PilotDifficulty.Normal.ReactionDelayTicks);
         Assert.True(PilotDifficulty.Normal.ReactionDelayTicks > PilotDifficulty.Hard.ReactionDelayTicks);
     }
+
+    [Fact]
+    public void APilotTauntsALoneEnemyAndCastsNothingOverARunningAction()
+    {
+        var taunt = new PilotSkill(1, 1, PilotTargetMode.Self, PilotSkillRole.Taunt, 0f, 5f, 100, 10, 10f, false);
+        var strike = new PilotSkill(2, 2, PilotTargetMode.Point, PilotSkillRole.Damage, 2f, 0f, 100, 10, 10f, false);
+        int reacted = PilotDifficulty.Hard.ReactionDelayTicks;
+        PilotView View(int tick, float health, bool busy) => new()
+        {
+            Tick = tick, Self = new PilotUnit(101, 0f, 0f, health, 100f), Enemies = [new PilotUnit(7, 1f, 0f, 50f, 50f)],
+            ActionInProgress = busy, ArenaHalfExtentX = 30f, ArenaHalfExtentZ = 30f,
+        };
+
+        var tank = new BotPilotBrain(new PilotKit { ClassId = "Warrior", Skills = [taunt] }, PilotDifficulty.Hard);
+        tank.Decide(View(0, 100f, false));
+        Assert.Equal(taunt.HotbarSlot, tank.Decide(View(reacted, 100f, false)).CastSlot);
+
+        var fleeing = new BotPilotBrain(new PilotKit { ClassId = "Warrior", Skills = [strike] }, PilotDifficulty.Hard);
+        fleeing.Decide(View(0, 10f, false));
+        Assert.Equal(-1, fleeing.Decide(View(reacted, 10f, true)).CastSlot);
+        Assert.Equal(strike.HotbarSlot, fleeing.Decide(View(reacted + 1, 10f, false)).CastSlot);
+    }
 }

@@ -235,7 +235,7 @@ public sealed class BotPilotBrain
         {
             // Each strike's reach is at least 1.5 m, so a skill with zero range still lands at
             // melee distance.
-            if (skill.DealsDamage && gap <= MathF.Max(skill.RangeMeters, 1.5f) && IsSlotReady(skill.HotbarSlot, view.Tick) && CanAfford(in skill))
+            if (!view.ActionInProgress && skill.DealsDamage && gap <= MathF.Max(skill.RangeMeters, 1.5f) && IsSlotReady(skill.HotbarSlot, view.Tick) && CanAfford(in skill))
             {
                 ChargeSlot(in skill, view.Tick);
                 return intent with { CastSlot = skill.HotbarSlot, CastX = threat.X, CastZ = threat.Z };
@@ -467,9 +467,9 @@ public sealed class BotPilotBrain
                 continue;
             }
 
-            // A count of 2 includes the pilot itself, because Self is passed as the centre, so it
+            // A count of 1 suffices, because Self is the centre but not in the enemy list, so it
             // is met by a single enemy within the radius.
-            if (skill.Role == PilotSkillRole.Taunt && _kit.IsMelee && CountWithin(view.Enemies, view.Self, skill.RadiusMeters) >= 2)
+            if (skill.Role == PilotSkillRole.Taunt && _kit.IsMelee && CountWithin(view.Enemies, view.Self, skill.RadiusMeters) >= 1)
             {
                 ChargeSlot(in skill, view.Tick);
                 return intent with { CastSlot = skill.HotbarSlot, CastX = view.Self.X, CastZ = view.Self.Z };
