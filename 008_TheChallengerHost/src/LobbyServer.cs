@@ -48,7 +48,9 @@ public sealed class LobbyServer : IDisposable
         {
             while (!_stop.IsCancellationRequested)
             {
-                var socket = await _listener.AcceptTcpClientAsync(_stop.Token);
+                TcpClient socket;
+                try { socket = await _listener.AcceptTcpClientAsync(_stop.Token); }
+                catch (SocketException) when (!_stop.IsCancellationRequested) { continue; }
                 // Accepted sockets are handed to the dispatcher so client and room lists are only
                 // touched on the thread that calls Step; the 32-client cap and disposal check
                 // happen there, not on the accept loop.
