@@ -109,7 +109,7 @@ public class HintRuleTests
     {
         var hint = HintFor(RelationshipStateType.Hostile);
         var back = BehaviorHintQ8.FromHint(hint).ToHint();
-        Assert.Equal(hint.Aggression, back.Aggression, 1f / 256f);
-        Assert.Equal(hint.Avoidance, back.Avoidance, 1f / 256f);
+        Assert.Equal(hint.Aggression, back.Aggression, 1f / BehaviorHintQ8.One);
+        Assert.Equal(hint.Avoidance, back.Avoidance, 1f / BehaviorHintQ8.One);
     }
 }

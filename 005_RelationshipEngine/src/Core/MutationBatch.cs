@@ -49,13 +49,13 @@ internal sealed class PendingRelationshipUpdate
 
         // The buffer grows to the log's full capacity rather than its current count, so later
         // captures from the same log reuse it without reallocating.
-        int capacity = relationship.RecentChangeLog.Count;
-        if (RecentChanges.Length < capacity)
+        int changeCount = relationship.RecentChangeLog.Count;
+        if (RecentChanges.Length < changeCount)
             RecentChanges = new SocialDeltaRecord[relationship.RecentChangeLog.Capacity];
         // Only the first RecentChangeCount entries are valid; any slots past them may hold stale
         // records from an earlier capture.
         relationship.RecentChangeLog.CopyTo(RecentChanges.AsSpan());
-        RecentChangeCount = capacity;
+        RecentChangeCount = changeCount;
     }
 
     /// <summary>

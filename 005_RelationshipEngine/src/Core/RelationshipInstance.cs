@@ -245,11 +245,11 @@ sealed class RelationshipInstance
 
         LastStimulusTime = now;
 
-        bool wasFriendly = oldState is RelationshipStateType.Ally;
+        bool wasAlly = oldState is RelationshipStateType.Ally;
         bool betrayal = (context.Tags & (SocialEventTag.Betrayal | SocialEventTag.AlliedFire)) != 0;
         // A non-positive hostile act against someone regarded as an Ally also counts as
         // betrayal.
-        bool hostileBetrayal = !profile.PositiveEvent && delta.IsHostile() && wasFriendly;
+        bool hostileBetrayal = !profile.PositiveEvent && delta.IsHostile() && wasAlly;
 
         if (betrayal || hostileBetrayal)
         {

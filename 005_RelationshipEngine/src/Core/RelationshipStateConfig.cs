@@ -7,7 +7,7 @@ namespace RelationshipEngine.Core;
 public sealed class RelationshipStateConfig
 {
     /// <summary>
-    /// Shallow copy; SocialMetricVector members are copied by value only if it is a struct.
+    /// Shallow copy; SocialMetricVector is a struct, so its members are copied by value.
     /// </summary>
     public RelationshipStateConfig Clone() => (RelationshipStateConfig)MemberwiseClone();
 
@@ -51,7 +51,7 @@ public sealed class RelationshipStateConfig
     public float SuspiciousHostilityThreshold { get; set; } = 0.26f;
 
     /// <summary>
-    /// Strength is probably Base plus Scale times a score; each pair adds to at most 1 (0.68+0.32,
+    /// Strength is Base plus Scale times a score; each pair adds to at most 1 (0.68+0.32,
     /// 0.45+0.45).
     /// </summary>
     public float HostileStrengthBase { get; set; } = 0.68f;

@@ -22,8 +22,8 @@ public static class DeterministicSimulationRunner
             throw new ArgumentOutOfRangeException(nameof(options.TickRate), "TickRate must be greater than zero.");
 
         var tickRate = options.TickRate;
-        // This is the length of one tick, not one second. At the default rate of 50 it is 20 ms.
-        var oneSimulatedSecond = TimeSpan.FromSeconds(1.0 / tickRate);
+        // The length of one tick. At the default rate of 50 it is 20 ms.
+        var tickDuration = TimeSpan.FromSeconds(1.0 / tickRate);
         var ticksProcessed = 0;
         var eventsProcessed = 0;
         var startingSimulationTime = engine.SimulationTime;
@@ -55,7 +55,7 @@ public static class DeterministicSimulationRunner
 
                 for (var tick = 0; tick < intervalTicks; tick++)
                 {
-                    engine.Advance(oneSimulatedSecond);
+                    engine.Advance(tickDuration);
                     ticksProcessed++;
                     options.OnTickAdvanced?.Invoke(new SimulationTickNotification(
                         stepIndex,

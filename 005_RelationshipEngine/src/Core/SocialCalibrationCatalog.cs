@@ -16,7 +16,7 @@ namespace RelationshipEngine.Core
         {
             // Keys are matched ignoring case, so "attack" and "Attack" select the same profile.
             // Adding a key that differs only in case would throw at initialization.
-            var profiles = new Dictionary<string, SocialEventProfile>(StringComparer.OrdinalIgnoreCase)
+            return new Dictionary<string, SocialEventProfile>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Attack"] = new()
                 {
@@ -188,7 +188,6 @@ namespace RelationshipEngine.Core
                     DirectActor = new SocialMetricVector(0f, 0f, 0f, 0f, 0f, 0f, 0.02f)
                 }
             };
-            return profiles;
         }
     }
 }

@@ -322,7 +322,7 @@ public sealed class DeterministicSimulationReporter
 
         public void CaptureSnapshot(EngineSnapshot snapshot, SimulationEventNotification? eventContext, SimulationTickNotification? tickContext)
         {
-            var relationshipsByPair = new Dictionary<(ulong SourceId, ulong TargetId), SocialDeltaRecord[]>();
+            var logsByPair = new Dictionary<(ulong SourceId, ulong TargetId), SocialDeltaRecord[]>();
             var currentSnapshots = new Dictionary<(ulong SourceId, ulong TargetId), RelationshipSnapshot>();
 
             foreach (RelationshipSnapshot relationship in snapshot.Relationships)
@@ -331,7 +331,7 @@ public sealed class DeterministicSimulationReporter
                 // Both the baseline and every capture pass through the same filter, so "Baseline"
                 // records never show up as new changes and never affect the overlap match.
                 SocialDeltaRecord[] currentLog = FilterTraceableChanges(relationship.RecentChanges);
-                relationshipsByPair[pairKey] = currentLog;
+                logsByPair[pairKey] = currentLog;
                 currentSnapshots[pairKey] = relationship;
 
                 // A pair with no earlier log is compared against an empty array, so its whole
@@ -370,7 +370,7 @@ public sealed class DeterministicSimulationReporter
             // disappears from a snapshot is forgotten. If it comes back, its full log is reported
             // again.
             _lastSeenLogs.Clear();
-            foreach (KeyValuePair<(ulong SourceId, ulong TargetId), SocialDeltaRecord[]> pair in relationshipsByPair)
+            foreach (KeyValuePair<(ulong SourceId, ulong TargetId), SocialDeltaRecord[]> pair in logsByPair)
             {
                 _lastSeenLogs[pair.Key] = pair.Value;
             }

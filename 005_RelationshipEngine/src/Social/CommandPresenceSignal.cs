@@ -39,10 +39,10 @@ public class CommandPresenceSignal : Signal, ISocialEventSignal
         // both lists yield duplicate events.
         var events = new SocialEventContext[NearbyAllyIds.Length + NearbyNeutralIds.Length];
         var i = 0;
-        for (var i1 = 0; i1 < NearbyAllyIds.Length; i1++)
-            events[i++] = CreateEvent(NearbyAllyIds[i1]);
-        for (var i1 = 0; i1 < NearbyNeutralIds.Length; i1++)
-            events[i++] = CreateEvent(NearbyNeutralIds[i1]);
+        for (var j = 0; j < NearbyAllyIds.Length; j++)
+            events[i++] = CreateEvent(NearbyAllyIds[j]);
+        for (var j = 0; j < NearbyNeutralIds.Length; j++)
+            events[i++] = CreateEvent(NearbyNeutralIds[j]);
         return events;
     }
 

@@ -37,8 +37,8 @@ public static class RelationshipBehaviorHintCalculator
     {
         // States missing from the lookup fall back to the configured unknown-state values instead
         // of throwing.
-        float affinity = config.AffinityByState.TryGetValue(state, out var value) ? value : config.UnknownStateAffinity;
-        float hostility = config.HostilityByState.TryGetValue(state, out var value2) ? value2 : config.UnknownStateHostility;
+        float affinity = config.AffinityByState.TryGetValue(state, out var stateAffinity) ? stateAffinity : config.UnknownStateAffinity;
+        float hostility = config.HostilityByState.TryGetValue(state, out var stateHostility) ? stateHostility : config.UnknownStateHostility;
         float neutralTrait = config.DefaultPersonalityTrait;
         float agreeableness = sourcePersonality?.Agreeableness ?? neutralTrait;
         float conscientiousness = sourcePersonality?.Conscientiousness ?? neutralTrait;
@@ -46,23 +46,23 @@ public static class RelationshipBehaviorHintCalculator
         // A custom courage trait wins when present; otherwise courage is the inverse of
         // neuroticism, so neuroticism 0.2 gives courage 0.8. With no personality, courage becomes
         // 1 minus the default trait.
-        float courage = sourcePersonality?.CustomTraits.TryGetValue(config.CourageTraitKey, out var value3) == true
-            ? value3 : 1f - neuroticism;
+        float courage = sourcePersonality?.CustomTraits.TryGetValue(config.CourageTraitKey, out var customCourage) == true
+            ? customCourage : 1f - neuroticism;
         float betrayal = (emotions & EmotionalAffinity.Betrayed) != 0 ? 1f : 0f;
         // An alliance feeds the positive-commitment input of every score.
-        float warState = state is RelationshipStateType.Ally ? 1f : 0f;
+        float positiveCommitment = state is RelationshipStateType.Ally ? 1f : 0f;
         // Cooperation is scored first with a zero cooperation input, because the other four hints
         // take the finished cooperation score as an input and cooperation cannot depend on itself.
         float cooperation = Score(config.CooperationWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,
-            neuroticism, courage, warState, 0f);
+            neuroticism, courage, positiveCommitment, 0f);
         float protection = Score(config.ProtectionWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,
-            neuroticism, courage, warState, cooperation);
+            neuroticism, courage, positiveCommitment, cooperation);
         float aggression = Score(config.AggressionWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,
-            neuroticism, courage, warState, cooperation);
+            neuroticism, courage, positiveCommitment, cooperation);
         float avoidance = Score(config.AvoidanceWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,
-            neuroticism, courage, warState, cooperation);
+            neuroticism, courage, positiveCommitment, cooperation);
         float confidence = Score(config.ConfidenceWeights, affinity, hostility, metrics, betrayal, agreeableness, conscientiousness,
-            neuroticism, courage, warState, cooperation);
+            neuroticism, courage, positiveCommitment, cooperation);
         return new RelationshipBehaviorHint(cooperation, protection, aggression, avoidance, confidence);
     }
 

@@ -52,10 +52,10 @@ namespace RelationshipEngine.Social
         {
             // Negative kill counts count as zero; at the default 0.05 per kill the 0.25 cap is
             // reached at 5 kills.
-            float num = Math.Min(KillContributionCap, Math.Max(0, killCount) * KillCountWeight);
+            float killContribution = Math.Min(KillContributionCap, Math.Max(0, killCount) * KillCountWeight);
             // Respect adds to threat like anger does; e.g. anger 1 and suspicion 1 give 0.64
             // before kills, and any total above 1 is clamped to 1.
-            return Math.Clamp(metrics.Anger * AngerWeight + metrics.Suspicion * SuspicionWeight + metrics.Fear * FearWeight + metrics.Respect * RespectWeight + num, 0.0f, 1.0f);
+            return Math.Clamp(metrics.Anger * AngerWeight + metrics.Suspicion * SuspicionWeight + metrics.Fear * FearWeight + metrics.Respect * RespectWeight + killContribution, 0.0f, 1.0f);
         }
     }
 }
