@@ -410,8 +410,8 @@ public static class MeleeGeometry
 
         // Only the target side is padded. The capsule radius comes from the footprint, so hit
         // tests and telegraph outlines share one geometry.
-        float nt = MathF.Max(0f, targetRadius) * MathF.Max(0f, targetRadiusFactor) + MathF.Max(0f, hitPadding);
-        float combined = footprint.Radius + nt;
+        float targetPadding = MathF.Max(0f, targetRadius) * MathF.Max(0f, targetRadiusFactor) + MathF.Max(0f, hitPadding);
+        float combined = footprint.Radius + targetPadding;
         // Overlap holds when the point-to-axis distance is within capsule radius plus target
         // padding. Both sides are squared to avoid a square root.
         return DistanceSqPointToSegment(targetPos, footprint.Start, footprint.End) <= combined * combined;

@@ -41,8 +41,7 @@ public static class MeleeTelegraphGeometry
         // This is the clockwise perpendicular, the same as in the trapezoid and wedge tests, so
         // lateral offsets shift to the same side everywhere.
         Vector2 side = new(normalizedDirection.Y, -normalizedDirection.X);
-        Vector2 shiftedOrigin = origin + normalizedDirection * clampedOffset + side * lateralOffset;
-        Vector2 start = shiftedOrigin;
+        Vector2 start = origin + normalizedDirection * clampedOffset + side * lateralOffset;
         Vector2 end = start + normalizedDirection * clampedLength;
         Vector2 center = (start + end) * 0.5f;
         // This includes both round caps. For example, length 2 and width 1 give a total of 3.

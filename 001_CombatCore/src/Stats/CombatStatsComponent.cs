@@ -7,7 +7,7 @@ namespace CombatCore.Stats
 {
     /// <summary>
     /// ECS component for entity combat statistics.
-    /// Deterministic serialization (DD-7.2.1).
+    /// Deterministic serialization.
     /// </summary>
     public struct CombatStatsComponent : IDeterministicSerializable
     {
@@ -239,14 +239,14 @@ namespace CombatCore.Stats
 
     /// <summary>
     /// Vitals component (health and max health).
-    /// Deterministic serialization (DD-7.2.1).
+    /// Deterministic serialization.
     /// </summary>
     public struct VitalsComponent : IDeterministicSerializable
     {
         /// <summary>Maximum health capacity.</summary>
         public float MaxHealth;
 
-        /// <summary>Current health (clamped to 0..MaxHealth, DD-3.8.1).</summary>
+        /// <summary>Current health (clamped to 0..MaxHealth).</summary>
         public float Health;
 
         /// <summary>
@@ -271,7 +271,7 @@ namespace CombatCore.Stats
         public readonly bool IsDead => Health <= 0;
 
         /// <summary>
-        /// Applies damage to vitals (clamps at 0, DD-3.8.1).
+        /// Applies damage to vitals (clamps at 0).
         /// </summary>
         public VitalsComponent ApplyDamage(float amount)
         {

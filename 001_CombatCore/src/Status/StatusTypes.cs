@@ -99,8 +99,8 @@ namespace CombatCore.Status
 
     /// <summary>
     /// Fixed-size status effect component using eight inline fields.
-    /// Max 8 simultaneous effects per entity (DD-2.2.4).
-    /// Deterministic serialization (DD-7.2.3).
+    /// Max 8 simultaneous effects per entity.
+    /// Deterministic serialization.
     /// </summary>
     public struct StatusEffectComponent : Determinism.IDeterministicSerializable
     {

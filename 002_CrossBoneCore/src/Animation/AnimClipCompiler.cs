@@ -72,9 +72,7 @@ public static class AnimClipCompiler
             {
                 foreach (var (boneName, rot) in stanceData.D3)
                 {
-                    var quat = rot.ToQuaternion();
-                    var pos  = rot.ToPosition();
-                    pose[boneName] = new BoneTarget(quat, pos);
+                    pose[boneName] = new BoneTarget(rot.ToQuaternion(), rot.ToPosition());
                 }
             }
 
@@ -82,9 +80,7 @@ public static class AnimClipCompiler
 
             // The recorded stance name is the raw authored name when resolution failed, so the
             // phase still shows which stance it asked for.
-            var phase = new AnimPhase(pose, phaseData.Fraction, ease, resolvedStanceName);
-
-            clip.Phases.Add(phase);
+            clip.Phases.Add(new AnimPhase(pose, phaseData.Fraction, ease, resolvedStanceName));
         }
 
         return clip;

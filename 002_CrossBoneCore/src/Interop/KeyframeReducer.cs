@@ -95,7 +95,7 @@ public static class KeyframeReducer
         DenseClip dense, List<int> keys, float rotTol, float posTol)
     {
         int worst = -1;
-        float best = 0f, maxRot = 0f, maxPos = 0f;
+        float worstScore = 0f, maxRot = 0f, maxPos = 0f;
         for (int k = 1; k < keys.Count; k++)
         {
             int a = keys[k - 1], b = keys[k];
@@ -112,13 +112,13 @@ public static class KeyframeReducer
                 maxRot = MathF.Max(maxRot, rot);
                 maxPos = MathF.Max(maxPos, pos);
                 float score = MathF.Max(rot / rotTol, pos / posTol);
-                if (score > best)
+                if (score > worstScore)
                 {
-                    best = score;
+                    worstScore = score;
                     worst = f;
                 }
             }
         }
-        return (worst, best, maxRot, maxPos);
+        return (worst, worstScore, maxRot, maxPos);
     }
 }

@@ -86,7 +86,7 @@ public static class RigImporter
         TargetRig rig = BuildRig(riggedGraph, map, options, report);
         report.BoneCount = rig.Definitions.Count;
 
-        var project = new CrossBoneProject { FormatVersion = 2, Bones = rig.Definitions };
+        var project = new CrossBoneProject { FormatVersion = CrossBoneProject.CurrentFormatVersion, Bones = rig.Definitions };
         project.Stances[options.RestStanceName] = BuildRestStance(rig);
 
         ImportClips(project, rig, riggedGraph, map, options, clipMap, fps, reduction, report);
@@ -241,14 +241,14 @@ public static class RigImporter
         // the child's Offset is computed.
         foreach (string name in OrderByDepth(chainTargets.Keys, parentOf))
         {
-            var (joint, origin2) = chainTargets[name];
+            var (joint, boneOrigin) = chainTargets[name];
             var bone = new TargetBone
             {
                 Name = name,
                 SourceJoint = joint,
                 SourceJointName = graph.Joints[joint].Name,
                 Parent = parentOf[name] ?? rig.OriginName,
-                Origin = origin2,
+                Origin = boneOrigin,
                 IsRoot = string.Equals(name, rig.RootBoneName, StringComparison.OrdinalIgnoreCase)
             };
             bone.RestWorld = forwardFix.Rotate(graph.Joints[joint].RestWorldPosition) * scale;
@@ -789,12 +789,12 @@ public static class RigImporter
             }
         }
 
-        var worldRotations = new Dictionary<string, Quaternion[]>(StringComparer.Ordinal);
-        var worldPositions = new Dictionary<string, Vec3[]>(StringComparer.Ordinal);
+        var localRotations = new Dictionary<string, Quaternion[]>(StringComparer.Ordinal);
+        var positionDeltas = new Dictionary<string, Vec3[]>(StringComparer.Ordinal);
         foreach (TargetBone bone in animated)
         {
-            worldRotations[bone.Name] = new Quaternion[frameCount];
-            worldPositions[bone.Name] = new Vec3[frameCount];
+            localRotations[bone.Name] = new Quaternion[frameCount];
+            positionDeltas[bone.Name] = new Vec3[frameCount];
         }
 
         var frameRotations = new Quaternion[rig.Bones.Count];
@@ -822,10 +822,10 @@ public static class RigImporter
                     frameWorldPositions[i] = bone.RestWorld;
                     continue;
                 }
-                Quaternion restInLocal = animation.Graph.Joints[joint].RestWorldRotation;
-                (Quaternion keyWorldLocal, Vec3 keyWorldPosition) = sampled[joint];
+                Quaternion restWorldRotation = animation.Graph.Joints[joint].RestWorldRotation;
+                (Quaternion keyWorldRotation, Vec3 keyWorldPosition) = sampled[joint];
                 // R_new = g ∘ W ∘ R⁰⁻¹ ∘ g⁻¹ — the rig-wide basis change.
-                frameRotations[i] = (forwardFix * keyWorldLocal * restInLocal.Conjugated() * forwardFixInv).Normalized();
+                frameRotations[i] = (forwardFix * keyWorldRotation * restWorldRotation.Conjugated() * forwardFixInv).Normalized();
                 // Positions take the same forward fix and scale as the rest data in BuildRig.
                 // Otherwise the subtraction of Offset below would mix two conventions.
                 frameWorldPositions[i] = forwardFix.Rotate(keyWorldPosition) * scale;
@@ -844,20 +844,20 @@ public static class RigImporter
 
                 // Leg bones carry position only: their rotation is always identity, and their
                 // movement lives in the position track.
-                worldRotations[bone.Name][frame] = bone.IsLeg
+                localRotations[bone.Name][frame] = bone.IsLeg
                     ? Quaternion.Identity
                     : (parentWorldRotation.Conjugated() * frameRotations[index]).Normalized();
                 // Position in the parent's frame, minus the rest offset.
                 Vec3 localAfterRest = parentWorldRotation.Conjugated().Rotate(frameWorldPositions[index] - parentWorldPosition);
                 // A bone resting exactly at its rest offset yields a zero delta. This is what the
                 // threshold test below measures.
-                worldPositions[bone.Name][frame] = localAfterRest - bone.Offset;
+                positionDeltas[bone.Name][frame] = localAfterRest - bone.Offset;
             }
         }
 
         // Zeroing X and Z on the root keeps the clip in place while keeping vertical motion such
         // as bobbing or jumping. This only takes effect when the root bone is animated.
-        if (stripRootXZ && worldPositions.TryGetValue(rig.RootBoneName, out Vec3[] rootTrack))
+        if (stripRootXZ && positionDeltas.TryGetValue(rig.RootBoneName, out Vec3[] rootTrack))
         {
             for (int frame = 0; frame < frameCount; frame++)
             {
@@ -868,7 +868,7 @@ public static class RigImporter
         var tracks = new List<DenseClipTrack>(animated.Count);
         foreach (TargetBone bone in animated)
         {
-            Vec3[] positions = worldPositions[bone.Name];
+            Vec3[] positions = positionDeltas[bone.Name];
             // Legs and the root always keep a position track. Other bones get one only if some
             // frame drifts beyond PositionChannelThresholdM (5 mm).
             bool movement = bone.IsLeg || bone.IsRoot;
@@ -886,7 +886,7 @@ public static class RigImporter
             tracks.Add(new DenseClipTrack
             {
                 BoneName = bone.Name,
-                Rotation = worldRotations[bone.Name],
+                Rotation = localRotations[bone.Name],
                 PositionDelta = movement ? positions : null
             });
         }

@@ -48,12 +48,11 @@ public static class GltfExporter
         for (var i = 0; i < bones.Count; i++)
         {
             var bone = bones[i];
-            var node = new GltfNode
+            nodes.Add(new GltfNode
             {
                 Name = bone.Name,
                 Translation = new[] { bone.Offset[0], bone.Offset[1], bone.Offset[2] },
-            };
-            nodes.Add(node);
+            });
         }
         for (var i = 0; i < bones.Count; i++)
         {
@@ -285,13 +284,13 @@ public static class GltfExporter
                 }
             }
 
-            var inv = MathF.Sqrt(tipx * tipx + tipy * tipy + tipz * tipz);
+            var tipLength = MathF.Sqrt(tipx * tipx + tipy * tipy + tipz * tipz);
             // A child at the same position as its bone gives a zero direction, so the shape falls
             // back to +Y with the default length.
-            if (inv < 1e-6f) { tipx = 0; tipy = 1; tipz = 0; inv = 1f; if (length < 1e-5f) length = 0.05f; }
-            var nx = tipx / inv;
-            var ny = tipy / inv;
-            var nz = tipz / inv;
+            if (tipLength < 1e-6f) { tipx = 0; tipy = 1; tipz = 0; tipLength = 1f; if (length < 1e-5f) length = 0.05f; }
+            var nx = tipx / tipLength;
+            var ny = tipy / tipLength;
+            var nz = tipz / tipLength;
             if (length < 1e-5f) length = 0.05f;
 
             // Any vector not parallel to N makes a valid tangent seed.
