@@ -254,7 +254,6 @@ internal struct LogMessageBuilder
     public string ToStringAndClear()
     {
         // A disabled builder yields an empty string.
-        var result = sb?.ToString() ?? string.Empty;
-        return result;
+        return sb?.ToString() ?? string.Empty;
     }
 }

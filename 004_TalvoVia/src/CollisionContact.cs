@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace TalvoVia;
 
-/// <summary>Contact record between two bodies; see docs/physics-roadmap.md.</summary>
+/// <summary>Contact record between two bodies.</summary>
 [System.Obsolete("Experimental parallel physics facade; use CollisionMask + IPusher push-out (see docs/physics-roadmap.md).")]
 public sealed record CollisionContact(
     PhysicsBody A,

@@ -578,17 +578,17 @@ public class LightingLayer : GameObject
         for (int i = 0; i < nearOccluders.Count; i++)
         {
             NearOccluder candidate = nearOccluders[i];
-            // Both branches write the same out variables, so circleFraction holds the hit fraction
+            // Both branches write the same out variables, so fraction holds the hit fraction
             // whichever shape was tested.
             bool crossed = candidate.Radius > 0
-                ? LinecastMath.TryIntersectCircle(start, end, candidate.Center, candidate.Radius, out float circleFraction, out Vector2f circlePoint)
-                : LinecastMath.TryIntersect(start, end, candidate.Bounds, out circleFraction, out circlePoint);
+                ? LinecastMath.TryIntersectCircle(start, end, candidate.Center, candidate.Radius, out float fraction, out Vector2f point)
+                : LinecastMath.TryIntersect(start, end, candidate.Bounds, out fraction, out point);
             // A strictly smaller fraction is required, so on ties the earlier occluder in the list
             // wins.
-            if (!crossed || circleFraction >= bestFraction) continue;
+            if (!crossed || fraction >= bestFraction) continue;
             best = candidate.Object;
-            bestFraction = circleFraction;
-            bestPoint = circlePoint;
+            bestFraction = fraction;
+            bestPoint = point;
         }
 
         if (best is null)

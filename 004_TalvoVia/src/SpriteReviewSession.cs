@@ -54,7 +54,7 @@ internal sealed class SpriteReviewSession : IDisposable
                 using var image = new Image(bytes);
                 // The decoded size must agree with both the declared width and height and the
                 // targets' size; any mismatch rejects the whole request.
-                if ((uint)image.Size.X != candidate.Width || (uint)image.Size.Y != candidate.Height || image.Size != required)
+                if (image.Size.X != candidate.Width || image.Size.Y != candidate.Height || image.Size != required)
                     throw new InvalidOperationException($"SPRITE_REVIEW_DIMENSION_REJECTED: {candidate.NodeId} is {image.Size.X}x{image.Size.Y}; expected {required.X}x{required.Y}.");
                 candidates.Add((candidate, new Texture(image)));
             }
