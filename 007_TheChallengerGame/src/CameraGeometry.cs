@@ -24,7 +24,7 @@ public static class CameraGeometry
     public static Vector2f ViewSize(float widthMetres, float aspect)
     {
         // Widths are in metres at 32 pixels each; 38 metres gives 1216 pixels.
-        var width = ClampWidth(widthMetres) * 32f;
+        var width = ClampWidth(widthMetres) * WorldView.PixelsPerMetre;
         return new(width, width * aspect);
     }
 

@@ -57,7 +57,7 @@ public sealed class CameraRig : GameObject
         // viewport band.
         float aspect = Engine.UiSize.Y * viewport.Height / Math.Max(1, Engine.UiSize.X);
         // Camera size is in pixels at 32 per metre; dividing recovers the width in metres.
-        float currentWidthMetres = preserveZoom ? CameraGeometry.ClampWidth(Engine.Camera.Size.X / 32f) : CameraGeometry.InitialWidthMetres;
+        float currentWidthMetres = preserveZoom ? CameraGeometry.ClampWidth(Engine.Camera.Size.X / WorldView.PixelsPerMetre) : CameraGeometry.InitialWidthMetres;
         Engine.Camera.Size = CameraGeometry.ViewSize(currentWidthMetres, aspect);
         // Restores the followed position so a rebuild does not reset the view.
         if (_lastCenter is { } last) Engine.Camera.Position = last;
@@ -86,7 +86,7 @@ public sealed class CameraRig : GameObject
                 // Interpolates between snapshots so following stays smooth between updates.
                 float alpha = _view.Timeline.Alpha(Engine.ElapsedSeconds);
                 var position = _view.Timeline.PlayerPosition(player.PlayerId, player.X, player.Y, alpha);
-                center = WorldView.ToScreen(position.Item1, position.Item2);
+                center = WorldView.ToScreen(position.X, position.Z);
                 return true;
             }
         return false;

@@ -146,13 +146,13 @@ namespace TheChallenger.Game
                           - (Engine.IsKeyPressed(Keyboard.Key.Left) ? 1 : 0);
             if (direction != 0)
             {
-                var traitKey = _types[_focusRow];
+                var typeKey = _types[_focusRow];
                 var trait = _traits[_focusColumn];
                 // Step moves the value by the trait's step in the given direction, bounded by the
                 // trait's cap.
                 var percent = TraitBarMath.Step(
-                    _config.Percent(traitKey, trait.Key), direction, trait.StepPercent, trait.MaxPercent);
-                _config = _config.WithPercent(traitKey, trait.Key, percent);
+                    _config.Percent(typeKey, trait.Key), direction, trait.StepPercent, trait.MaxPercent);
+                _config = _config.WithPercent(typeKey, trait.Key, percent);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using LufulusOnline.Simulation.World;
 using SFML.Graphics;
 using Stride.Core.Mathematics;
+using TheChallenger.Match;
 
 namespace TheChallenger.Game
 {
@@ -39,7 +40,7 @@ namespace TheChallenger.Game
             var definition = Definition;
             // Advance takes the definition by ref, so it is given a local copy instead of the
             // property.
-            State = ArenaGateRuntime.Advance(State, ref definition, probes, backlog, 50);
+            State = ArenaGateRuntime.Advance(State, ref definition, probes, backlog, ArenaSimulation.TickRate);
         }
 
         /// <summary>

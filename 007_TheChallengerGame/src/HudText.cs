@@ -1,4 +1,5 @@
 using System.Globalization;
+using TheChallenger.Match;
 
 namespace TheChallenger.Game;
 
@@ -12,7 +13,7 @@ public static class HudText
     /// <summary>Ticks at 50 per second as "m:ss".</summary>
     public static string Clock(int ticks)
     {
-        var seconds = Math.Max(0, (ticks + 49) / 50);
+        var seconds = Math.Max(0, (ticks + ArenaSimulation.TickRate - 1) / ArenaSimulation.TickRate);
         return $"{seconds / 60}:{seconds % 60:00}";
     }
 }

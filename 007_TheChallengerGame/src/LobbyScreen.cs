@@ -226,12 +226,12 @@ public sealed class LobbyScreen : ScreenBase
             foreach (var info in _listed.Skip(_page * 4).Take(4))
             {
                 // A listed room may name a level the local content lacks.
-                string track = Rooms.Content.Levels.FirstOrDefault(l => l.Number == info.LevelNumber)?.Name ?? "Unknown level";
+                string levelName = Rooms.Content.Levels.FirstOrDefault(l => l.Number == info.LevelNumber)?.Name ?? "Unknown level";
                 Widgets.Button(new UiButton
                 {
                     Id = $"room-{info.Port}",
                     Label = $"Level {info.LevelNumber} · {info.Humans}/4 players",
-                    SubLabel = track,
+                    SubLabel = levelName,
                     DisabledReason = info.Started ? "Match in progress" : info.Humans >= 4 ? "Room full" : null,
                 }, rightX, y, 700f, UiTheme.Accent);
                 y += 70f;

@@ -18,7 +18,7 @@ public sealed class UnitLayer : GameObject
     private static readonly Color ChallengerColor = new(96, 186, 255);
     private static readonly Color MasterColor = new(232, 104, 96);
     private static readonly Color BossColor = new(255, 176, 64);
-    private static readonly Color PossessedColor = new(255, 240, 140);
+    private static readonly Color CrownColor = new(255, 240, 140);
     private static readonly Color HealthBackColor = new(18, 20, 26, 200);
     private static readonly Color HealthColor = new(120, 220, 130);
     private static readonly Color TelegraphColor = new(255, 236, 150, 130);
@@ -528,7 +528,7 @@ public sealed class UnitLayer : GameObject
         // Three points turn the circle into the triangle drawn as the crown.
         _crown.SetPointCount(3);
         _crown.Position = new Vector2f(center.X, center.Y - WorldView.ToPixels(radiusMetres) - 16f);
-        _crown.FillColor = PossessedColor;
+        _crown.FillColor = CrownColor;
         Engine.Target.Draw(_crown);
     }
     /// <summary>A strike landed: a short flash at the weapon's reach along
@@ -729,7 +729,7 @@ public sealed class UnitLayer : GameObject
                 // fails, it falls through to the flat shape.
                 if (pose != null && _painter.Paint(corpse.Selection, pose, new RigPaint(screen,
                     WorldView.ToPixels(corpse.RadiusMetres), corpse.Color, corpse.FacingDegrees,
-                    corpse.Loadout, 1f, 0f, (byte)(255 * fade), true, "", null)))
+                    corpse.Loadout, 1f, 0f, (byte)(Opaque * fade), true, "", null)))
                     continue;
             }
             // The flat shape has to land above anything the painter still queues.

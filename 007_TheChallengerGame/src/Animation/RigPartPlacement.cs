@@ -23,7 +23,7 @@ public static class RigPartPlacement
     /// The offset of a weapon that has left the hand: a fifth of the radius forward and 1.8 radii to the
     /// side of the hand it left, turned to the facing.
     /// </summary>
-    public static (float ForwardSpan, float DownSpan) DroppedWeaponOffset(float radius, bool left, float facing)
+    public static (float X, float Y) DroppedWeaponOffset(float radius, bool left, float facing)
     {
         // Left hand drops to the negative side. With radius 10 and facing 0 the offset is (2,
         // -18); the right hand gives (2, 18).

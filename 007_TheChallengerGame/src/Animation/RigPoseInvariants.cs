@@ -90,12 +90,12 @@ public static class RigPoseInvariants
 
         // This is the direction from elbow to forearm joint, compared with shoulder to elbow
         // below.
-        float upper = DirectionDegrees(arm, front);
+        float outgoing = DirectionDegrees(arm, front);
         float incoming = DirectionDegrees(shoulder, arm);
 
         // The exterior angle at the elbow: straight limbs read 0, a right angle reads 90.
         // The wrap keeps "straight" at 0 even across the seam.
-        return MathF.Abs(FacingSmoother.Wrap(upper - incoming));
+        return MathF.Abs(FacingSmoother.Wrap(outgoing - incoming));
     }
 
     /// <summary>
