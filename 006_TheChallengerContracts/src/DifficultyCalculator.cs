@@ -60,16 +60,16 @@ public static class DifficultyCalculator
         float totalWeight = traits.TotalWeight;
         if (totalWeight <= 0f)
             return 0f;
-        float spellness = 0f;
+        float coverage = 0f;
         foreach (var trait in traits.Traits)
         {
             // A percent above the trait's cap or below 0 is clamped, so over-configuring cannot
             // raise the score.
             int percent = Math.Clamp(config.Percent(typeKey, trait.Key), 0, trait.MaxPercent);
             // Example: weight 2 at 50% adds 1; with total weight 4 that trait alone scores 0.25.
-            spellness += trait.Weight * percent / 100f;
+            coverage += trait.Weight * percent / 100f;
         }
-        return spellness / totalWeight;
+        return coverage / totalWeight;
     }
 
     /// <summary>The level's scalar arena difficulty 0..100 = share-weighted spell coverage × 100.</summary>

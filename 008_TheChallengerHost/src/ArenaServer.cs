@@ -64,7 +64,7 @@ public sealed class ArenaServer : IDisposable
         LevelDefinition level,
         ArenaConfig config,
         ulong seed,
-        int port = 47877,
+        int port = WireProtocol.DefaultPort,
         IPAddress? address = null,
         int idleSeconds = 0)
     {
@@ -181,9 +181,7 @@ public sealed class ArenaServer : IDisposable
             if (!ok) peer.Connection.CloseAfterFlush();
             return;
         }
-        var opcode = default(WireOpcode);
-        ReadOnlyMemory<byte> bytes = default;
-        if (!WireProtocol.TryReadEnvelope(in frame, out opcode, out bytes))
+        if (!WireProtocol.TryReadEnvelope(in frame, out var opcode, out var bytes))
         {
             peer.Connection.Disconnect();
             return;

@@ -40,7 +40,7 @@ public sealed record HostOptions
     public int MaxMinutes { get; init; } = 20;
     public int SmokeTicks { get; init; } = 500;
     public bool Verbose { get; init; }
-    public int Port { get; init; } = 47_877;
+    public int Port { get; init; } = TheChallenger.Net.WireProtocol.DefaultPort;
     public string BindAddress { get; init; } = "127.0.0.1";
     /// <summary>
     /// Zero means the option was not given, since a given value must be 1–3600.

@@ -19,7 +19,7 @@ public static class LevelRunner
     {
         var content = LoadContent();
         if (content is null)
-            return 5;
+            return ExitCodes.Failed;
         foreach (var level in content.Levels)
         {
             // Body counts per wave are joined with slashes in wave order; hazards list each kind
@@ -33,17 +33,17 @@ public static class LevelRunner
                               $"bodies {bodies,-16} hazards {hazards}");
         }
 
-        return 0;
+        return ExitCodes.Victory;
     }
 
     public static int Validate(string reference)
     {
         var content = LoadContent();
         if (content is null)
-            return 5;
+            return ExitCodes.Failed;
         var level = FindLevel(content, reference);
         if (level is null)
-            return 5;
+            return ExitCodes.Failed;
         var shares = DifficultyCalculator.Shares(level, content.CreatureTypes, content.Rules);
         var ceiling = DifficultyCalculator.MaxAchievablePercent(level, content);
         Console.WriteLine(
@@ -51,17 +51,17 @@ public static class LevelRunner
             $"max reachable {F(ceiling)} %");
         Console.WriteLine("  shares: " + string.Join(", ",
             shares.Select(share => share.TypeKey + " " + F(share.Share * 100f) + " %")));
-        return 0;
+        return ExitCodes.Victory;
     }
 
     public static int Run(HostOptions options)
     {
         var content = LoadContent();
         if (content is null)
-            return 5;
+            return ExitCodes.Failed;
         var level = FindLevel(content, options.Level);
         if (level is null)
-            return 5;
+            return ExitCodes.Failed;
         ArenaConfig config;
         if (options.ConfigPath is { } configPath)
         {
@@ -71,7 +71,7 @@ public static class LevelRunner
                 || !ArenaConfig.TryParse(File.ReadAllText(configPath), out config, out _))
             {
                 Console.Error.WriteLine($"--config: cannot read '{configPath}'.");
-                return 5;
+                return ExitCodes.Failed;
             }
         }
         else
@@ -103,7 +103,7 @@ public static class LevelRunner
         catch (InvalidOperationException exception)
         {
             Console.Error.WriteLine($"FAILED {exception.Message}");
-            return 5;
+            return ExitCodes.Failed;
         }
 
         // Diagnostics are attached only in verbose mode; a null resource in a using statement is
@@ -135,12 +135,12 @@ public static class LevelRunner
                     PrintStatus(session);
             }
 
-            var tick0 = session.CurrentTick;
+            var finalTick = session.CurrentTick;
             // Clear time is taken from the director's elapsed run ticks at the final tick, which
             // may differ from the raw session tick.
-            var clear = Clock(director.RunElapsedTicks(tick0));
+            var clear = Clock(director.RunElapsedTicks(finalTick));
             Console.WriteLine(
-                $"OUTCOME {session.Outcome} tick={tick0} clear={clear} waves={director.WaveIndex + 1}/{director.WaveCount} " +
+                $"OUTCOME {session.Outcome} tick={finalTick} clear={clear} waves={director.WaveIndex + 1}/{director.WaveCount} " +
                 $"spawned={director.SpawnsIssued} hazards={session.Hazards.LandedCount} " +
                 $"abilities={session.Abilities.AbilitiesUsed} attackTiming={session.AttackTimingRequests} " +
                 $"morale={session.SocialCommandsPublished}");
@@ -152,10 +152,10 @@ public static class LevelRunner
             // failures and any other outcome, so scripts can tell a lost match from a broken run.
             return session.Outcome switch
             {
-                ArenaOutcome.Victory => 0,
-                ArenaOutcome.Defeat => 3,
-                ArenaOutcome.InProgress => 4,
-                _ => 5,
+                ArenaOutcome.Victory => ExitCodes.Victory,
+                ArenaOutcome.Defeat => ExitCodes.Defeat,
+                ArenaOutcome.InProgress => ExitCodes.Unresolved,
+                _ => ExitCodes.Failed,
             };
         }
     }
@@ -168,7 +168,7 @@ public static class LevelRunner
     {
         var content = LoadContent();
         if (content is null)
-            return 5;
+            return ExitCodes.Failed;
         // Smoke always uses the first level and the minimum preset, so the hash depends only on
         // seed, tick count and content.
         var level = content.Levels[0];
@@ -186,7 +186,7 @@ public static class LevelRunner
         for (var i = 0; i < options.SmokeTicks && !session.IsFinished; i++)
             session.Tick(1);
         Console.WriteLine($"SMOKE ticks={session.CurrentTick} seed={options.Seed} hash={session.Simulation.LastStateHash:x16}");
-        return 0;
+        return ExitCodes.Victory;
     }
 
     private static void PrintStatus(ArenaSession session)

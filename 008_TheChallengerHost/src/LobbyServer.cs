@@ -21,7 +21,7 @@ public sealed class LobbyServer : IDisposable
     private bool _started;
     private bool _disposed;
 
-    public LobbyServer(ContentCatalog content, int port = 47878, string bind = "127.0.0.1")
+    public LobbyServer(ContentCatalog content, int port = RoomDirectoryClient.DefaultPort, string bind = "127.0.0.1")
     {
         _content = content;
         _bind = bind;
@@ -85,8 +85,8 @@ public sealed class LobbyServer : IDisposable
         {
             // The first frame must be an 'H' hello carrying wire version 1; anything else gets a
             // negative server hello and the connection closes once that reply is flushed.
-            var supported = frame.Code == 'H' && WireProtocol.ReadObjectFrame<ClientHello>(in frame) is { WireVersion: 1 };
-            client.Connection.Send(WireProtocol.EncodeServerHello(new ServerHello(supported, supported ? null : "Hello required.", 1, ArenaSimulation.SimCoreToken)));
+            var supported = frame.Code == 'H' && WireProtocol.ReadObjectFrame<ClientHello>(in frame) is { WireVersion: WireProtocol.WireVersion };
+            client.Connection.Send(WireProtocol.EncodeServerHello(new ServerHello(supported, supported ? null : "Hello required.", WireProtocol.WireVersion, ArenaSimulation.SimCoreToken)));
             client.Hello = supported;
             if (!supported)
             {
@@ -138,7 +138,7 @@ public sealed class LobbyServer : IDisposable
         // Candidate room ports are 47880 through 47911; a port is skipped if a tracked room
         // already claims it or a bind probe fails. FirstOrDefault yields 0 when none qualify,
         // which the next check treats as exhausted.
-        var port = Enumerable.Range(47880, 32).FirstOrDefault(p => !_rooms.Any(r => r.Info.Port == p) && Available(p));
+        var port = Enumerable.Range(RoomDirectoryClient.FirstRoomPort, 32).FirstOrDefault(p => !_rooms.Any(r => r.Info.Port == p) && Available(p));
         if (port == 0)
         {
             Refuse(client, "All room ports are busy.");

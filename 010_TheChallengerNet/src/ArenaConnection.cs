@@ -48,7 +48,7 @@ public sealed class ArenaConnection : IDisposable
                 // close records the lost-connection message.
                 peer.Closed += _ => { if (!_disposed && Failure == null) Failure = "Connection lost. Your pilot continues the match."; };
                 peer.Start();
-                peer.Send(WireProtocol.EncodeClientHello(new ClientHello(1)));
+                peer.Send(WireProtocol.EncodeClientHello(new ClientHello(WireProtocol.WireVersion)));
             });
         }
         catch (Exception)
@@ -65,7 +65,7 @@ public sealed class ArenaConnection : IDisposable
         if (!_hello)
         {
             var reply = frame.Code == 'h' ? WireProtocol.ReadObjectFrame<ServerHello>(frame) : null;
-            if (reply is null || !reply.Accepted || reply.WireVersion != 1 ||
+            if (reply is null || !reply.Accepted || reply.WireVersion != WireProtocol.WireVersion ||
                 reply.SimCoreToken != _join.SimCoreToken) { Fail(reply?.Reason ?? "The host uses a different game build."); return; }
             // Send is gated on _hello, so the flag must be set before the join request goes out.
             _hello = true;

@@ -6,4 +6,4 @@ namespace TheChallenger.Net;
 /// Application-level handshake, distinct from transport framing: confirms both
 /// binaries speak the same wire revision before gameplay frames flow.
 /// </summary>
-public sealed record ClientHello(int WireVersion=1);
+public sealed record ClientHello(int WireVersion=WireProtocol.WireVersion);

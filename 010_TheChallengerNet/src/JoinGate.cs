@@ -4,7 +4,7 @@ using TheChallenger.Contracts;
 namespace TheChallenger.Net;
 
 /// <summary>
-/// Decides whether a <see cref="JoinRequest"/> may enter a room (SPEC C11): refused before
+/// Decides whether a <see cref="JoinRequest"/> may enter a room: refused before
 /// anything is created. Pure — no socket access — so the rules are unit-testable.
 /// </summary>
 public static class JoinGate

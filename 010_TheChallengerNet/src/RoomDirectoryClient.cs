@@ -36,7 +36,7 @@ public static class RoomDirectoryClient
                 {
                     var reply = frame.Code == 'h' ? WireProtocol.ReadObjectFrame<ServerHello>(frame) : null;
                     // Unlike a join, the directory hello does not check the build token.
-                    if (reply is not { Accepted: true } || reply.WireVersion != 1) { result.TrySetException(new InvalidDataException(reply?.Reason ?? "Directory hello refused.")); return; }
+                    if (reply is not { Accepted: true } || reply.WireVersion != WireProtocol.WireVersion) { result.TrySetException(new InvalidDataException(reply?.Reason ?? "Directory hello refused.")); return; }
                     hello = true;
                     peer.Send(WireProtocol.EncodeJsonEnvelope(opcode, request));
                     return;
@@ -54,7 +54,7 @@ public static class RoomDirectoryClient
             // TrySet means a close after a result has been set leaves that result in place.
             peer.Closed += _ => result.TrySetException(new IOException("The directory closed the connection."));
             peer.Start();
-            peer.Send(WireProtocol.EncodeClientHello(new ClientHello(1)));
+            peer.Send(WireProtocol.EncodeClientHello(new ClientHello(WireProtocol.WireVersion)));
             // Peer callbacks are queued on this private dispatcher, so it is drained here every 5
             // ms until a result or cancellation arrives.
             while (!result.Task.IsCompleted)

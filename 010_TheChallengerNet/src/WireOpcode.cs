@@ -1,6 +1,6 @@
 namespace TheChallenger.Net;
 
-/// <summary>Why a client was closed, machine-readable for the lifecycle state (C11/C12).</summary>
+/// <summary>Why a client was closed, machine-readable for the lifecycle state.</summary>
 public enum PeerCloseReason
 {
     None,
@@ -11,7 +11,7 @@ public enum PeerCloseReason
 }
 
 /// <summary>
-/// Stable opcodes for Challenger command envelopes (SPEC C8), carried as the first payload byte.
+/// Stable opcodes for Challenger command envelopes, carried as the first payload byte.
 /// </summary>
 public enum WireOpcode : byte
 {

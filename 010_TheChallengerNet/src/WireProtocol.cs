@@ -6,7 +6,7 @@ using TheChallenger.Contracts;
 namespace TheChallenger.Net;
 
 /// <summary>
-/// Envelopes on the Challenger wire (SPEC C8, C11, C13). The engine codec carries every frame:
+/// Envelopes on the Challenger wire. The engine codec carries every frame:
 /// the two lifecycle handshake frames (JSON headers 'H'/'h') and command envelopes (code 'C',
 /// payload[0] = <see cref="WireOpcode"/>, JSON body after). A body is capped at the
 /// GameCommandEnvelopeV2 limit (64 KiB) on both egress and ingress.
