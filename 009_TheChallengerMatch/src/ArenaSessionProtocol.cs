@@ -17,7 +17,7 @@ public sealed record ArenaSessionOptions
 	/// </summary>
 	public ulong Seed { get; init; } = 1;
 	public bool SocialEnabled { get; init; } = true;
-	public int SocialCadenceTicks { get; init; } = 5;
+	public int SocialCadenceTicks { get; init; } = Social.ArenaSocialBinding.DefaultCadenceTicks;
 	public int SocialCommandLeadTicks { get; init; } = 2;
 	/// <summary>
 	/// At the defaults, a 25-tick morale TTL spans five 5-tick social cadences.

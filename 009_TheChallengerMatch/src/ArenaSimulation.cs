@@ -30,8 +30,8 @@ public sealed class ArenaSimulation : IDisposable
 
     public ArenaSimulation(ulong seed, bool enableArmyCombat = true)
     {
-        var config = Path.Combine(AppContext.BaseDirectory, "GameData", "Phase1");
-        ContentLoaded = GameContentLoader.TryLoadPhase1Content(config, out var message);
+        var contentDirectory = Path.Combine(AppContext.BaseDirectory, "GameData", "Phase1");
+        ContentLoaded = GameContentLoader.TryLoadPhase1Content(contentDirectory, out var message);
         ContentMessage = message;
         _core = new HeadlessSimulationCore(seed, TickRate, enableArmyCombat);
         // Core events are forwarded through this class so callers never subscribe to the core
@@ -169,7 +169,7 @@ public sealed class ArenaSimulation : IDisposable
         {
             var agent = agents[i];
             // Team ids 0 and 1 are skipped, so players and pilots are never removed here.
-            if (agent.TeamId is 0 or 1)
+            if (agent.TeamId is ArenaTeams.Players or ArenaTeams.Creatures)
                 continue;
             // A 6-unit slack lets creatures on the rim stay put; only those clearly outside are
             // removed.
@@ -256,7 +256,7 @@ public sealed class ArenaSimulation : IDisposable
         var skills = new List<PilotSkill>();
         // Only the first five starting skills are read, matching DescribeHotbar; each keeps its
         // hotbar index i.
-        for (var i = 0; i < definition.StartingSkills.Length && i < 5; i++)
+        for (var i = 0; i < definition.StartingSkills.Length && i < HotbarSlot.Count; i++)
         {
             // Skills the catalog lacks and non-active skills are skipped, leaving gaps in slot
             // numbering.
@@ -311,7 +311,7 @@ public sealed class ArenaSimulation : IDisposable
         {
             if (!string.Equals(id, classId, StringComparison.OrdinalIgnoreCase))
                 continue;
-            for (var index = 0; index < definition.StartingSkills.Length && index < 5; index++)
+            for (var index = 0; index < definition.StartingSkills.Length && index < HotbarSlot.Count; index++)
             {
                 if (catalog.TryGetSkill(definition.StartingSkills[index], out var skill)
                     && skill != null && skill.Kind == SkillKind.Active)

@@ -2,23 +2,23 @@ using TheChallenger.Contracts;
 
 namespace TheChallenger.Match;
 
-/// <summary>E17.A — runs the level's deterministic environment hazards on the arena clock (GDD §3.11).
+/// <summary>Runs the level's deterministic environment hazards on the arena clock.
 /// A periodic volley spawns hazards after a warning: a strike lands close to a player and hits everyone
 /// in its radius, and a <see cref="HazardKinds.IsZone"/> hazard lands among the players and leaves a
-/// damaging cell that pulses on a 25-tick clock. They are AoE <i>only</i> (§3.11 bakeoff) — nothing is
+/// damaging cell that pulses on a 25-tick clock. They are AoE <i>only</i> — nothing is
 /// a ground line to dodge. Every live hazard is exposed as a telegraph until it ends.</summary>
 public sealed class HazardRunner
 {
-    /// <summary>Zone pulse cadence — inside the elemental-status 20–30-tick band (`damage.md` §4.4).</summary>
+    /// <summary>Zone pulse cadence — inside the elemental-status 20–30-tick band.</summary>
     public const int ZonePulseTicks = 25;
 
-    /// <summary>The lightning stun (`lightning-storm.md` E).</summary>
+    /// <summary>The lightning stun.</summary>
     public const int LightningStunTicks = 50;
 
     /// <summary>How far a thrown hazard lands from its target — enough to be dodged.</summary>
     public const float StrikeScatterMeters = 2.5f;
 
-    /// <summary>Frost slow (0.4 = 40%, `damage.md` §4.4).</summary>
+    /// <summary>Frost slow (0.4 = 40%).</summary>
     public const float FrostSlowMagnitude = 0.4f;
 
     private readonly IArenaWorld _world;
@@ -44,7 +44,7 @@ public sealed class HazardRunner
     /// <summary>The live telegraphs this match, for the snapshot.</summary>
     public IReadOnlyList<ArenaTelegraph> Telegraphs => _telegraphs;
 
-    /// <summary>Hazards that have landed all match — the E17 evidence counter.</summary>
+    /// <summary>Hazards that have landed all match.</summary>
     public int LandedCount { get; private set; }
 
     /// <summary>Fires the instant a hazard lands: its telegraph, and how many it hit.</summary>

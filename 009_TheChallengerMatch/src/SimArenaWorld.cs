@@ -48,7 +48,7 @@ public sealed class SimArenaWorld : IArenaWorld
 
     public ArenaGeometry Arena { get; }
 
-    public int TickRate => 50;
+    public int TickRate => ArenaSimulation.TickRate;
 
     public int CurrentTick => _simulation.CurrentTick;
 
@@ -260,7 +260,7 @@ public sealed class SimArenaWorld : IArenaWorld
         foreach (var agent in snapshot.Agents)
         {
             // Only team 1 agents are reported, the same team the damage tally treats as creatures.
-            if (agent.IsAlive && agent.TeamId == 1 && Arena.Contains(
+            if (agent.IsAlive && agent.TeamId == ArenaTeams.Creatures && Arena.Contains(
                 agent.X,
                 agent.Z,
                 6f))
@@ -379,7 +379,7 @@ public sealed class SimArenaWorld : IArenaWorld
 
             foreach (var agent in snapshot.Agents)
             {
-                if (agent.TeamId == 1)
+                if (agent.TeamId == ArenaTeams.Creatures)
                 {
                     _creatureIds.Add(agent.EntityId);
                 }

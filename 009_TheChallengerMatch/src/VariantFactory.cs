@@ -43,8 +43,8 @@ public static class VariantFactory
         // The roster order fixes each type's index t, which feeds the size-bucket hash, so
         // reordering the roster changes which bucket every spawn draws.
         IReadOnlyList<string> roster = level.RosterTypesInOrder(content.CreatureTypes);
-        Dictionary<int, string> keyByType = new();
-        Dictionary<int, UnitEffect> elementByType = new();
+        Dictionary<int, string> typeByBaseId = new();
+        Dictionary<int, UnitEffect> elementByBaseId = new();
         Dictionary<int, CreatureDefinition> bases = new();
 
         foreach (string type in roster)
@@ -56,8 +56,8 @@ public static class VariantFactory
                 $"Level '{level.Id}' fields creature {id} for '{type}', which is not in GameData/Phase1/creatures.json. "
                 + "An unknown id spawns nothing, so the wave would clear itself.");
             bases[id] = creature;
-            keyByType[id] = type;
-            if (ElementOf(creature) is { } element) elementByType[id] = element;
+            typeByBaseId[id] = type;
+            if (ElementOf(creature) is { } element) elementByBaseId[id] = element;
         }
 
         // Sorted by variant id, so the catalog handed to the plan has the same order for the same
@@ -146,7 +146,7 @@ public static class VariantFactory
         }
 
         return new LevelPlan(level, content, config, partySize, seed, waves,
-            new Catalog<CreatureDefinition>(clones.Values.ToArray()), keyByType, summonVariants, elementByType);
+            new Catalog<CreatureDefinition>(clones.Values.ToArray()), typeByBaseId, summonVariants, elementByBaseId);
     }
 
     /// <summary>

@@ -165,7 +165,7 @@ public sealed class ArenaPilotBinding
     {
         _enemyScratch.Clear();
         foreach (var agent in snapshot.Agents)
-            if (agent.IsAlive && agent.TeamId == 1
+            if (agent.IsAlive && agent.TeamId == ArenaTeams.Creatures
                 && _world.Arena.Contains(agent.X, agent.Z))
                 _enemyScratch.Add(new PilotUnit(agent.EntityId, agent.X, agent.Z,
                                                 agent.Health, agent.MaxHealth));

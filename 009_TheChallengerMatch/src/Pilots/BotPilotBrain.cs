@@ -156,11 +156,11 @@ public sealed class BotPilotBrain
         {
             // Hysteresis: with a threshold of 0.3 the pilot starts retreating below 0.3 health and
             // stops only at 0.4 or more, so it does not flicker at the boundary.
-            _retreating = health < _difficulty.RetreatHealthPercent + 0.1f;
+            _retreating = health < _difficulty.RetreatHealthFraction + 0.1f;
         }
         else
         {
-            _retreating = health < _difficulty.RetreatHealthPercent;
+            _retreating = health < _difficulty.RetreatHealthFraction;
         }
 
         if (_retreating)
@@ -235,7 +235,7 @@ public sealed class BotPilotBrain
         {
             // Each strike's reach is at least 1.5 m, so a skill with zero range still lands at
             // melee distance.
-            if (!view.ActionInProgress && skill.DealsDamage && gap <= MathF.Max(skill.RangeMeters, 1.5f) && IsSlotReady(skill.HotbarSlot, view.Tick) && CanAfford(in skill))
+            if (!view.ActionInProgress && skill.DealsDamage && gap <= MathF.Max(skill.RangeMeters, PilotKit.MeleeRangeMeters) && IsSlotReady(skill.HotbarSlot, view.Tick) && CanAfford(in skill))
             {
                 ChargeSlot(in skill, view.Tick);
                 return intent with { CastSlot = skill.HotbarSlot, CastX = threat.X, CastZ = threat.Z };
@@ -317,22 +317,22 @@ public sealed class BotPilotBrain
 
         // A peel is attempted only with the same recovery margin the retreat latch uses, so a
         // pilot about to retreat does not charge in.
-        if (_kit.IsMelee && view.Self.HealthFraction >= _difficulty.RetreatHealthPercent + 0.1f)
+        if (_kit.IsMelee && view.Self.HealthFraction >= _difficulty.RetreatHealthFraction + 0.1f)
         {
             // Stand between the squad and what is hurting one of them.
             foreach (PilotUnit ally in view.Allies)
             {
                 // An ally counts as hurt below 75% of the retreat threshold; with a threshold of
                 // 0.4 that is below 0.3.
-                if (ally.HealthFraction >= _difficulty.RetreatHealthPercent * 0.75f)
+                if (ally.HealthFraction >= _difficulty.RetreatHealthFraction * 0.75f)
                 {
                     continue;
                 }
 
-                PilotUnit protector = Nearest(view.Enemies, ally.X, ally.Z);
-                if (DistanceSq(protector, ally) <= PeelRadiusMeters * PeelRadiusMeters)
+                PilotUnit attacker = Nearest(view.Enemies, ally.X, ally.Z);
+                if (DistanceSq(attacker, ally) <= PeelRadiusMeters * PeelRadiusMeters)
                 {
-                    return protector;
+                    return attacker;
                 }
             }
         }
@@ -379,7 +379,7 @@ public sealed class BotPilotBrain
         bool occluded = view.OccludedEnemies.Contains(target.Id);
         // 1.5 m matches the minimum strike reach, so an occluded target is approached to melee
         // range.
-        float preferred = occluded ? 1.5f : _kit.PreferredRangeMeters;
+        float preferred = occluded ? PilotKit.MeleeRangeMeters : _kit.PreferredRangeMeters;
 
         float nearestDistance = distance;
         if (view.Enemies.Count > 1)
@@ -489,7 +489,7 @@ public sealed class BotPilotBrain
         // feet.
         foreach (PilotSkill skill in _kit.Skills)
         {
-            if (!skill.DealsDamage || distance > MathF.Max(skill.RangeMeters, 1.5f) || !IsSlotReady(skill.HotbarSlot, view.Tick) || !CanAfford(in skill))
+            if (!skill.DealsDamage || distance > MathF.Max(skill.RangeMeters, PilotKit.MeleeRangeMeters) || !IsSlotReady(skill.HotbarSlot, view.Tick) || !CanAfford(in skill))
             {
                 continue;
             }

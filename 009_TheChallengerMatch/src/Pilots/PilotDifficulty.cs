@@ -13,7 +13,7 @@ public sealed record PilotDifficulty
     public int ReactionDelayTicks { get; init; } = 12;
     public bool Retreats { get; init; } = true;
     /// <summary>Health fraction (0..1) below which a retreating pilot falls back.</summary>
-    public float RetreatHealthPercent { get; init; } = 0.3f;
+    public float RetreatHealthFraction { get; init; } = 0.3f;
     /// <summary>0..1: 1 casts each skill as soon as its cooldown allows, 0 at half that rate.</summary>
     public float SkillAggressiveness { get; init; } = 0.6f;
     /// <summary>0..1: how much farther than the nearest enemy the squad's focus may stand.</summary>
@@ -23,7 +23,7 @@ public sealed record PilotDifficulty
     public static PilotDifficulty Easy { get; } = new()
     {
         Name = PilotDifficultyNames.Easy, DecisionCadenceTicks = 10, ReactionDelayTicks = 30,
-        RetreatHealthPercent = 0.4f, SkillAggressiveness = 0.25f, FocusFireDiscipline = 0.2f, CohesionRadiusMeters = 12f,
+        RetreatHealthFraction = 0.4f, SkillAggressiveness = 0.25f, FocusFireDiscipline = 0.2f, CohesionRadiusMeters = 12f,
     };
 
     public static PilotDifficulty Normal { get; } = new();
@@ -31,7 +31,7 @@ public sealed record PilotDifficulty
     public static PilotDifficulty Hard { get; } = new()
     {
         Name = PilotDifficultyNames.Hard, DecisionCadenceTicks = 2, ReactionDelayTicks = 4,
-        RetreatHealthPercent = 0.25f, SkillAggressiveness = 0.95f, FocusFireDiscipline = 0.8f, CohesionRadiusMeters = 6f,
+        RetreatHealthFraction = 0.25f, SkillAggressiveness = 0.95f, FocusFireDiscipline = 0.8f, CohesionRadiusMeters = 6f,
     };
 
     /// <summary>The preset of that name, ignoring case; an unknown name gives <see cref="Normal"/>.</summary>

@@ -60,12 +60,12 @@ public sealed class ArenaSocialBinding : IDisposable
             _maxHealth[player.PlayerId] = player.MaxHealth;
             // Players always join team 0, the same team as team-0 agents, so they are treated as
             // allies of them.
-            if (_known.Add(player.PlayerId)) _worker.ObserveSpawn(player.PlayerId, teamId: 0, isPlayer: true);
+            if (_known.Add(player.PlayerId)) _worker.ObserveSpawn(player.PlayerId, teamId: ArenaTeams.Players, isPlayer: true);
         }
         foreach (var agent in snapshot.Agents)
         {
             // Only teams 0 and 1 take part; agents of any other team are ignored entirely.
-            if (!agent.IsAlive || agent.TeamId is not (0 or 1) || !_arena.Contains(agent.X, agent.Z)) continue;
+            if (!agent.IsAlive || agent.TeamId is not (ArenaTeams.Players or ArenaTeams.Creatures) || !_arena.Contains(agent.X, agent.Z)) continue;
             seen.Add(agent.EntityId);
             _maxHealth[agent.EntityId] = agent.MaxHealth;
             if (_known.Add(agent.EntityId)) _worker.ObserveSpawn(agent.EntityId, agent.TeamId);

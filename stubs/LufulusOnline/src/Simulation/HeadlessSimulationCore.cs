@@ -553,7 +553,7 @@ public sealed class HeadlessSimulationCore : IDisposable
                 Context.GameData.TryGetSkill(shot.SkillId, out skill);
             if (shot.BlastRadius > 0f)
             {
-                var source = owner ?? (CombatEntity?)struck;
+                var source = owner ?? struck;
                 if (source == null)
                     continue;
                 foreach (var target in Context.LivingIn(shot.ArenaIndex).ToArray())
